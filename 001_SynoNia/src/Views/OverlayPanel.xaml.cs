@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace SynoNia.Views;
+
+public partial class OverlayPanel : UserControl
+{
+    /// <summary>
+    /// Its XAML holds only an empty Grid, and this only loads it.
+    /// </summary>
+    public OverlayPanel() => InitializeComponent();
+}

@@ -1,0 +1,1 @@
+namespace LorsaLor.Sources;
