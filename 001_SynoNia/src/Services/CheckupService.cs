@@ -184,7 +184,7 @@ public sealed class CheckupService
         {
             switch (item.Action)
             {
-                case CheckAction.Open:
+                case CheckAction.OpenLink:
                     var link = item.LinkUri;
                     // A link that is missing or fails IsSafeLink falls through and returns null
                     // without opening anything.
@@ -195,7 +195,7 @@ public sealed class CheckupService
                     }
                     break;
 
-                case CheckAction.OpenPage:
+                case CheckAction.AdminCheck:
                     if (item.Id == "boottweaks")
                     {
                         var read = await RunHelperAsync("bcd-read");
@@ -206,7 +206,7 @@ public sealed class CheckupService
                     }
                     break;
 
-                case CheckAction.Run:
+                case CheckAction.Fix:
                     var error = await ApplyAsync(item.Id);
                     // Refreshes even when the fix failed, then returns that fix's error.
                     await RefreshAsync();

@@ -520,7 +520,7 @@ section:has([class*=""appIconSelector"" i])
             " const s = p && p.querySelector('button[role=\"switch\"]');" +
             " return !s ? 'unknown' : s.getAttribute('aria-checked') === 'true' ? 'muted' : 'open'; })()";
 
-        public void PushToTalk(Core.Talkie.Hotkey hotkey, bool down)
+        public void PushToTalk(Core.Hotkeys.ShortcutKey hotkey, bool down)
         {
             var core = _ctl?.CoreWebView2;
             // A down sends only the key-down and an up only the key-up, so the key stays held in

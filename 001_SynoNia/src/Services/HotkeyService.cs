@@ -64,7 +64,7 @@ public sealed class HotkeyService : IDisposable
             if (action.StartsWith("talkie:", StringComparison.Ordinal) && _s.Settings.HideTalkie) continue;
             if (action.StartsWith("discord:", StringComparison.Ordinal) && _s.Settings.HideDiscord) continue;
             HotkeyKind kind = HotkeyCatalog.KindOf(action);
-            ShortcutKey? key = ShortcutKey.Parse(text, kind != HotkeyKind.Tap);     // holds need their own key
+            ShortcutKey? key = ShortcutKey.Parse(text, kind != HotkeyKind.Press);     // holds need their own key
             // Combos that do not parse are dropped and not counted in the log line.
             if (key == null) continue;
             entries.Add((HotkeyCatalog.ActionOf(action), kind, key));
@@ -101,7 +101,7 @@ public sealed class HotkeyService : IDisposable
     private void RunUnsafe(HotkeyEvent e)
     {
         string action = e.Action;
-        bool down = e.Kind == HotkeyEventKind.Down;
+        bool down = e.Kind == HotkeyEventKind.Pressed;
         if (action == "push-to-mute")
         {
             // Hold mutes and a release lets the mic return. MELVITRA HQ's channel follows the talkie
@@ -122,7 +122,7 @@ public sealed class HotkeyService : IDisposable
         {
             // The combo is read again from settings. If it is missing or does not parse, the press
             // does nothing.
-            if (_s.Settings.Hotkeys.TryGetValue(action, out string? combo) && Hotkey.Parse(combo) is { } ptt)
+            if (_s.Settings.Hotkeys.TryGetValue(action, out string? combo) && ShortcutKey.Parse(combo, true) is { } ptt)
                 _s.DiscordView.PushToTalk(ptt, down);
             return;
         }
