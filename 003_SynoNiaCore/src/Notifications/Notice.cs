@@ -2,9 +2,6 @@ namespace SynoNia.Core.Notifications;
 
 // One notice to put on the screen: where it comes from, its kind, a title and a body.
 
-/// <summary>Where the attention comes from.</summary>
-public enum NoticeSource { Byte, Discord }
-
 /// <summary>
 /// A notice only carries what to show; whether and how it is shown is left to Attention.Decide.
 /// </summary>

@@ -113,7 +113,7 @@ public static partial class OverlayValues
         var gpu = new GpuStats("Preview GPU", 68, 97, 380, 2700, 10500, vramUsed, vam, 45);
         return new Snapshot(
             at, Array.Empty<CpuSample>(), Array.Empty<CcdSummary>(),
-            CpuTotalPercent: 38, ramUsed, ram, vramUsed, vam, Game: null, Limiter: true, Gpu: gpu,
-            Sensors: new CpuSensors(at, 61, 95, "preview", null, null, null));
+            CpuTotal: 38, ramUsed, ram, vramUsed, vam, Game: null, CountersAvailable: true, Gpu: gpu,
+            CpuSensors: new CpuSensors(at, 61, 95, "preview", null, null, null));
     }
 }

@@ -148,7 +148,7 @@ public static class LayerTree
             {
                 var run = target.FolderId.Length > 0
                     ? scene.Items.Select((i, n) => (i, n)).Where(x => x.i.FolderId == target.FolderId).ToList()
-                    : new List<(SceneItem, int)>();
+                    : new List<(SceneItem i, int n)>();
                 int ti = scene.Items.IndexOf(target);
                 anchor = run.Count > 0
                     ? (below ? run[0].n : run[^1].n + 1)

@@ -34,12 +34,6 @@ public static class Discovery
     }
 }
 
-public interface IGameSource
-{
-    string Name { get; }
-    IReadOnlyList<DiscoveredGame> Scan();
-}
-
 /// <summary>Epic writes one small JSON file per installed game. Its
 /// <c>LaunchExecutable</c> gives the game's executable relative to the install
 /// location.</summary>

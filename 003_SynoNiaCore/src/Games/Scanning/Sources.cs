@@ -17,7 +17,7 @@ public sealed class Win32InstallRegistry : IInstallRegistry
     /// is refused. Values are trimmed, lose trailing slashes and use backslashes, so "D:/Games/X/"
     /// comes back as "D:\Games\X".
     /// </summary>
-    public IReadOnlyList<(string SubKey, string Value)> SubKeysWithValue(string path, string valueName)
+    public IReadOnlyList<(string Name, string Value)> SubKeysWithValue(string path, string valueName)
     {
         var found = new List<(string, string)>();
         try
@@ -186,6 +186,6 @@ public sealed class XboxSource : IGameSource
 
         // The exe path is relative to Content, so Name="bin\Game.exe" gives
         // "<Content>\bin\Game.exe".
-        return new DiscoveredGame("Xbox", display, contentDir, Path.Combine(contentDir, exe));
+        return new DiscoveredGame("Xbox", display, contentDir, Path.Combine(contentDir, exe), null, false, Array.Empty<ExeCandidate>());
     }
 }

@@ -1,0 +1,20 @@
+using System.Globalization;
+
+namespace SynoNia.Core;
+
+/// <summary>Which build this is: a release, or a betatest revision of one.</summary>
+public static class Edition
+{
+    /// <summary>
+    /// The betatest revision a version text names: "2.5.0-beta.1" is 1. Plain "2.5.0", or a tag
+    /// that is not "-beta.N" with N a whole number, gives 0.
+    /// </summary>
+    public static int ParseBeta(string version)
+    {
+        const string Tag = "-beta.";
+        var at = version.IndexOf(Tag, StringComparison.OrdinalIgnoreCase);
+        return at > 0 && at == version.IndexOf('-')
+            && int.TryParse(version.AsSpan(at + Tag.Length), NumberStyles.None, CultureInfo.InvariantCulture, out var n)
+            ? n : 0;
+    }
+}
