@@ -29,3 +29,15 @@ public static class SoundPlan
         return parts;
     }
 }
+
+/// <summary>The sound parts for a plain choice, when no game or voice room is known.</summary>
+public static class SoundParts
+{
+    /// <summary>
+    /// The same parts <see cref="SoundPlan.For"/> gives: the PC's sound, with or without this
+    /// app's own voice, or else the game's, which with no game known is the PC without the app.
+    /// </summary>
+    public static IReadOnlyList<SoundPart> ForIntent(bool pcSound, bool appVoice) =>
+        SoundPlan.For(new TalkieGoLive { PcSound = pcSound, GameSound = !pcSound, TalkieVoice = appVoice },
+            false, 0, Environment.ProcessId)!;
+}

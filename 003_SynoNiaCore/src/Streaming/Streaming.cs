@@ -36,6 +36,9 @@ public enum StreamEncoder
 
     /// <summary>CPU software encode (libx264).</summary>
     X264,
+
+    /// <summary>Left to the app: the studio plans its own graphics-card encode.</summary>
+    Auto,
 }
 
 /// <summary>How the bitrate is controlled.</summary>
@@ -48,9 +51,9 @@ public enum RateControl
 }
 
 /// <summary>
-/// The protocol used to hand the stream off; File writes to disk.
+/// The protocol used to hand the stream off; File writes to disk, None sends nowhere.
 /// </summary>
-public enum IngestProtocol { Whip, Rtmp, File }
+public enum IngestProtocol { Whip, Rtmp, File, None }
 
 /// <summary>The state of a stream's health reading.</summary>
 public enum HealthLevel { Waiting, Good, Warning, Bad }

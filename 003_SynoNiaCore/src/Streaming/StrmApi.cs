@@ -7,7 +7,7 @@ namespace SynoNia.Core.Streaming;
 /// The streaming site's app API: login, starting streams, co-stream
 /// requests, feedback and the live list.
 /// </summary>
-public sealed class StrmApi(HttpClient http, string server = DefaultServer)
+public sealed class StrmApi(HttpClient http, string server = StrmApi.DefaultServer)
 {
     /// <summary>
     /// The primary server; Migrated and MigratedLink move stored values and links from OldServer to

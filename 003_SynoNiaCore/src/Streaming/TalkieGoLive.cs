@@ -40,7 +40,7 @@ public sealed record TalkieGoLive
     /// Values outside the lists are moved down to a listed choice, e.g. 1440 becomes 1080 and 5000
     /// kbps becomes 4500.
     /// </summary>
-    public static TalkieGoLive From(StreamOutput talkieRoom) => new()
+    public static TalkieGoLive From(StreamOutput talkieRoom) => new TalkieGoLive
     {
         Height = talkieRoom.Height,
         Fps = talkieRoom.Fps,

@@ -66,7 +66,7 @@ public sealed class TwitchClient
             return new DevicePoll(DevicePollState.Done, Tokens(j));
 
         // The outcome is read from Twitch's message text, matched in lower case. Order matters:
-        // "pending" is tested first, and anything unrecognised becomes Error rather than being
+        // "pending" is tested first, and anything unrecognised becomes Failed rather than being
         // retried as Pending.
         string msg = Str(j, "message").ToLowerInvariant();
         DevicePollState State =
@@ -74,7 +74,7 @@ public sealed class TwitchClient
             : msg.Contains("slow_down") || msg.Contains("slow down") ? DevicePollState.SlowDown
             : msg.Contains("invalid device code") || msg.Contains("expired") ? DevicePollState.Expired
             : msg.Contains("denied") ? DevicePollState.Denied
-            : DevicePollState.Error;
+            : DevicePollState.Failed;
         return new DevicePoll(State, null, Str(j, "message"));
     }
 

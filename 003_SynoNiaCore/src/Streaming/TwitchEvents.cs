@@ -1,10 +1,6 @@
 using System.Collections.Generic;
 
 namespace SynoNia.Core.Streaming;
-/// <summary>
-/// Abstract, so only the sealed records below can be created.
-/// </summary>
-public abstract record TwitchEvent;
 public sealed record SubEvent(string Name, string Tier, bool IsGift) : TwitchEvent;
 public sealed record GiftEvent(string Name, int Count, string Tier) : TwitchEvent;
 public sealed record ResubEvent(string Name, int Months, string Message) : TwitchEvent;
