@@ -1,4 +1,6 @@
 using System.Globalization;
+using System.Reflection;
+using SynoNia.Core.Update;
 
 namespace SynoNia.Core;
 
@@ -17,4 +19,15 @@ public static class Edition
             && int.TryParse(version.AsSpan(at + Tag.Length), NumberStyles.None, CultureInfo.InvariantCulture, out var n)
             ? n : 0;
     }
+
+    /// <summary>
+    /// This build's betatest revision, from its version text ("2.5.20-beta.2+abc" is 2); 0 for a
+    /// release.
+    /// </summary>
+    public static int BetaNumber { get; } = ParseBeta(
+        (typeof(Edition).Assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion ?? "")
+            .Split('+')[0]);
+
+    /// <summary>The version as people see it, with this build's beta: "2.5.20-beta.2", or "2.5.20" for a release.</summary>
+    public static string DisplayVersion(Version version) => UpdateDecision.Short(version, BetaNumber);
 }

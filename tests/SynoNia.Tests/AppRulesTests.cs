@@ -1,4 +1,5 @@
 using System.Text.Json;
+using SynoNia.Core;
 using SynoNia.Core.Checkup;
 using SynoNia.Core.Discord;
 using SynoNia.Core.Drivers;
@@ -188,5 +189,13 @@ public class AppRulesTests
             Assert.StartsWith("No CPU temperature since", SensorText.CpuTemperature(read));
         }
         finally { Directory.Delete(dir, true); }
+    }
+
+    [Fact]
+    public void Edition_shows_three_parts_and_the_builds_beta()
+    {
+        // This build's version text carries no "-beta.N" tag, so the display is the release form.
+        Assert.Equal(0, Edition.BetaNumber);
+        Assert.Equal("2.5.20", Edition.DisplayVersion(new Version(2, 5, 20, 4)));
     }
 }

@@ -89,7 +89,7 @@ public static class TwitchApp
 /// <summary>
 /// What one tap on a platform card asks the host to do.
 /// </summary>
-public enum AppLinkKind { CoStream, Talkie, TalkieJoin }
+public enum AppLinkKind { CoStream, Talkie, TalkieJoin, GoLive }
 
 /// <summary>
 /// The socket a service's events arrive on, kept as a seam so the event handling can be
