@@ -8,7 +8,10 @@ public interface IDocs : IDisposable
     /// </summary>
     bool ReadOnly { get; }
 
-    string Read(string name);
+    /// <summary>
+    /// Null when there is no document of that name.
+    /// </summary>
+    string? Read(string name);
 
     /// <summary>
     /// Null means no saved time is known for that document.
