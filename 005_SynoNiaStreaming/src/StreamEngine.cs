@@ -2,7 +2,6 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using NAudio.CoreAudioApi;
 using SynoNia.Core.Streaming;
-using SynoNia.Core.Streaming.TwitchEnhanced;
 
 namespace SynoNia.Streaming;
 
@@ -294,10 +293,10 @@ public sealed class StreamEngine : IDisposable
     {
         switch (part.Source)
         {
-            // LoudestApp uses the plain whole-PC loopback.
-            case SoundSource.LoudestApp:
+            // The whole PC uses the plain whole-PC loopback.
+            case SoundSource.WholePc:
                 return new AudioLoopback();
-            case SoundSource.AnApp:
+            case SoundSource.OnlyProcess:
                 return new ProcessLoopbackAudio(part.ProcessId, include: true, ProcessName(part.ProcessId));
             default:
                 // Everything on the PC minus this app; the plain whole-PC mix when process loopback is unavailable.
