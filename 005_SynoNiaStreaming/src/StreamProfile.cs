@@ -9,7 +9,7 @@ namespace SynoNia.Streaming;
 
 public sealed class StreamProfile
 {
-    public string Server { get; set; } = "https://hq.example";
+    public string Server { get; set; } = StrmApi.DefaultServer;
     public string Username { get; set; } = "";
     /// <summary>
     /// Stored only as the base64 output of StreamStore.Protect, so it opens only for the same
