@@ -46,7 +46,7 @@ public sealed class PreviewShare : IDisposable
         _mutex = _tex.QueryInterface<IDXGIKeyedMutex>();
         using var res1 = _tex.QueryInterface<IDXGIResource1>();
         _handle = res1.CreateSharedHandle(null,
-            SharedResourceFlags.Write | SharedResourceFlags.Read, name);
+            Vortice.DXGI.SharedResourceFlags.Write | Vortice.DXGI.SharedResourceFlags.Read, name);
 
         // Eight bytes hold the number of the last published frame as a long at offset 0. Readers
         // find it by the share name plus "-frame".
