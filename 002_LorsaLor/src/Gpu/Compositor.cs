@@ -341,7 +341,7 @@ float4 PS(FOut i) : SV_Target
             bool any = false;
             // A zoom only picks a window of the source — it never touches the colour — so it folds into the crop the
             // layer is drawn through, and the layer is drawn once.
-            foreach (var f in item.Filters ?? Array.Empty<LayerFilter>())
+            foreach (var f in item.Filters ?? [])
             {
                 if (!f.On || f.IsNeutral) continue;
                 // A zoom only narrows the uv window, so it never becomes a pass and never sets
@@ -555,7 +555,7 @@ float4 PS(FOut i) : SV_Target
         lut = null;
         switch (f.Kind)
         {
-            case FilterKind.ColorCorrection:
+            case FilterKind.Color:
                 // Slider values map onto shader units. Brightness 100 becomes +0.5, and contrast
                 // or saturation 100 become ×2. Gamma ±100 becomes 2.5 or 0.4, which the shader
                 // applies as pow(x, 1/gamma).
@@ -568,7 +568,7 @@ float4 PS(FOut i) : SV_Target
                 // Sharpen amount 100 gives a strength of 2.
                 c.P0.X = (float)(f.V("amount") / 50);
                 break;
-            case FilterKind.GreenScreen:
+            case FilterKind.ChromaKey:
                 c.P0 = Rgb(f.T("color"));
                 // Smoothness and spill are held at 0.1 or more, so the shader never divides by
                 // less than 0.001.
@@ -589,7 +589,7 @@ float4 PS(FOut i) : SV_Target
                 c.P0 = new Vector4((float)(f.V("amount") / 100), n, 0, 0);
                 break;
             case FilterKind.Image:
-            case FilterKind.ImageMask:
+            case FilterKind.Mask:
                 picture = _textures.Picture(f);
                 if (picture is null) return false;
                 c.P0.X = (float)(f.V("opacity") / 100);
@@ -629,7 +629,7 @@ float4 PS(FOut i) : SV_Target
         float w = (float)item.Width, h = (float)item.Height;
         var frame = item.Frame;
         // These codes must match shape.w in the quad shader: 0 rectangle, 1 rounded, 2 ellipse.
-        float shape = frame?.Shape switch { FrameShape.RoundedRect => 1, FrameShape.Ellipse => 2, _ => 0 };
+        float shape = frame?.Shape switch { FrameShape.Rounded => 1, FrameShape.Circle => 2, _ => 0 };
         return new LayerLook(
             new Vector4(w, h, (float)((frame?.RadiusPct ?? 0) / 100 * Math.Min(w, h)), shape),
             frame is { BorderPx: > 0 } ? Rgb(frame.BorderColor, (float)frame.BorderPx) : Vector4.Zero,
