@@ -1,0 +1,22 @@
+using System.Text;
+using LorsaLor.Media;
+using SynoNia.Core.Studio;
+
+namespace SynoNia.Tests;
+
+public class StudioMediaTests
+{
+    /// <summary>The camera list names each mode's format by Mf.SubtypeName; CameraModes ranks and sets aside formats by those names.</summary>
+    [Fact]
+    public void CameraFormatsAreNamedAsCameraModesRankThem()
+    {
+        static Guid Fourcc(string f) => new(BitConverter.ToInt32(Encoding.ASCII.GetBytes(f)), 0, 0x10, 0x80, 0, 0, 0xAA, 0, 0x38, 0x9B, 0x71);
+
+        Assert.Equal([0, 1, 2], new[] { "NV12", "YUY2", "MJPG" }.Select(f => CameraModes.FormatRank(Mf.SubtypeName(Fourcc(f)))));
+        Assert.True(CameraModes.IsCameraCodec(Mf.SubtypeName(Fourcc("H264"))));
+        Assert.True(CameraModes.IsCameraCodec(Mf.SubtypeName(Fourcc("HEVC"))));
+        Assert.Equal("RGB32", Mf.SubtypeName(new Guid("00000016-0000-0010-8000-00aa00389b71")));
+        var other = new Guid("3f40f4f0-5622-4ff8-b6d8-a17a584bee5e");
+        Assert.Equal(other.ToString(), Mf.SubtypeName(other));
+    }
+}
