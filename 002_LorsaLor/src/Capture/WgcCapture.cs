@@ -84,7 +84,8 @@ public sealed class WgcCapture : IStudioSource
         {
             _sinceFrame.Restart();
             size = newest.ContentSize;
-            if (size.Width > 0 && size.Height > 0) Copy(newest.Surface, size);
+            if (size.Width <= 0 || size.Height <= 0) return;
+            Copy(newest.Surface, size);
         }
         // A window that changed size gets a pool of its new size, from the next frame on.
         if (size.Width != _poolSize.Width || size.Height != _poolSize.Height)
