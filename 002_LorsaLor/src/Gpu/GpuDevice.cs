@@ -23,19 +23,20 @@ public sealed class GpuDevice : IDisposable
     /// at high, MELVITRA_GPU_CLASS=normal leaves it alone.
     public static string SchedulingClass { get; private set; } = "normal";
 
-    /// <param name="allowWarp">With no hardware GPU, fall back to WARP, Windows' software device
-    /// (without video support there), so tests and --version still run.</param>
+    /// <param name="allowWarp">With no hardware GPU, fall back to WARP, Windows' software device, so
+    /// tests and --version still run.</param>
     public static GpuDevice Create(bool priority = true, bool allowWarp = false)
     {
         var levels = new[] { FeatureLevel.Level_11_1, FeatureLevel.Level_11_0 };
         // VIDEO_SUPPORT: the device is also a D3D11 video device, so video
         // processors borrow it instead of opening a second one.
-        var result = Vortice.Direct3D11.D3D11.D3D11CreateDevice(null, DriverType.Hardware,
-            DeviceCreationFlags.BgraSupport | DeviceCreationFlags.VideoSupport,
-            levels, out var dev, out _, out var ctx);
+        var flags = DeviceCreationFlags.BgraSupport | DeviceCreationFlags.VideoSupport;
+        var result = Vortice.Direct3D11.D3D11.D3D11CreateDevice(null, DriverType.Hardware, flags, levels, out var dev, out _, out var ctx);
+        // WARP with video support where it offers it, and without it otherwise.
         if (result.Failure && allowWarp)
-            result = Vortice.Direct3D11.D3D11.D3D11CreateDevice(null, DriverType.Warp,
-                DeviceCreationFlags.BgraSupport, levels, out dev, out _, out ctx);
+            result = Vortice.Direct3D11.D3D11.D3D11CreateDevice(null, DriverType.Warp, flags, levels, out dev, out _, out ctx);
+        if (result.Failure && allowWarp)
+            result = Vortice.Direct3D11.D3D11.D3D11CreateDevice(null, DriverType.Warp, DeviceCreationFlags.BgraSupport, levels, out dev, out _, out ctx);
         result.CheckError();
         var device = dev.QueryInterface<ID3D11Device1>();
         // The Device1 interface holds its own reference, so the base one can be released here.
