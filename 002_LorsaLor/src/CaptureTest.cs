@@ -15,10 +15,10 @@ public static class CaptureTest
         using var gpu = GpuDevice.Create(true);
         var wsrc = new StudioSource { Id = "w", Kind = SourceKind.Window, Settings = { ["process"] = process } };
         var dsrc = new StudioSource { Id = "d", Kind = SourceKind.Display, Settings = { ["display"] = "0" } };
-        using var window = (WindowSource)SourceFactory.Create(gpu, wsrc, null, pacingClock: true);
+        using var window = (WindowSource)SourceFactory.Create(gpu, wsrc, null, camerasAllowed: true);
         // The display is ticked but not in the scene; it only proves desktop capture runs
         // alongside.
-        using var display = (DisplaySource)SourceFactory.Create(gpu, dsrc, null, pacingClock: true);
+        using var display = (DisplaySource)SourceFactory.Create(gpu, dsrc, null, camerasAllowed: true);
         window.Shown();
         display.Shown();
         using var comp = new Compositor(gpu, 1280, 720);

@@ -145,7 +145,7 @@ public static class LoadTest
                 "  {\"type\":\"obs_nvenc_h264_tex\",\"width\":640,\"height\":360,\"framerate\":{\"numerator\":30,\"denominator\":1},\"settings\":{\"bitrate\":500,\"bf\":2,\"keyint_sec\":2,\"preset\":\"p5\",\"profile\":\"main\",\"rate_control\":\"CBR\",\"tune\":\"hq\",\"multipass\":\"qres\"}}],\n" +
                 " \"audio_configurations\":{\"live\":[{\"codec\":\"aac\",\"track_id\":0,\"channels\":2,\"settings\":{\"bitrate\":160}}]}}";
             var cfg = TwitchEnhanced.ParseResponse(cfgJson);
-            var st = new StreamSettings { Encoder = StreamEncoder.AutoBest, Codec = StreamCodec.H265, Width = 2560, Height = 1440, Fps = 60 };
+            var st = new StreamSettings { Encoder = StreamEncoder.Auto, Codec = StreamCodec.Hevc, Width = 2560, Height = 1440, Fps = 60 };
             string id = Guid.NewGuid().ToString("N")[..8];
             var tracks = GpuEncodePlan.For(st, new IngestTarget(IngestProtocol.Rtmp, "x", "", cfg), 2560, 1440, 60)
                 .Select((t, i) => t with { Pipe = $"\\\\.\\pipe\\melvitra-load-{i}-{id}" }).ToList();

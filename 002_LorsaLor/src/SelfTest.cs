@@ -26,7 +26,7 @@ public static class SelfTest
         };
         // The pattern is frozen so the background is the same on every run and a reference
         // comparison stays stable.
-        collection.Sources.Add(new StudioSource { Id = "pattern", Kind = SourceKind.Pattern, Settings = { ["frozen"] = "1" } });
+        collection.Sources.Add(new StudioSource { Id = "pattern", Kind = SourceKind.TestPattern, Settings = { ["frozen"] = "1" } });
         collection.Sources.Add(new StudioSource { Id = "image", Kind = SourceKind.Image, Settings = { ["path"] = checkerPath } });
         collection.Sources.Add(new StudioSource
         {
@@ -150,7 +150,7 @@ public static class SelfTest
         {
             Canvas = new StudioCanvas { Width = 1280, Height = 720, Fps = 60 },
         };
-        collection.Sources.Add(new StudioSource { Id = "pattern", Kind = SourceKind.Pattern, Settings = { ["frozen"] = "1" } });
+        collection.Sources.Add(new StudioSource { Id = "pattern", Kind = SourceKind.TestPattern, Settings = { ["frozen"] = "1" } });
         collection.Sources.Add(new StudioSource { Id = "image", Kind = SourceKind.Image, Settings = { ["path"] = checkerPath } });
         collection.Sources.Add(new StudioSource { Id = "green", Kind = SourceKind.Image, Settings = { ["path"] = greenPath } });
         collection.Sources.Add(new StudioSource
@@ -168,19 +168,19 @@ public static class SelfTest
                 new SceneItem
                 {
                     Id = "2", SourceId = "image", X = 60, Y = 60, Width = 240, Height = 240,
-                    Frame = new LayerFrame { Shape = FrameShape.RoundedRect, RadiusPct = 25, BorderPx = 6, BorderColor = "#FFFFFF" },
+                    Frame = new LayerFrame { Shape = FrameShape.Rounded, RadiusPct = 25, BorderPx = 6, BorderColor = "#FFFFFF" },
                 },
-                // Mirrored image with a heart frame.
+                // Mirrored image with a plain frame.
                 new SceneItem
                 {
                     Id = "3", SourceId = "image", X = 360, Y = 60, Width = 240, Height = 240, Mirror = true,
-                    Frame = new LayerFrame { Shape = FrameShape.Heart, BorderPx = 4, BorderColor = "#F5A524" },
+                    Frame = new LayerFrame { Shape = FrameShape.Rect, BorderPx = 4, BorderColor = "#F5A524" },
                 },
-                // Image with an ellipse frame.
+                // Image with a circle frame.
                 new SceneItem
                 {
                     Id = "4", SourceId = "image", X = 660, Y = 60, Width = 240, Height = 240,
-                    Frame = new LayerFrame { Shape = FrameShape.Ellipse, BorderPx = 10, BorderColor = "#3DD68C" },
+                    Frame = new LayerFrame { Shape = FrameShape.Circle, BorderPx = 10, BorderColor = "#3DD68C" },
                 },
                 // Green fixture with a chroma-key filter.
                 new SceneItem { Id = "5", SourceId = "green", X = 60, Y = 360, Width = 640, Height = 360,

@@ -317,7 +317,7 @@ public sealed class Server : IDisposable
             // source without building a new one.
             var settings = s.Kind switch
             {
-                SourceKind.Cameras => s.Settings.Where(kv => kv.Key != "badFormats" && !kv.Key.StartsWith("ctl."))
+                SourceKind.Webcam => s.Settings.Where(kv => kv.Key != "badFormats" && !kv.Key.StartsWith("ctl."))
                     .ToDictionary(kv => kv.Key, kv => kv.Value),
                 SourceKind.Browser => s.Settings.Where(kv => kv.Key is not ("alerts" or "chat"))
                     .ToDictionary(kv => kv.Key, kv => kv.Value),
@@ -430,7 +430,7 @@ public sealed class Server : IDisposable
         {
             if (sc == null) return;
             foreach (var it in sc.Items)
-                if (it.Visible && !(!cameras && _c.Source(it.SourceId)?.Kind == SourceKind.Cameras))
+                if (it.Visible && !(!cameras && _c.Source(it.SourceId)?.Kind == SourceKind.Webcam))
                     want.Add(it.SourceId);
         }
         addScene(_c.Scenes.FirstOrDefault(s => s.Id == _programId));
@@ -467,10 +467,10 @@ public sealed class Server : IDisposable
             string key = a.Muted ? "muted"
                 : a.Kind switch
                 {
-                    AudioKind.MicrophoneInput => "mic|" + (a.DeviceId ?? ""),
-                    AudioKind.TalkieVoice => "talkie|" + (_talkiePid > 0 ? _talkiePid : _appPid),
-                    AudioKind.BrowserWindows => "overlay|" + BrowserSource.BrowserProcessId,
-                    AudioKind.DiscordVoice => "discord|" + _discordPid,
+                    AudioKind.Mic => "mic|" + (a.DeviceId ?? ""),
+                    AudioKind.Talkie => "talkie|" + (_talkiePid > 0 ? _talkiePid : _appPid),
+                    AudioKind.Overlay => "overlay|" + BrowserSource.BrowserProcessId,
+                    AudioKind.Discord => "discord|" + _discordPid,
                     AudioKind.Source => "src|" + a.SourceId + "|" + owner.key,
                     _ => a.GameOnly && _game != null ? "game|" + _game.ProcessId : "pc|" + _appPid,
                 };
@@ -484,15 +484,15 @@ public sealed class Server : IDisposable
                 {
                     feed = a.Muted ? null : a.Kind switch
                     {
-                        AudioKind.MicrophoneInput => new DeviceFeed(a.DeviceId),
-                        AudioKind.TalkieVoice => _talkiePid > 0
+                        AudioKind.Mic => new DeviceFeed(a.DeviceId),
+                        AudioKind.Talkie => _talkiePid > 0
                             ? new ProcessLoopbackFeed(_talkiePid, true, "Talkie voice")
                             // Without Talkie's own process, its voice is taken from the app's.
                             : (_appPid > 0 ? new ProcessLoopbackFeed(_appPid, true, "Talkie voice") : null),
-                        AudioKind.BrowserWindows => BrowserSource.BrowserProcessId > 0
+                        AudioKind.Overlay => BrowserSource.BrowserProcessId > 0
                             ? new ProcessLoopbackFeed(BrowserSource.BrowserProcessId, true, "overlay sound")
                             : null,
-                        AudioKind.DiscordVoice => _discordPid > 0
+                        AudioKind.Discord => _discordPid > 0
                             ? new ProcessLoopbackFeed(_discordPid, true, "Discord voice")
                             : null,
                         AudioKind.Source => owner.source is IHasSound h ? new BorrowedFeed(h.Sound) : null,
@@ -502,14 +502,14 @@ public sealed class Server : IDisposable
                     };
                     Send(new SourceStateMessage(a.Id, a.Muted ? "muted" : feed == null ? "waiting" : "running",
                         a.Muted ? "Muted" : feed == null
-                            ? (a.Kind == AudioKind.DiscordVoice ? "Open the DISCORD tab first" : "Waiting for MELVITRA HQ") : feed.Name,
+                            ? (a.Kind == AudioKind.Discord ? "Open the DISCORD tab first" : "Waiting for MELVITRA HQ") : feed.Name,
                         0, 0));
                 }
                 catch (Exception e)
                 {
                     Send(new SourceStateMessage(a.Id, "failed", "This sound could not be opened: " + e.Message, 0, 0));
                 }
-                held = (key, new MixerChannel(a.Id, feed, a.VolumeDb, a.Muted, a.Kind == AudioKind.MicrophoneInput, a.Effects));
+                held = (key, new MixerChannel(a.Id, feed, a.VolumeDb, a.Muted, a.Kind == AudioKind.Mic, a.Effects));
                 _audio[a.Id] = held;
             }
             else
@@ -670,7 +670,7 @@ public sealed class Server : IDisposable
     {
         // The browser's process appears when its first page does
         if (_overlayPid != BrowserSource.BrowserProcessId &&
-            _c.Audio.Any(a => a.Kind == AudioKind.BrowserWindows)) { _overlayPid = BrowserSource.BrowserProcessId; ApplyAudio(_c); }
+            _c.Audio.Any(a => a.Kind == AudioKind.Overlay)) { _overlayPid = BrowserSource.BrowserProcessId; ApplyAudio(_c); }
         double secs = Stopwatch.GetElapsedTime(_lastStats).TotalSeconds;
         long frames = _frames - _lastStatsFrames;
         double fps = Math.Round(frames / secs, 1), ms = Math.Round(_renderMsSum / Math.Max(1, frames), 2);

@@ -99,7 +99,7 @@ public static class VideoTest
     private static Result Play(GpuDevice gpu, string file, bool loop, TimeSpan duration)
     {
         var source = new StudioSource { Id = "v", Kind = SourceKind.Video, Name = "test" };
-        new VideoSettings(file, loop, true, VideoEnd.Hold, "").WriteTo(source);
+        new VideoSettings(file, loop, true, VideoEnd.Keep, "").WriteTo(source);
 
         using var video = new VideoSource(gpu, source);
         var feed = (SourceAudioFeed)video.Sound!;

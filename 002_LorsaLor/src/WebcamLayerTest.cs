@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using LorsaLor.Gpu;
+using LorsaLor.Media;
 using LorsaLor.Sources;
 using SynoNia.Core.Studio;
 
@@ -21,7 +22,7 @@ public static class WebcamLayerTest
         src.Settings["height"] = h.ToString();
         src.Settings["fps"] = fps.ToString();
         src.Settings["format"] = format;
-        using var webcam = new WebcamSource(gpu, src, pacingClock: true);
+        using var webcam = new WebcamSource(gpu, src, camerasAllowed: true);
         // A "controls:" event carries JSON after the prefix; it is printed as one line of name,
         // range and value.
         webcam.Event += e => Console.WriteLine(e.StartsWith("controls:")

@@ -13,7 +13,7 @@ namespace LorsaLor.Audio;
 /// <summary>One input on the desk: its feed, its effects strip, its volume and mute.</summary>
 public sealed class MixerChannel
 {
-    public MixerChannel(string id, IAudioFeed feed, double volumeDb, bool muted, bool isMic, AudioEffects effects)
+    public MixerChannel(string id, IAudioFeed feed, double volumeDb, bool muted, bool isMic, AudioEffects effects = null)
     {
         Id = id; Feed = feed; VolumeDb = volumeDb; Muted = muted;
         Effects = new EffectChain(isMic) { Settings = effects ?? AudioEffects.Off() };

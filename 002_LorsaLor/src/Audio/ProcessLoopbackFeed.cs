@@ -3,6 +3,7 @@ using System.Runtime.InteropServices;
 using System.Runtime.InteropServices.ComTypes;
 using System.Threading;
 using SynoNia.Core.Studio;
+using SynoNia.Streaming;
 
 namespace LorsaLor.Audio;
 

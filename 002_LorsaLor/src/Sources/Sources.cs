@@ -36,13 +36,13 @@ public static class SourceFactory
     public static IStudioSource? Create(GpuDevice gpu, StudioSource s,
         Func<RunningGame?>? currentGame = null, bool camerasAllowed = true) => s.Kind switch
         {
-            SourceKind.Monitor => new DisplaySource(gpu, s),
+            SourceKind.Display => new DisplaySource(gpu, s),
             SourceKind.Window => new WindowSource(gpu, s),
             SourceKind.Game => new GameSource(gpu, s, currentGame ?? (() => null)),
             SourceKind.Image => ImageSource.TryLoad(gpu, s.Get("path")),
             SourceKind.Text => new TextSource(gpu, s),
             SourceKind.Webcam => new WebcamSource(gpu, s, camerasAllowed),
-            SourceKind.Web => new BrowserSource(gpu, s, Web.WebHost.ProfileFolder),
+            SourceKind.Browser => new BrowserSource(gpu, s, Web.WebHost.ProfileFolder),
             SourceKind.Video => new VideoSource(gpu, s),
             SourceKind.TestPattern => new TestPatternSource(gpu, s.GetInt("width", TestPatternSource.Block * 32),
                 s.GetInt("height", 144), s.Get("frozen") == "1"),
@@ -115,7 +115,7 @@ public sealed class DisplaySource : CaptureSourceBase
 
     protected override WgcCapture? TryOpen()
     {
-        var mon = CaptureTargets.MonitorByIndex(_s.GetInt("display"));
+        var mon = CaptureTargets.MonitorByIndex(_s.GetInt("display", 0));
         if (mon is null) { Status = SourceStatus.Waiting("No monitor found"); return null; }
         // The cursor is drawn unless the entry sets "cursor" to something other than "1".
         return WgcCapture.ForMonitor(Gpu, mon.Handle, _s.Get("cursor", "1") == "1");
@@ -222,8 +222,8 @@ public sealed class GameSource : CaptureSourceBase
         {
             // Returning false makes the base class close this capture; the next TryOpen then reads
             // the flag set here.
-            case GameCaptureRules.Step.PinToMonitor: _wantMonitor = true; return false;
-            case GameCaptureRules.Step.PinToWindow:  _wantMonitor = false; return false;
+            case GameCaptureRules.Step.ToMonitor: _wantMonitor = true; return false;
+            case GameCaptureRules.Step.ToWindow: _wantMonitor = false; return false;
             default:                                 return true;
         }
     }

@@ -34,7 +34,7 @@ public sealed class TestPatternSource : IStudioSource
     public int Width { get; }
     public int Height { get; }
 
-    public TestPatternSource(GpuDevice gpu, int width, int height, bool frozen)
+    public TestPatternSource(GpuDevice gpu, int width, int height, bool frozen = false)
     {
         _gpu = gpu;
         // 32 bit blocks need 256 columns.

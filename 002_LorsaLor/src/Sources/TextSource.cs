@@ -38,12 +38,12 @@ public sealed class TextSource : IStudioSource
         var pad = (int)(pixels / 3f);
         // An explicit boxWidth or boxHeight replaces the measured size; either way the result is
         // rounded up to an even number.
-        Width = Even(s.GetInt("boxWidth") > 0 ? s.GetInt("boxWidth") : (int)Math.Ceiling(metrics.WidthIncludingTrailingWhitespace) + 2 * pad);
-        Height = Even(s.GetInt("boxHeight") > 0 ? s.GetInt("boxHeight") : (int)Math.Ceiling(metrics.Height) + 2 * pad);
+        Width = Even(s.GetInt("boxWidth", 0) > 0 ? s.GetInt("boxWidth", 0) : (int)Math.Ceiling(metrics.WidthIncludingTrailingWhitespace) + 2 * pad);
+        Height = Even(s.GetInt("boxHeight", 0) > 0 ? s.GetInt("boxHeight", 0) : (int)Math.Ceiling(metrics.Height) + 2 * pad);
         // RenderTarget is needed because D2D draws straight into this texture through its DXGI
         // surface.
         _tex = ((ID3D11Device)gpu.Device).CreateTexture2D(new Texture2DDescription(Vortice.DXGI.Format.B8G8R8A8_UNorm,
-            (uint)Width, (uint)Height, mipLevels: 1, arraySize: 1,
+            (uint)Width, (uint)Height, 1, 1,
             BindFlags.ShaderResource | BindFlags.RenderTarget));
         View = ((ID3D11Device)gpu.Device).CreateShaderResourceView(_tex);
 

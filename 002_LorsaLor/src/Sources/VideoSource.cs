@@ -198,7 +198,7 @@ public sealed class VideoSource : IStudioSource, IDisposable, IReportsStatus, IS
                 _endSent = true;
                 // A Stop ending hides the picture, so View returns null until a Restart clears
                 // _hidden.
-                if (_v.End == VideoEnd.Stop) _hidden = true;
+                if (_v.End == VideoEnd.Hide) _hidden = true;
                 notify = "ended";
             }
         }
