@@ -77,7 +77,7 @@ public static class CameraProbe
             {
                 using MfPacket p = reader.Read();
                 if (p.Kind == MfPacketKind.End) break;
-                if (p.Kind != MfPacketKind.Image) continue;
+                if (p.Kind != MfPacketKind.Video) continue;
                 if (first < 0) { first = clock.Elapsed.TotalSeconds; stopAt = first + seconds; }
                 images++;
             }

@@ -228,7 +228,7 @@ public sealed class WebcamSource : IStudioSource, IDisposable, IReportsStatus, I
                     // Packets that are neither a frame nor the end are skipped. A frame that
                     // arrives after a stop or give-up is dropped, so it is never copied into a
                     // card being released.
-                    if (packet.Kind != MfPacketKind.Frame || _owner._stop || _givenUp) continue;
+                    if (packet.Kind != MfPacketKind.Video || _owner._stop || _givenUp) continue;
 
                     // The card is rebuilt only when the size or pixel format changes. CPU-memory
                     // frames are assumed to be B8G8R8A8.
