@@ -31,16 +31,16 @@ public sealed class AudioRing
     {
         lock (_gate)
         {
-            // More than the ring holds keeps only the newest part.
-            if (samples.Length > _buffer.Length) samples = samples[^_buffer.Length..];
             int over = _count + samples.Length - _buffer.Length;
             if (over > 0)
             {
+                Interlocked.Increment(ref _drops);
+                // More than the ring holds keeps only the newest part.
+                if (samples.Length >= _buffer.Length) { samples = samples[^_buffer.Length..]; over = _count; }
                 // Whole frames go, so left and right stay in their places.
                 over = Math.Min(_count, over + over % AudioFormat.Channels);
                 _start = (_start + over) % _buffer.Length;
                 _count -= over;
-                Interlocked.Increment(ref _drops);
             }
             int end = (_start + _count) % _buffer.Length;
             int first = Math.Min(samples.Length, _buffer.Length - end);
