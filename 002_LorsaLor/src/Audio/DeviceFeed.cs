@@ -19,7 +19,7 @@ public sealed class DeviceFeed : RingFeed
     {
         using var devices = new MMDeviceEnumerator();
         var device = string.IsNullOrEmpty(deviceId)
-            ? devices.GetDefaultAudioEndpoint(DataFlow.Capture, Role.Communications)
+            ? devices.GetDefaultAudioEndpoint(DataFlow.Capture, Role.Console)
             : devices.GetDevice(deviceId);
         Name = device.FriendlyName;
         _capture = new WasapiCapture(device, true, 20)
