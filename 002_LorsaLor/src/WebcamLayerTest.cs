@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using LorsaLor.Gpu;
+using LorsaLor.Media;
 using LorsaLor.Sources;
 using SynoNia.Core.Studio;
 
