@@ -196,7 +196,7 @@ public sealed class VideoSource : IStudioSource, IDisposable, IReportsStatus, IS
             {
                 // The last picture has been on for a frame length, so it is over.
                 _endSent = true;
-                // A Stop ending hides the picture, so View returns null until a Restart clears
+                // A Hide ending hides the picture, so View returns null until a Restart clears
                 // _hidden.
                 if (_v.End == VideoEnd.Hide) _hidden = true;
                 notify = "ended";
