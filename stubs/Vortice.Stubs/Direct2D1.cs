@@ -10,12 +10,12 @@ using Vortice.Mathematics;
 
 namespace Vortice.Direct2D1;
 
-public enum FactoryType { SingleThreaded = 0, MultiThreaded = 1 }
+public enum FactoryType { SingleThreaded = 0 }
 
 public enum DeviceContextOptions { None = 0 }
 
 [Flags]
-public enum BitmapOptions { None = 0, Target = 1, CannotDraw = 2 }
+public enum BitmapOptions { Target = 1, CannotDraw = 2 }
 
 public enum TextAntialiasMode { Grayscale = 2 }
 

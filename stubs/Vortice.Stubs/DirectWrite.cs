@@ -6,7 +6,7 @@ using SharpGen.Runtime;
 
 namespace Vortice.DirectWrite;
 
-public enum FactoryType { Shared = 0, Isolated = 1 }
+public enum FactoryType { Shared = 0 }
 
 public enum FontWeight { Normal = 400 }
 
@@ -53,11 +53,11 @@ public unsafe class IDWriteFactory : ComObject
     public IDWriteFactory(nint nativePtr) : base(nativePtr) { }
 
     public IDWriteTextFormat CreateTextFormat(string fontFamilyName, FontWeight fontWeight, FontStyle fontStyle,
-        FontStretch fontStretch, float fontSize, string localeName = "")
+        FontStretch fontStretch, float fontSize)
     {
         nint format;
         fixed (char* family = fontFamilyName)
-        fixed (char* locale = localeName)
+        fixed (char* locale = "")
             ((Result)((delegate* unmanaged[Stdcall]<nint, char*, nint, FontWeight, FontStyle, FontStretch, float, char*, nint*, int>)Native.Slot(this, 15))(
                 NativePointer, family, 0, fontWeight, fontStyle, fontStretch, fontSize, locale, &format)).CheckError();
         return new IDWriteTextFormat(format);

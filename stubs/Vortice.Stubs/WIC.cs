@@ -21,9 +21,9 @@ public static class ContainerFormat
     public static readonly Guid Png = new("1b7cfaf4-713f-473c-bbcd-6137425faeaf");
 }
 
-public enum DecodeOptions { CacheOnDemand = 0, CacheOnLoad = 1 }
+public enum DecodeOptions { CacheOnDemand = 0 }
 
-public enum BitmapEncoderCacheOption { InMemory = 0, TempFile = 1, NoCache = 2 }
+public enum BitmapEncoderCacheOption { NoCache = 2 }
 
 /// <summary>The WIC factory, created as a COM object (CLSID_WICImagingFactory).</summary>
 [Guid("ec5ec8a9-c395-4314-9c77-54d7a935ff70")]
