@@ -83,7 +83,7 @@ public sealed class StreamService : IDisposable
                 }
             };
         }
-        Health = new StreamHealth(StreamRates.CleanFps(settings.Fps), Engine.TotalKbps, Engine.FromStudio, settings.RateControl != RateControl.Abr);
+        Health = new StreamHealth(StreamRates.CleanFps(settings.Fps), Engine.TotalKbps, Engine.FromStudio, settings.RateControl != RateControl.Vbr);
         HealthNow = HealthReport.Waiting;
         _healthStarted = DateTimeOffset.Now;
         // The first tick comes 10 s after the start, then one every 10 s. Exceptions are caught
@@ -111,7 +111,7 @@ public sealed class StreamService : IDisposable
         var r = h.Now();
         HealthNow = r;
         h.Count(r);
-        if (r.Level != HealthLevel.Best)
+        if (r.Level != HealthLevel.Good)
         {
             // Anything short of the best gets a log line, plus the studio's last-second breakdown when we have it.
             _s.Log.Log(r.LogLine(h.FromStudio) + (h.FromStudio && _lastBreakdown.Length > 0 ? " · last second (avg/worst ms): " + _lastBreakdown : ""));
@@ -549,7 +549,7 @@ public sealed class StreamService : IDisposable
             _liveKey = key;
             WatchCoStreamRequests(coStream is null);
         }
-        LiveOn = Destination.Melvitra;
+        LiveOn = Destination.Site;
         IsTest = false;
         if (coStream is not null)
         {
@@ -961,7 +961,7 @@ public sealed class StreamService : IDisposable
         // The studio canvas is the frame, bent to the sizes the codec and encoder need.
         var c = _s.Studio.Collection.Canvas;
         // H.264 or the CPU encoder asks StreamSizes.Frame for strict sizes.
-        var strict = settings.Codec == StreamCodec.H264 || settings.Encoder == StreamEncoder.Cpu;
+        var strict = settings.Codec == StreamCodec.H264 || settings.Encoder == StreamEncoder.X264;
         var (w, h) = StreamSizes.Frame(c.Width, c.Height, settings.Width, settings.Height, strict);
         var fps = StreamRates.CleanFps(settings.Fps);
         // With GPU encoding the studio gets its own recipe for the graphics card.
@@ -977,12 +977,12 @@ public sealed class StreamService : IDisposable
         {
             StartHealth();
         }
-        else if (state is StreamState.Disconnected or StreamState.Failed)
+        else if (state is StreamState.Idle or StreamState.Failed)
         {
             StopHealth(true);
         }
         // Off the air the studio's picture goes back to being studio work only.
-        if (state is StreamState.Disconnected or StreamState.Failed && _lastSource is { IsStudio: true })
+        if (state is StreamState.Idle or StreamState.Failed && _lastSource is { IsStudio: true })
         {
             // StopAsync also takes the stream off the studio's picture, so this can run twice for
             // one stop.
@@ -999,7 +999,7 @@ public sealed class StreamService : IDisposable
             }
         }
         // A Talkie stream that was live and fell idle tells Talkie it ended.
-        if (state is StreamState.Disconnected or StreamState.Failed && _talkieChannel != 0 && !IsRetrying && _wentLive)
+        if (state is StreamState.Idle or StreamState.Failed && _talkieChannel != 0 && !IsRetrying && _wentLive)
         {
             var ch = _talkieChannel;
             _talkieChannel = 0;

@@ -1,124 +1,16 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using SynoNia.Core.Encoding;
 using SynoNia.Core.Streaming;
 using SynoNia.ViewModels;
 using System;
 using System.Diagnostics;
 using System.Linq;
 using System.Windows;
-using Wpf.Ui.Controls;
-using Button = Wpf.Ui.Controls.Button;
 
 namespace SynoNia.ViewModels;
 
 public partial class StreamViewModel : ObservableObject, IDisposable
 {
-    /// <summary>
-    /// Baseline for the next CPU sample; -1 means no process has been sampled yet.
-    /// </summary>
-    private DateTime _lastCpuAt = DateTime.UtcNow;
-    private TimeSpan _lastCpu;
-    private int _lastPid = -1;
-
-    [ObservableProperty]
-    private string username;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(ReadyToGoLive))]
-    [NotifyPropertyChangedFor(nameof(NeedsSetUp))]
-    private bool isSignedIn;
-
-    [ObservableProperty]
-    private string signedInText;
-
-    [ObservableProperty]
-    private string channelText;
-
-    [ObservableProperty]
-    private string signInError;
-
-    [ObservableProperty]
-    private bool isBusy;
-
-    [ObservableProperty]
-    private string game;
-
-    [ObservableProperty]
-    private bool followGame;
-
-    [ObservableProperty]
-    private string title;
-
-    [ObservableProperty]
-    private DestinationChoice selectedDestination;
-
-    [ObservableProperty]
-    private bool isCoStream;
-
-    [ObservableProperty]
-    private string linkHint;
-
-    [ObservableProperty]
-    private CaptureChoice selectedScreen;
-
-    [ObservableProperty]
-    private bool isGameCapture;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(EditingName))]
-    [NotifyPropertyChangedFor(nameof(IsEditingTwitch))]
-    [NotifyPropertyChangedFor(nameof(IsEditingYouTube))]
-    [NotifyPropertyChangedFor(nameof(IsEditingCustom))]
-    [NotifyPropertyChangedFor(nameof(IsEditingSiteOrTalkie))]
-    private Destination editFor;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(IsCustomSize))]
-    private SizeChoice selectedSize;
-
-    [ObservableProperty]
-    private string customWidth;
-
-    [ObservableProperty]
-    private string customHeight;
-
-    [ObservableProperty]
-    private int selectedFps;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(IsCustomBitrate))]
-    private BitrateChoice selectedBitrate;
-
-    [ObservableProperty]
-    private string customKbps;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(IsCbr))]
-    private bool isVbr;
-
-    [ObservableProperty]
-    private string outputAdvice;
-
-    [ObservableProperty]
-    private string codecText;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(IsCustomCanvas))]
-    [NotifyPropertyChangedFor(nameof(CanvasChanged))]
-    private SizeChoice selectedCanvas;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(CanvasChanged))]
-    private string canvasWidth;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(CanvasChanged))]
-    private string canvasHeight;
-
-    [ObservableProperty]
-    private string canvasText;
-
     /// <summary>
     /// FFmpeg's CPU use since the previous call, as a share of one core, together with the
     /// NVENC utilisation and session count; "–" when neither is known.

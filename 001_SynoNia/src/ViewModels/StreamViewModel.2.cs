@@ -16,10 +16,6 @@ namespace SynoNia.ViewModels;
 
 public partial class StreamViewModel : ObservableObject, IDisposable
 {
-    readonly AppServices _s;
-    readonly StreamService _svc;
-    readonly DispatcherTimer _timer;
-
     /// <summary>
     /// The size the box settles on: a studio size pick, otherwise whatever is typed in
     /// (rounded down to even and kept sane).
@@ -138,7 +134,7 @@ public partial class StreamViewModel : ObservableObject, IDisposable
     StreamEncoder EncoderFor(Destination destination)
     {
         // WITH NO ENCODER PICKED, CPU IS USED.
-        var chosen = SelectedEncoder?.Value ?? StreamEncoder.Cpu;
+        var chosen = SelectedEncoder?.Value ?? StreamEncoder.X264;
         if (!IsPlatform(destination)) return chosen;
         var ff = _svc.Ffmpeg;
         // FOR TWITCH, YOUTUBE AND CUSTOM, THE PICK IS IGNORED WHENEVER HARDWARE EXISTS. THE ORDER
@@ -534,7 +530,7 @@ public partial class StreamViewModel : ObservableObject, IDisposable
         GoLiveTo = p.Destination == Destination.Talkie && !ShowTalkieDestination
             ? Destination.Site
             : p.Destination;
-        editFor = GoLiveTo;
+        _editFor = GoLiveTo;
         LoadOutput();
         LoadCanvas();
         RefreshPlatforms();

@@ -5,7 +5,6 @@ using System.Windows;
 using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using SynoNia.Core.Models;
 using SynoNia.Core.Streaming;
 using SynoNia.Core.Studio;
 using SynoNia.Win32;
@@ -31,7 +30,7 @@ public partial class StreamViewModel : ObservableObject, IDisposable
             Encoders.Add(new EncoderOption(StreamEncoder.Nvenc, "NVIDIA NVENC · on the GPU, next to no CPU"));
         if (!nvidia && info?.Amf == true)
             Encoders.Add(new EncoderOption(StreamEncoder.Amf, "AMD AMF · on the GPU"));
-        Encoders.Add(new EncoderOption(StreamEncoder.Cpu, "CPU · x264, only on the cores you tick"));
+        Encoders.Add(new EncoderOption(StreamEncoder.X264, "CPU · x264, only on the cores you tick"));
 
         var wasLoading = _loading;
         // Suppresses saving while the list is rebuilt. The previous value is restored, not
@@ -40,7 +39,7 @@ public partial class StreamViewModel : ObservableObject, IDisposable
         // CPU is always added, so Encoders[0] always exists.
         SelectedEncoder = Encoders.FirstOrDefault(e => e.Value == keep) ?? Encoders[0];
         _loading = wasLoading;
-        IsCpuMode = SelectedEncoder.Value == StreamEncoder.Cpu;
+        IsCpuMode = SelectedEncoder.Value == StreamEncoder.X264;
         if (!_loading) UpdateAdvice();
     }
 
@@ -201,12 +200,12 @@ public partial class StreamViewModel : ObservableObject, IDisposable
             if (p.EncoderChosen && Encoders.FirstOrDefault(e => e.Value == p.Encoder) is { } enc)
             {
                 SelectedEncoder = enc;
-                IsCpuMode = enc.Value == StreamEncoder.Cpu;
+                IsCpuMode = enc.Value == StreamEncoder.X264;
             }
             // One bit per logical CPU index. For example, Cpu 3 is bit 8 (1UL << 3).
             foreach (var c in Cores) c.IsOn = (p.CpuMask & (1UL << c.Cpu)) != 0;
-            // Talkie falls back to the studio while its destination is hidden.
-            GoLiveTo = p.Destination == Destination.Talkie && !ShowTalkieDestination ? Destination.Studio : p.Destination;
+            // Talkie falls back to the site while its destination is hidden.
+            GoLiveTo = p.Destination == Destination.Talkie && !ShowTalkieDestination ? Destination.Site : p.Destination;
             // Restored before the loads below, so those run with the caller's loading state.
             _loading = wasLoading;
             LoadOutput();
@@ -325,7 +324,7 @@ public partial class StreamViewModel : ObservableObject, IDisposable
             var encoder = EncoderFor(GoLiveTo);
             var cpuMask = CoreMask.FromIndices(Cores.Where(c => c.IsOn).Select(c => c.Cpu));
             // The CPU encoder needs a core. GPU encoders get mask 0 below, whatever is ticked.
-            if (encoder == StreamEncoder.Cpu && cpuMask == 0)
+            if (encoder == StreamEncoder.X264 && cpuMask == 0)
             {
                 ErrorText = "Tick at least one CPU for the encoder.";
                 return;
@@ -338,7 +337,7 @@ public partial class StreamViewModel : ObservableObject, IDisposable
             {
                 Encoder = encoder,
                 OutputIndex = Math.Max(0, source.OutputIndex),
-                CpuMask = encoder == StreamEncoder.Cpu ? cpuMask : 0,
+                CpuMask = encoder == StreamEncoder.X264 ? cpuMask : 0,
                 X264Preset = SelectedPreset,
                 CaptureCursor = go?.Cursor ?? Cursor,
                 Audio = Audio,
@@ -466,7 +465,7 @@ public partial class StreamViewModel : ObservableObject, IDisposable
         if (!UsesStudio) return $"{s.Width}×{s.Height}";
         var canvas = _s.Studio.Collection.Canvas;
         var (width, height) = StreamSizes.Frame(canvas.Width, canvas.Height, s.Width, s.Height,
-                                                s.Codec == StreamCodec.Hevc || s.Encoder == StreamEncoder.Cpu);
+                                                s.Codec == StreamCodec.Hevc || s.Encoder == StreamEncoder.X264);
         return $"{width}×{height}";
     }
 
@@ -484,15 +483,15 @@ public partial class StreamViewModel : ObservableObject, IDisposable
 
         var state = _svc.Engine.State;
         // The service's retry state outranks the engine's, so the button still stops.
-        if (_svc.IsRetrying) state = StreamState.Connecting; // Backing off and trying again: still streaming as far as the page knows.
-        IsLive = state is StreamState.Connecting or StreamState.Live or StreamState.Stopping;
+        if (_svc.IsRetrying) state = StreamState.Starting; // Backing off and trying again: still streaming as far as the page knows.
+        IsLive = state is StreamState.Starting or StreamState.Live or StreamState.Stopping;
         CanEdit = !IsLive;
         // While live, the test flag comes from the running stream. Otherwise it comes from the
         // page's toggle.
         var test = IsLive ? _svc.IsTest && _svc.LiveOn == Destination.Twitch : IsTwitchTest;
         GoLiveLabel = state switch
         {
-            StreamState.Connecting => "Starting… (stop)",
+            StreamState.Starting => "Starting… (stop)",
             StreamState.Live => test ? "Stop test stream" : "Stop stream",
             StreamState.Stopping => "Stopping…",
             _ => test ? "Start test stream" : "Go live",
@@ -503,13 +502,13 @@ public partial class StreamViewModel : ObservableObject, IDisposable
 
         var health = _svc.HealthNow;
         HealthLevel = health.Level.ToString();
-        HealthHeadline = health.Level == SynoNia.Core.Streaming.HealthLevel.Measuring
+        HealthHeadline = health.Level == SynoNia.Core.Streaming.HealthLevel.Waiting
             ? "Measuring… (the first 10 seconds)"
             : health.Headline;
         HealthDetail = health.Problems.Count == 0
             ? (health.Level == SynoNia.Core.Streaming.HealthLevel.Good ? "Every frame made it in time." : "")
             : string.Join(Environment.NewLine, health.Problems.Select(x => "• " + char.ToUpper(x[0]) + x.Substring(1)));
-        HealthNumbers = health.Level == SynoNia.Core.Streaming.HealthLevel.Measuring
+        HealthNumbers = health.Level == SynoNia.Core.Streaming.HealthLevel.Waiting
             ? ""
             : (_svc.Health?.FromStudio == true ? $"Studio {health.StudioFps:F0} fps · {health.RepeatedPct:F1} % missed · draw {health.RenderMs:F1} ms · " : "")
               + $"Encoder {health.EncoderFps:F0} fps · speed {health.Speed:F2}x · {health.Kbps / 1000.0:F1} Mb/s";
@@ -520,7 +519,7 @@ public partial class StreamViewModel : ObservableObject, IDisposable
 
         StatusText = state switch
         {
-            StreamState.Connecting => _svc.Attempt > 1 ? $"Connecting to the site… (attempt {_svc.Attempt} of 3)" : "Connecting to the site…",
+            StreamState.Starting => _svc.Attempt > 1 ? $"Connecting to the site… (attempt {_svc.Attempt} of 3)" : "Connecting to the site…",
             StreamState.Live => "You are live." + (_svc.Engine.AudioDevice is { } a ? " Sound from: " + a : " No sound is being sent."),
             StreamState.Stopping => "Stopping…",
             _ => "",

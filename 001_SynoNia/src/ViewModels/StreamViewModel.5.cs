@@ -2,7 +2,6 @@ using System;
 using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using SynoNia.Core.Streaming;
-using Wpf.Ui.Controls;
 
 namespace SynoNia.ViewModels;
 
@@ -11,75 +10,6 @@ namespace SynoNia.ViewModels;
 /// </summary>
 public partial class StreamViewModel : ObservableObject, IDisposable
 {
-    [ObservableProperty]
-    private string goLiveLabel;
-
-    [ObservableProperty]
-    private string statusText;
-
-    [ObservableProperty]
-    private string errorText;
-
-    [ObservableProperty]
-    private string bitrateText;
-
-    [ObservableProperty]
-    private string fpsText;
-
-    [ObservableProperty]
-    private string dropText;
-
-    [ObservableProperty]
-    private string uptimeText;
-
-    [ObservableProperty]
-    private string encoderLoadText;
-
-    [ObservableProperty]
-    private string liveSummary;
-
-    [ObservableProperty]
-    private bool showTwitchPlayer;
-
-    [ObservableProperty]
-    private bool liveIsTest;
-
-    [ObservableProperty]
-    private string healthLevel;
-
-    [ObservableProperty]
-    private string healthHeadline;
-
-    [ObservableProperty]
-    private string healthDetail;
-
-    [ObservableProperty]
-    private string healthNumbers;
-
-    [ObservableProperty]
-    private string lastReport;
-
-    [ObservableProperty]
-    private string ffmpegText;
-
-    [ObservableProperty]
-    private bool ffmpegMissing;
-
-    [ObservableProperty]
-    private bool isDownloading;
-
-    [ObservableProperty]
-    private double downloadProgress;
-
-    [ObservableProperty]
-    private bool isPrivateCoStream;
-
-    [ObservableProperty]
-    private string coStreamWaitText;
-
-    [ObservableProperty]
-    private bool hasCoStreamRequests;
-
     partial void OnFollowGameChanged(bool value)
     {
         if (value)
@@ -180,7 +110,7 @@ public partial class StreamViewModel : ObservableObject, IDisposable
     {
         // IsCpuMode follows the encoder even while loading. EncoderChosen is set only for changes
         // the user makes.
-        IsCpuMode = value != null && value.Value == StreamEncoder.Cpu;
+        IsCpuMode = value != null && value.Value == StreamEncoder.X264;
         if (!_loading && value != null)
         {
             _svc.Profile.EncoderChosen = true;

@@ -26,11 +26,14 @@ public partial class StreamViewModel : ObservableObject, IDisposable
 
     /// <summary>Set while the boxes are being filled from the saved output, so filling
     /// them does not save it back.</summary>
-    private bool _loading;
+    private bool _loading = true;
 
+    /// <summary>
+    /// Baseline for the next CPU sample; -1 means no process has been sampled yet.
+    /// </summary>
     private TimeSpan _lastCpu;
-    private int _lastPid;
-    private DateTime _lastCpuAt;
+    private int _lastPid = -1;
+    private DateTime _lastCpuAt = DateTime.UtcNow;
 
     [ObservableProperty] private string _username = "";
     [ObservableProperty, NotifyPropertyChangedFor(nameof(ReadyToGoLive), nameof(NeedsSetUp))] private bool _isSignedIn;
@@ -56,7 +59,7 @@ public partial class StreamViewModel : ObservableObject, IDisposable
 
     [ObservableProperty] private CaptureChoice _selectedScreen = null!;
 
-    public ObservableCollection<CaptureChoice> Screens { get; }
+    public ObservableCollection<CaptureChoice> Screens { get; } = [];
 
     /// <summary>"game" for a game, the device name for a screen.</summary>
     public static string CaptureId(CaptureChoice c) => c.IsGame ? "game" : (c.Screen?.DeviceName ?? "");
@@ -72,7 +75,7 @@ public partial class StreamViewModel : ObservableObject, IDisposable
     }
     [ObservableProperty] private bool _isGameCapture;
 
-    private readonly CaptureChoice _gameChoice;
+    private readonly CaptureChoice _gameChoice = new(null);
     private bool _bypassStudio;
 
     /// <summary>Stream straight from the machine, not through the studio.</summary>
@@ -127,7 +130,7 @@ public partial class StreamViewModel : ObservableObject, IDisposable
 
     // ---- Destinations ----
 
-    public ObservableCollection<DestinationChoice> Destinations { get; }
+    public ObservableCollection<DestinationChoice> Destinations { get; } = [new()];
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(EditingName), nameof(IsEditingTwitch),
@@ -148,7 +151,7 @@ public partial class StreamViewModel : ObservableObject, IDisposable
 
     // ---- Size, frame rate, bitrate ----
 
-    public IReadOnlyList<SizeChoice> Sizes { get; }
+    public IReadOnlyList<SizeChoice> Sizes { get; } = [.. StreamSizes.Presets.Select(x => new SizeChoice(x)), new(null)];
 
     [ObservableProperty, NotifyPropertyChangedFor(nameof(IsCustomSize))]
     private SizeChoice _selectedSize = null!;
@@ -164,7 +167,7 @@ public partial class StreamViewModel : ObservableObject, IDisposable
 
     public IReadOnlyList<int> FrameRates => StreamRates.FrameRates;
 
-    public IReadOnlyList<BitrateChoice> BitrateChoices { get; }
+    public IReadOnlyList<BitrateChoice> BitrateChoices { get; } = [.. StreamRates.Choices.Select(k => new BitrateChoice(k)), new(0)];
 
     [ObservableProperty, NotifyPropertyChangedFor(nameof(IsCustomBitrate))]
     private BitrateChoice _selectedBitrate = null!;
@@ -287,14 +290,14 @@ public partial class StreamViewModel : ObservableObject, IDisposable
             : PlatformRules.Advice(EditFor, output, codec == StreamCodec.H264, canvas?.Width ?? 0, canvas?.Height ?? 0);
         // Checked in order: YouTube on a graphics card encoder, then Twitch with Enhanced
         // Broadcasting, then H.264 for everything else.
-        CodecText = EditFor == Destination.YouTube && encoder != StreamEncoder.Cpu
+        CodecText = EditFor == Destination.YouTube && encoder != StreamEncoder.X264
             ? "Codec: " + PlatformRules.CodecName(codec) + " (YouTube takes AV1 and HEVC; the best one your graphics card makes is used)"
             : EditFor == Destination.Twitch && _svc.Profile.TwitchEnhanced
                 ? "Codec: Enhanced Broadcasting: Twitch picks them (HEVC for 1440p, H.264 for the other qualities)"
                 : "Codec: H.264" + (EditFor == Destination.Twitch ? " (the only one Twitch takes without Enhanced Broadcasting)" : "");
         // The encoder part is added after every codec line above.
         CodecText += " · encoder: " + EncoderName(encoder) +
-            (IsPlatform(EditFor) && encoder != StreamEncoder.Cpu
+            (IsPlatform(EditFor) && encoder != StreamEncoder.X264
                 ? " (Twitch, YouTube and your own server always use the graphics card when it has an encoder)"
                 : "");
         // The preset line depends on the encoder, which this refresh may have changed.
@@ -338,8 +341,8 @@ public partial class StreamViewModel : ObservableObject, IDisposable
 
     [ObservableProperty] private EncoderOption _selectedEncoder = null!;
     [ObservableProperty] private bool _isCpuMode;
-    [ObservableProperty] private string _selectedPreset;
-    [ObservableProperty] private string _coreSummary;
+    [ObservableProperty] private string _selectedPreset = "";
+    [ObservableProperty] private string _coreSummary = "";
     [ObservableProperty] private bool _audio;
     [ObservableProperty] private bool _cursor;
     [ObservableProperty] private bool _keepVoiceOut;
@@ -354,57 +357,56 @@ public partial class StreamViewModel : ObservableObject, IDisposable
 
     [ObservableProperty, NotifyPropertyChangedFor(nameof(ReadyToGoLive), nameof(NeedsSetUp))]
     private bool _twitchConnected;
-    [ObservableProperty] private string _twitchName;
-    [ObservableProperty] private string _twitchCode;
+    [ObservableProperty] private string _twitchName = "";
+    [ObservableProperty] private string _twitchCode = "";
     [ObservableProperty] private bool _isConnectingTwitch;
-    [ObservableProperty] private string _platformError;
-    private CancellationTokenSource _twitchConnect;
-    [ObservableProperty] private string _twitchEnhancedCheck;
+    [ObservableProperty] private string _platformError = "";
+    [ObservableProperty] private string _twitchEnhancedCheck = "";
     [ObservableProperty] private bool _isCheckingEnhanced;
 
     [ObservableProperty, NotifyPropertyChangedFor(nameof(ReadyToGoLive), nameof(NeedsSetUp))]
     private bool _hasYouTubeKey;
-    [ObservableProperty] private string _youTubeKeyInput;
+    [ObservableProperty] private string _youTubeKeyInput = "";
 
     [ObservableProperty, NotifyPropertyChangedFor(nameof(ReadyToGoLive), nameof(NeedsSetUp), nameof(ShowCustomForm), nameof(ShowCustomSaved))]
     private bool _hasCustomServer;
     [ObservableProperty, NotifyPropertyChangedFor(nameof(ShowCustomForm), nameof(ShowCustomSaved))]
     private bool _customFormOpen;
-    [ObservableProperty] private string _customServerName;
-    [ObservableProperty] private string _customUrlInput;
-    [ObservableProperty] private string _customNameInput;
-    [ObservableProperty] private string _customKeyInput;
-    [ObservableProperty] private string _talkieTarget;
+    [ObservableProperty] private string _customServerName = "";
+    [ObservableProperty] private string _customUrlInput = "";
+    [ObservableProperty] private string _customNameInput = "";
+    [ObservableProperty] private string _customKeyInput = "";
+    [ObservableProperty] private string _talkieTarget = "";
     [ObservableProperty] private int _audienceIndex;
 
     [ObservableProperty] private bool _isLive;
     [ObservableProperty] private bool _canEdit;
-    [ObservableProperty] private string _goLiveLabel;
-    [ObservableProperty] private string _statusText;
-    [ObservableProperty] private string _errorText;
-    [ObservableProperty] private string _bitrateText;
-    [ObservableProperty] private string _fpsText;
-    [ObservableProperty] private string _dropText;
-    [ObservableProperty] private string _uptimeText;
-    [ObservableProperty] private string _encoderLoadText;
-    [ObservableProperty] private string _liveSummary;
+    [ObservableProperty] private string _goLiveLabel = "";
+    [ObservableProperty] private string _statusText = "";
+    [ObservableProperty] private string _errorText = "";
+    [ObservableProperty] private string _bitrateText = "";
+    [ObservableProperty] private string _fpsText = "";
+    [ObservableProperty] private string _dropText = "";
+    [ObservableProperty] private string _uptimeText = "";
+    [ObservableProperty] private string _encoderLoadText = "";
+    [ObservableProperty] private string _liveSummary = "";
     [ObservableProperty] private bool _showTwitchPlayer;
     internal bool PretendTwitchLive;
     [ObservableProperty] private bool _liveIsTest;
 
-    [ObservableProperty] private string _healthLevel;
-    [ObservableProperty] private string _healthHeadline;
-    [ObservableProperty] private string _healthDetail;
-    [ObservableProperty] private string _healthNumbers;
-    [ObservableProperty] private string _lastReport;
+    [ObservableProperty] private string _healthLevel = "";
+    [ObservableProperty] private string _healthHeadline = "";
+    [ObservableProperty] private string _healthDetail = "";
+    [ObservableProperty] private string _healthNumbers = "";
+    [ObservableProperty] private string _lastReport = "";
 
-    [ObservableProperty] private string _ffmpegText;
+    [ObservableProperty] private string _ffmpegText = "";
     [ObservableProperty] private bool _ffmpegMissing;
     [ObservableProperty] private bool _isDownloading;
     [ObservableProperty] private double _downloadProgress;
 
     [ObservableProperty] private bool _isPrivateCoStream;
-    [ObservableProperty] private string _coStreamWaitText;
+    [ObservableProperty] private string _coStreamWaitText = "";
     private CancellationTokenSource _coStreamWait;
     [ObservableProperty] private bool _hasCoStreamRequests;
     private IReadOnlyList<CoStreamRequest> _pretendRequests;
