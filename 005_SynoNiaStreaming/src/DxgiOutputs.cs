@@ -34,6 +34,7 @@ public static class DxgiOutputs
                             Label = $"Screen {screens.Count + 1} · {w}×{h}" + (main ? " (main)" : ""),
                             DeviceName = d.DeviceName,
                             OutputIndex = index,
+                            Primary = main,
                             Width = w,
                             Height = h,
                         });

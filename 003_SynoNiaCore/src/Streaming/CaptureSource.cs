@@ -15,6 +15,8 @@ public sealed record CaptureSource
     public int Fps { get; init; }
     /// <summary>The screen's index for desktop duplication.</summary>
     public int OutputIndex { get; init; }
+    /// <summary>The main screen, the one the desktop starts at.</summary>
+    public bool Primary { get; init; }
     /// <summary>The captured window; 0 when the source is not a window.</summary>
     public long WindowHandle { get; init; }
 

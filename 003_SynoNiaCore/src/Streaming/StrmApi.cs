@@ -98,6 +98,15 @@ public sealed class StrmApi(HttpClient http, string server = StrmApi.DefaultServ
             Str(j, "url", ""), Str(j, "slug", ""), whip, rtmp);
     }
 
+    /// Ends the stream the key started; the room names the channel of a co-stream.
+    public async Task StopAsync(string streamKey, string? room = null, CancellationToken ct = default)
+    {
+        var body = new Dictionary<string, object?> { ["streamKey"] = streamKey };
+        // As at the start, only a co-stream names its room.
+        if (room is { Length: > 0 }) body["room"] = room;
+        await PostAsync("/api/streams/stop-key", body, ct);
+    }
+
     public async Task<CoStreamAsk> AskCoStreamAsync(
         string streamKey, string slug, bool isPrivate, CancellationToken ct = default)
     {
