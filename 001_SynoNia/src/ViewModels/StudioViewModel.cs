@@ -1,0 +1,271 @@
+using System.Collections.ObjectModel;
+using System.Windows;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using Microsoft.Win32;
+using SynoNia.Core.Studio;
+using SynoNia.Services;
+
+namespace SynoNia.ViewModels;
+
+/// <summary>
+/// The Stream tab with the studio: scenes, the layers of the scene going out, the sound, adding
+/// sources and backgrounds, and the go live controls of <see cref="Live"/>.
+/// </summary>
+public partial class StudioViewModel : ObservableObject, IDisposable
+{
+    private readonly AppServices _s;
+    private StudioHost Studio => _s.Studio;
+
+    public StudioViewModel(AppServices s)
+    {
+        _s = s;
+        Live = new StreamViewModel(s);
+        foreach (var t in StudioBackgrounds.Themes) BackgroundChoices.Add(new BackgroundChoice(t.Key, t.Title, t.Blurb));
+        Refresh();
+        Studio.Changed += OnStudioChanged;
+        Studio.SceneSwitched += OnStudioChanged;
+        Studio.Stats += OnStats;
+    }
+
+    /// <summary>Go live, the destination and the stream's health, as on the Stream page.</summary>
+    public StreamViewModel Live { get; }
+
+    public ObservableCollection<SceneRow> Scenes { get; } = [];
+    /// <summary>The scene going out, as the layer list shows it: folders and their layers, newest on top.</summary>
+    public ObservableCollection<LayerRow> Layers { get; } = [];
+    public ObservableCollection<AudioRow> Audio { get; } = [];
+
+    /// <summary>What the add menu offers.</summary>
+    public IReadOnlyList<AddChoice> AddChoices { get; } =
+    [
+        new("game", "Game", "🎮", true), new("screen", "Screen", "🖥", true), new("webcam", "Webcam", "📷", true),
+        new("image", "Picture", "🖼", true), new("video", "Video", "🎞", true), new("text", "Text", "T", true),
+        new("web", "Web page", "🌐", true), new("chat", "Twitch chat", "💬", true), new("alerts", "Alerts", "🔔", true),
+        new("background", "Animated background", "✨", true),
+    ];
+
+    public ObservableCollection<BackgroundChoice> BackgroundChoices { get; } = [];
+    /// <summary>The background picker is open.</summary>
+    [ObservableProperty] private bool _isPickingBackground;
+
+    /// <summary>The card of the layer being edited, with its filters; null while none is open.</summary>
+    [ObservableProperty] private LayerEditor? _layerEditor;
+    /// <summary>The sound whose effects card is open.</summary>
+    [ObservableProperty] private AudioRow? _effectsFor;
+    /// <summary>The camera whose card is open, with the modes it can run at.</summary>
+    [ObservableProperty] private CameraInfo? _webcamCard;
+    /// <summary>The studio's own figures, once a second.</summary>
+    [ObservableProperty] private string _statsText = "";
+    /// <summary>The Twitch player and the studio preview trade places, or the player is hidden.</summary>
+    [ObservableProperty] private bool _pipSwapped;
+    [ObservableProperty] private bool _pipHidden;
+
+    private Scene? Program(StudioCollection c) => c.ProgramScene;
+
+    private void OnStudioChanged() => Application.Current?.Dispatcher.BeginInvoke(Refresh);
+
+    private void OnStats(StatsMessage st) => Application.Current?.Dispatcher.BeginInvoke(() =>
+        StatsText = $"Studio {st.Fps:F0} fps · draw {st.RenderMs:F1} ms · {st.Repeated} repeated");
+
+    /// <summary>Reads scenes, layers and sound again from the studio's collection.</summary>
+    private void Refresh()
+    {
+        var c = Studio.Collection;
+        var scene = Program(c);
+        Scenes.Clear();
+        foreach (var sc in c.Scenes) Scenes.Add(new SceneRow(sc.Id, sc.Name) { IsLive = sc.Id == scene?.Id });
+        Layers.Clear();
+        if (scene is not null)
+        {
+            var states = Studio.States;
+            foreach (var r in LayerTree.Rows(scene))
+            {
+                if (r.IsFolder)
+                {
+                    var f = scene.Folders.First(x => x.Id == r.Id);
+                    Layers.Add(new LayerRow(f.Id, "") { Name = f.Name, Icon = "📁", IsFolder = true, Collapsed = f.Collapsed });
+                    continue;
+                }
+                var item = scene.Items.First(x => x.Id == r.Id);
+                var src = c.Source(item.SourceId);
+                var state = states.GetValueOrDefault(item.SourceId);
+                Layers.Add(new LayerRow(item.Id, item.SourceId)
+                {
+                    Name = src?.Name ?? "", Icon = src is null ? "" : AddChoices.FirstOrDefault(a => a.Key == KeyOf(src))?.Icon ?? "",
+                    Visible = item.Visible, Locked = item.Locked, Depth = r.Depth,
+                    State = state?.Reason ?? "", HasProblem = state?.State == "failed",
+                });
+            }
+        }
+        Audio.Clear();
+        foreach (var a in c.Audio)
+            Audio.Add(new AudioRow(a.Id, a.Kind)
+            {
+                SourceName = a.SourceId is { } id ? c.Source(id)?.Name ?? "" : "",
+                VolumeDb = a.VolumeDb, Muted = a.Muted, GameOnly = a.GameOnly, HasEffects = a.Effects is not null,
+            });
+    }
+
+    /// <summary>The add menu's key for a source.</summary>
+    private static string KeyOf(StudioSource s) => s.Kind switch
+    {
+        SourceKind.Game => "game", SourceKind.Display => "screen", SourceKind.Webcam => "webcam", SourceKind.Image => "image",
+        SourceKind.Video => "video", SourceKind.Text => "text",
+        SourceKind.Browser => s.Get("builtIn", "") is { Length: > 0 } b ? b : "web",
+        _ => "",
+    };
+
+    /// <summary>Puts a new source on top of the scene going out, the size of the canvas.</summary>
+    private void AddSource(SourceKind kind, string name, Dictionary<string, string> settings)
+    {
+        var source = new StudioSource { Id = StudioIds.New(), Kind = kind, Name = name, Settings = settings };
+        Studio.Update(c =>
+        {
+            if (Program(c) is not { } scene) return;
+            c.Sources.Add(source);
+            scene.Items.Add(new SceneItem { Id = StudioIds.New(), SourceId = source.Id, Width = c.Canvas.Width, Height = c.Canvas.Height });
+        });
+        Refresh();
+    }
+
+    [RelayCommand]
+    private async Task Add(AddChoice? choice)
+    {
+        switch (choice?.Key)
+        {
+            case "game": AddSource(SourceKind.Game, "Game", []); break;
+            case "screen": AddSource(SourceKind.Display, "Screen", []); break;
+            case "text": AddSource(SourceKind.Text, "Text", new() { ["text"] = "Text" }); break;
+            case "web": AddSource(SourceKind.Browser, "Web page", new() { ["url"] = "" }); break;
+            case "chat" or "alerts": AddSource(SourceKind.Browser, choice.Label, new() { ["builtIn"] = choice.Key }); break;
+            case "background": IsPickingBackground = true; break;
+            case "image":
+                if (PickFile("Pictures|*.png;*.jpg;*.jpeg;*.webp;*.bmp;*.gif") is { } picture)
+                    AddSource(SourceKind.Image, System.IO.Path.GetFileNameWithoutExtension(picture), new() { ["path"] = picture });
+                break;
+            case "video":
+                if (PickFile("Videos|*.mp4;*.mkv;*.mov;*.webm|All files|*.*") is { } video) AddVideo(video);
+                break;
+            case "webcam":
+                var cameras = await Studio.ListCamerasAsync(TimeSpan.FromSeconds(5));
+                if (cameras.FirstOrDefault() is not { } cam)
+                {
+                    await AppDialog.TellAsync("No camera", "The studio sees no camera on this PC.", "OK");
+                    break;
+                }
+                AddSource(SourceKind.Webcam, cam.Name, new() { ["camera"] = cam.Id, ["name"] = cam.Name });
+                WebcamCard = cam;
+                break;
+        }
+    }
+
+    private static string? PickFile(string filter)
+    {
+        var dialog = new OpenFileDialog { Filter = filter };
+        return dialog.ShowDialog() == true ? dialog.FileName : null;
+    }
+
+    /// <summary>Adds a video file as a layer of its own.</summary>
+    public void AddVideo(string path) =>
+        AddSource(SourceKind.Video, System.IO.Path.GetFileNameWithoutExtension(path), new() { ["path"] = path });
+
+    /// <summary>Opens the card of a camera, for a snapshot without one plugged in.</summary>
+    public void PretendWebcamCard(CameraInfo camera) => WebcamCard = camera;
+
+    [RelayCommand]
+    private void PickBackground(BackgroundChoice? choice)
+    {
+        foreach (var b in BackgroundChoices) b.IsSelected = b == choice;
+    }
+
+    [RelayCommand]
+    private void ApplyBackground()
+    {
+        var key = BackgroundChoices.FirstOrDefault(b => b.IsSelected)?.Key ?? "";
+        Studio.Update(c => StudioBackgrounds.Apply(c, key, StudioBackgrounds.CurrentName(c)));
+        IsPickingBackground = false;
+        Refresh();
+    }
+
+    [RelayCommand]
+    private void GoLiveScene(SceneRow? row)
+    {
+        if (row is null) return;
+        Studio.SwitchScene(row.Id);
+        Refresh();
+    }
+
+    [RelayCommand]
+    private void NewFolder()
+    {
+        string id = "";
+        Studio.Update(c => { if (Program(c) is { } scene) id = LayerTree.AddFolder(scene, "Folder").Id; });
+        Refresh();
+        if (Layers.FirstOrDefault(r => r.ItemId == id) is { } row) row.IsRenaming = true;
+    }
+
+    /// <summary>Moves a layer or a folder onto another row: "into" a folder, or "above"/"below" a row.</summary>
+    public void DropLayer(string id, string targetId, string where)
+    {
+        Studio.Update(c =>
+        {
+            if (Program(c) is not { } scene) return;
+            if (scene.Folders.Any(f => f.Id == id)) LayerTree.MoveFolder(scene, id, targetId, where == "below");
+            else LayerTree.MoveItem(scene, id, targetId, where == "below");
+        });
+        Refresh();
+    }
+
+    [RelayCommand]
+    private void OpenLayerCard(LayerRow? row) =>
+        LayerEditor = row is null || row.IsFolder ? null : new LayerEditor(Studio, row);
+
+    [RelayCommand]
+    private void OpenEffects(AudioRow? row) => EffectsFor = row;
+
+    [RelayCommand]
+    private void TogglePipSwap() => PipSwapped = !PipSwapped;
+
+    [RelayCommand]
+    private void TogglePipHidden() => PipHidden = !PipHidden;
+
+    public void Dispose()
+    {
+        Studio.Changed -= OnStudioChanged;
+        Studio.SceneSwitched -= OnStudioChanged;
+        Studio.Stats -= OnStats;
+        Live.Dispose();
+    }
+}
+
+/// <summary>The card of one layer: its filters, in order, each feeding the next.</summary>
+public sealed class LayerEditor
+{
+    private readonly StudioHost _studio;
+
+    public LayerEditor(StudioHost studio, LayerRow row)
+    {
+        _studio = studio;
+        Row = row;
+        foreach (var f in Item(studio.Collection)?.Filters ?? []) Filters.Add(new FilterRow(f, Save));
+    }
+
+    public LayerRow Row { get; }
+    public ObservableCollection<FilterRow> Filters { get; } = [];
+
+    private SceneItem? Item(StudioCollection c) => c.Scenes.SelectMany(s => s.Items).FirstOrDefault(i => i.Id == Row.ItemId);
+
+    /// <summary>Puts a filter of this kind at the end of the chain, opened.</summary>
+    public void AddFilter(FilterKind kind)
+    {
+        Filters.Add(new FilterRow(LayerFilter.New(kind), Save, expanded: true));
+        Save();
+    }
+
+    /// <summary>Hands the chain as it stands to the studio.</summary>
+    private void Save() => _studio.Update(c =>
+    {
+        if (Item(c) is { } item) item.Filters = Filters.Select(f => f.Model).ToList();
+    });
+}
