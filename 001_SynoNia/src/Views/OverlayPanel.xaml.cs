@@ -5,7 +5,7 @@ namespace SynoNia.Views;
 public partial class OverlayPanel : UserControl
 {
     /// <summary>
-    /// Its XAML holds only an empty Grid, and this only loads it.
+    /// The overlay settings: what the overlay shows, its look and its place.
     /// </summary>
     public OverlayPanel() => InitializeComponent();
 }
