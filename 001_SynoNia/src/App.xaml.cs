@@ -1019,7 +1019,7 @@ public partial class App : System.Windows.Application
 
             Style = Enum.TryParse<SynoNia.Core.Overlay.OverlayStyle>(style, true, out var s)
 
-                    ? s : SynoNia.Core.Overlay.OverlayStyle.Game
+                    ? s : SynoNia.Core.Overlay.OverlayStyle.Card
 
         };
 
@@ -1138,8 +1138,8 @@ public partial class App : System.Windows.Application
 
     {
 
-        // "overlay-classic-clear" gives style "classic" with background transparency 100, and
-        // "overlay-classic" gives 25. A style that does not parse uses Classic.
+        // "overlay-list-clear" gives style "list" with background transparency 100, and
+        // "overlay-list" gives 25. A style that does not parse uses Card.
         bool clear = page[((int)"overlay-".Length)..] is var rest && rest.EndsWith("-clear");
 
         string style = clear ? rest[..^"-clear".Length] : rest;
@@ -1150,7 +1150,7 @@ public partial class App : System.Windows.Application
 
             Style = Enum.TryParse<SynoNia.Core.Overlay.OverlayStyle>(style, true, out var st)
 
-                    ? st : SynoNia.Core.Overlay.OverlayStyle.Classic,
+                    ? st : SynoNia.Core.Overlay.OverlayStyle.Card,
 
             BackgroundTransparency = clear ? 100 : 25
 
@@ -1403,7 +1403,7 @@ public partial class App : System.Windows.Application
 
             case AppLinkKind.Talkie: main.ViewModel.ShowTalkie(); break;
 
-            case AppLinkKind.Join: main.ViewModel.ShowTalkieJoin(link.Slug); break;
+            case AppLinkKind.TalkieJoin: main.ViewModel.ShowTalkieJoin(link.Slug); break;
 
             default: main.ViewModel.ShowStreamForCoStream(link.Slug); break;
 
@@ -2364,7 +2364,7 @@ public partial class App : System.Windows.Application
 
                     editor.AddFilter(FilterKind.Blur);
 
-                    editor.AddFilter(FilterKind.ColorCorrection);
+                    editor.AddFilter(FilterKind.Color);
 
                     var filters = editor.Filters;
 
