@@ -5,7 +5,7 @@ namespace SynoNia.Views;
 public partial class ScanPanel : UserControl
 {
     /// <summary>
-    /// Its XAML holds only an empty Grid, and this only loads it.
+    /// The games a scan found that need a choice of program file, each with its Add button.
     /// </summary>
     public ScanPanel() => InitializeComponent();
 }
