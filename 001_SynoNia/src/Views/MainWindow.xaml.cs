@@ -38,6 +38,8 @@ public partial class MainWindow : FluentWindow
         Activated += (_, _) => ViewModel.WindowActivated();
         LocationChanged += (_, _) => App.Services.DiscordView.WindowMoved();
         Closing += OnClosing;
+        // Once per run, when the window first shows: the old scheduled watcher is offered a takeover.
+        ContentRendered += OfferLegacyTakeover;
 
         // The Discord page and column draw into this slot; the view keeps running while it is away.
         DiscordSlot.SlotCreated += slot => App.Services.DiscordView.Attach(slot);
@@ -99,6 +101,12 @@ public partial class MainWindow : FluentWindow
             dwFlags = FLASHW_TRAY | FLASHW_TIMERNOFG,
         };
         FlashWindowEx(ref info);
+    }
+
+    private void OfferLegacyTakeover(object? sender, EventArgs e)
+    {
+        ContentRendered -= OfferLegacyTakeover;
+        if (!App.IsSnapshot) _ = ViewModel.CheckLegacyTakeoverAsync();
     }
 
     private void OnScreenChanged() =>
