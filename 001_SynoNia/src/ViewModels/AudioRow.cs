@@ -19,15 +19,15 @@ public partial class AudioRow : ObservableObject
     {
         AudioKind.GamePc => "Game / PC",
         AudioKind.Mic => SourceName.Length > 0 ? "Camera mic · " + SourceName : "Microphone",
-        AudioKind.File => "Video · " + SourceName,
-        AudioKind.Sound => "Overlay sound",
-        AudioKind.DiscordVoice => "Discord voice",
+        AudioKind.Source => "Video · " + SourceName,
+        AudioKind.Overlay => "Overlay sound",
+        AudioKind.Discord => "Discord voice",
         _ => "Talkie voice",
     };
     public bool IsGamePc => Kind == AudioKind.GamePc;
     public bool IsMic => Kind == AudioKind.Mic;
     /// <summary>
-    /// Also raises Label, which shows this name for Mic and File.
+    /// Also raises Label, which shows this name for Mic and Source.
     /// </summary>
     [ObservableProperty][NotifyPropertyChangedFor(nameof(Label))] private string sourceName;
 

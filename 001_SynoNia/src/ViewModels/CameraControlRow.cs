@@ -2,10 +2,8 @@ using System.Globalization;
 using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using SynoNia.Core.Config;
 using SynoNia.Core.Studio;
 using SynoNia.Services;
-using Wpf.Ui.Controls;
 
 namespace SynoNia.ViewModels;
 

@@ -80,10 +80,9 @@ namespace SynoNia.ViewModels {
 
     public void Check() {
       string file = Model.T("file");
-      bool looks = (Model.Kind == FilterKind.Lut || Model.Kind == FilterKind.ThreeDee) || (Model.Kind == FilterKind.LookTable && Model.T("look") == "file");
-      // The order of the checks matters: no file, then a file that is gone, then a parse. Only
-      // LookTable files get parsed; Lut and ThreeDee only need to exist.
-      Note = !looks ? "" : file.Length == 0 ? "Choose a file: until then this filter does nothing." : !File.Exists(file) ? "This file is not there any more: the filter is skipped." : Model.Kind != FilterKind.LookTable ? "" : LutProblem(file) ?? "";
+      bool looks = Model.Kind == FilterKind.Lut && Model.T("look") == "file";
+      // The order of the checks matters: no file, then a file that is gone, then a parse.
+      Note = !looks ? "" : file.Length == 0 ? "Choose a file: until then this filter does nothing." : !File.Exists(file) ? "This file is not there any more: the filter is skipped." : LutProblem(file) ?? "";
     }
 
     // What is wrong with a LUT, for the row to say. A .cube is read as text,

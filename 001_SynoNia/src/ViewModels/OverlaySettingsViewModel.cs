@@ -34,13 +34,13 @@ public sealed partial class OverlaySettingsViewModel : ObservableObject, IDispos
         Anchors = new[]
         {
             new OverlayAnchorChoice(OverlayAnchor.TopLeft, "Top left"),
-            new OverlayAnchorChoice(OverlayAnchor.Top, "Top"),
+            new OverlayAnchorChoice(OverlayAnchor.TopCenter, "Top"),
             new OverlayAnchorChoice(OverlayAnchor.TopRight, "Top right"),
-            new OverlayAnchorChoice(OverlayAnchor.Left, "Left"),
+            new OverlayAnchorChoice(OverlayAnchor.MiddleLeft, "Left"),
             new OverlayAnchorChoice(OverlayAnchor.Center, "Middle"),
-            new OverlayAnchorChoice(OverlayAnchor.Right, "Right"),
+            new OverlayAnchorChoice(OverlayAnchor.MiddleRight, "Right"),
             new OverlayAnchorChoice(OverlayAnchor.BottomLeft, "Bottom left"),
-            new OverlayAnchorChoice(OverlayAnchor.Bottom, "Bottom"),
+            new OverlayAnchorChoice(OverlayAnchor.BottomCenter, "Bottom"),
             new OverlayAnchorChoice(OverlayAnchor.BottomRight, "Bottom right"),
         };
 
@@ -138,7 +138,7 @@ public sealed partial class OverlaySettingsViewModel : ObservableObject, IDispos
 
         OverlaySettings o = _s.Settings.Overlay;
         Enabled = o.Enabled;
-        ShowAlways = o.Show == OverlayShow.OnWhenRunning;
+        ShowAlways = o.Show == OverlayShow.Always;
         // A stored style or theme with no matching choice falls back to the first entry; for
         // themes that is "", which follows the app's theme.
         Style = Styles.FirstOrDefault(c => c.Value == o.Style) ?? Styles[0];
@@ -262,7 +262,7 @@ public sealed partial class OverlaySettingsViewModel : ObservableObject, IDispos
 
     partial void OnShowAlwaysChanged(bool value)
     {
-        Set(o => o.Show = value ? OverlayShow.OnWhenRunning : OverlayShow.WhenOverlayRunning);
+        Set(o => o.Show = value ? OverlayShow.Always : OverlayShow.WhileGameRuns);
     }
 
     partial void OnStyleChanged(OverlayChoice<OverlayStyle> value)

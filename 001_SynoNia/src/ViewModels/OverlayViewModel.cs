@@ -241,7 +241,7 @@ public sealed partial class OverlayViewModel : ObservableObject
         {
             OverlayCell cell = cells[i];
             OverlayRow row = Rows[i];
-            bool isChip = cell.Item == OverlayItem.FrameGen && cell.Level == Level.Active
+            bool isChip = cell.Item == OverlayItem.FrameGen && cell.Level == Level.Accent
                 || cell.Item == OverlayItem.Bound && cell.Value != "–";
             // For every row other than FrameGen this is the bound text. SlotOf only receives it
             // for a chip row.
@@ -404,8 +404,8 @@ public sealed partial class OverlayViewModel : ObservableObject
     {
         Level.Warn => _warnBrush,
         Level.Hot => _hotBrush,
-        Level.Active => ChipTextBrush,
-        Level.Accent => _accent2Text,
+        Level.Accent => ChipTextBrush,
+        Level.Accent2 => _accent2Text,
         _ => TextBrush,
     };
 

@@ -66,7 +66,7 @@ public partial class SettingsViewModel : ObservableObject, IDisposable
 
     /// <summary>The choices of the kind of feedback, in the order the website shows them.</summary>
     public IReadOnlyList<FeedbackKindChoice> FeedbackKinds { get; } =
-        Feedback.Kinds.Select(k => new FeedbackKindChoice(k.Id, k.Title)).ToList();
+        Feedback.Kinds.Select(k => new FeedbackKindChoice(k.Kind, k.Name)).ToList();
 
     /// <summary>The kind picked in the feedback page.</summary>
     [ObservableProperty] private FeedbackKindChoice feedbackKind;
