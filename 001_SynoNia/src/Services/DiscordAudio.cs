@@ -1,3 +1,4 @@
+using System.Net.Http;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using NAudio.CoreAudioApi;
