@@ -75,9 +75,9 @@ public sealed class AttentionService
                     (notice.Source == NoticeSource.Talkie ? "TALKIE" : "DISCORD") + " · "
                     + (notice.Title.Length > 0 ? notice.Title : "New message");
         var body = notice.Body;
-        if (ways.HasFlag(NoticeWays.InWindow))
+        if (ways.HasFlag(NoticeWays.Card))
             w.ShowNotice(new NoticeItem(notice.Source, title, body, open, mention));
-        if (ways.HasFlag(NoticeWays.OnScreen))
+        if (ways.HasFlag(NoticeWays.Popup))
             App.ShowScreenNotice(new NoticeItem(notice.Source, title, body, open, mention));
         if (ways.HasFlag(NoticeWays.Flash))
             w.FlashTaskbar();

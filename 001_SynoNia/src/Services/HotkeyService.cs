@@ -212,7 +212,7 @@ public sealed class HotkeyService : IDisposable
     }
 
     internal static AudioChannel? MicChannel(StudioCollection c)
-        => c.Audio.FirstOrDefault(x => x.Kind == AudioKind.Input && x.SourceId == null);
+        => c.Audio.FirstOrDefault(x => x.Kind == AudioKind.Mic && x.SourceId == null);
 
     [DllImport("user32.dll")] private static extern short GetAsyncKeyState(int vk);
 }

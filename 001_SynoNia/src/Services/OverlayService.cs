@@ -175,7 +175,7 @@ public sealed partial class OverlayService : IDisposable
         // In Auto the game in front wins. Otherwise the first running process, in library order,
         // is used, and null is returned when none of them runs.
         var fg = _foreground.ForegroundPid();
-        if (S.Show == OverlayShow.Auto)
+        if (S.Show == OverlayShow.WhileGameRuns)
         {
             (int, string)? first = null;
             foreach (var g in _s.GamesNow())
@@ -311,7 +311,7 @@ public sealed partial class OverlayService : IDisposable
         if (!S.Enabled) return "Off.";
         if (HiddenByHotkey) return $"Hidden with the hotkey (press it again to show it).";
         if (_target == null)
-            return S.Show != OverlayShow.ActiveWindow ? "Waiting for a game from your library." : "Showing; no program in front to measure.";
+            return S.Show != OverlayShow.Always ? "Waiting for a game from your library." : "Showing; no program in front to measure.";
         var what = $"{(Previewing ? "Preview over" : "Showing over")} {_target.Value.Name}.";
         // "No FPS" is reported only after frames are wanted, no report has arrived, and more than
         // 5 s have passed since the wanting started.

@@ -96,23 +96,23 @@ public sealed class UpdateService : IDisposable
             var manifest = m is { IsInstaller: true } ? m : null;
             var verdict = UpdateDecision.Decide(
                 CurrentVersion, manifest,
-                isInstalled: false, autoUpdate: _s.Settings.AutoUpdate, skip: false,
-                localBetaBuild: Edition.BetaNumber);
+                streamIsLive: false, autoUpdateEnabled: _s.Settings.AutoUpdate,
+                currentBeta: Edition.BetaNumber);
             _s.Log.Log("update check: " + verdict.Reason);
 
             switch (verdict.Action)
             {
-                case UpdateAction.None:
+                case UpdateAction.Skip:
                     SetStatus($"{verdict.Reason} · checked {DateTime.Now:HH:mm}");
                     break;
-                case UpdateAction.Wait:
+                case UpdateAction.Defer:
                     SetStatus(verdict.Reason);
                     _waitingForStream = true;
                     // Waiting pushes the next check ten minutes out. After that the five-minute
                     // period applies again.
                     _timer?.Change(TimeSpan.FromMinutes(10), CheckEvery);
                     break;
-                case UpdateAction.Apply:
+                case UpdateAction.Install:
                     // The same build is already on disk, so it goes straight to installing without
                     // downloading again.
                     if (HasStaged && StagedVersion == UpdateDecision.Short(manifest!.Version, manifest.Beta))
@@ -214,10 +214,10 @@ public sealed class UpdateService : IDisposable
             var manifest = m is { IsInstaller: true } ? m : null;
             var verdict = UpdateDecision.Decide(
                 CurrentVersion, manifest,
-                isInstalled: false, autoUpdate: true, skip: false,
-                localBetaBuild: Edition.BetaNumber);
+                streamIsLive: false, autoUpdateEnabled: true,
+                currentBeta: Edition.BetaNumber);
             _s.Log.Log("update at start: " + verdict.Reason);
-            if (verdict.Action != UpdateAction.Apply || manifest is null) return false;
+            if (verdict.Action != UpdateAction.Install || manifest is null) return false;
             if (!manifest.StartupInstall)
             {
                 _s.Log.Log("update at start: switched off on the server (startup: off), it goes in while the app runs");
