@@ -81,7 +81,7 @@ public sealed class AppServices
     /// <summary>The games list as saved. Read it on the UI thread; other threads use GamesNow.</summary>
     public GameStore.Document Doc { get; }
     /// <summary>The games of the last scan that wait for an executable to be picked.</summary>
-    public IReadOnlyList<DiscoveredGame> PendingChoices { get; private set; } = [];
+    public List<DiscoveredGame> PendingChoices { get; private set; } = [];
 
     public IProcessControl Proc => _proc;
     public Topology Topology { get; }
@@ -124,9 +124,10 @@ public sealed class AppServices
         _ = Task.Run(() =>
         {
             try { ReadSteamPlaytime(true); } catch (Exception e) { Log.Log("games: Steam playtime not read: " + e.Message); }
-            if (Settings.ScanOnStartup)
-                try { Scan(); } catch (Exception e) { Log.Log("games: scan failed: " + e.Message); }
         });
+        if (Settings.ScanOnStartup)
+            _ = ScanAsync().ContinueWith(t => Log.Log("games: scan failed: " + t.Exception?.GetBaseException().Message),
+                TaskContinuationOptions.OnlyOnFaulted);
         _ = Checkup.RefreshAsync().ContinueWith(t => Log.Log("checkup: " + t.Exception?.GetBaseException().Message),
             TaskContinuationOptions.OnlyOnFaulted);
     }
@@ -184,7 +185,6 @@ public sealed class AppServices
             var have = Doc.Games.FirstOrDefault(g => g.ProcessName.Equals(entry.ProcessName, StringComparison.OrdinalIgnoreCase));
             if (have is not null) return have;
             Doc.Games.Add(entry);
-            PendingChoices = PendingChoices.Where(d => !d.InstallDir.Equals(Path.GetDirectoryName(entry.ExePath), StringComparison.OrdinalIgnoreCase)).ToList();
         }
         Log.Log($"games: added {entry.Name} ({entry.ProcessName})");
         SaveGames();
@@ -246,19 +246,31 @@ public sealed class AppServices
 
     private string ArtDir => Path.Combine(DataDir, "Art");
 
-    /// <summary>Every launcher's games: new ones are offered, games needing an executable wait in
-    /// PendingChoices.</summary>
-    public ScanResult Scan()
+    /// <summary>Every launcher's games, off the UI thread: new ones are added at once, games that
+    /// need their executable picked wait in PendingChoices.</summary>
+    public Task<ScanResult> ScanAsync() => Task.Run(() =>
     {
         var sources = new List<IGameSource> { new EpicSource(), new XboxSource(), new FolderSource(Settings.ScanFolders) };
         if (SteamLocator.FindSteamRoot() is { } steam) sources.Insert(0, new SteamSource(steam));
         var result = GameScanner.ScanAll(sources, GamesNow());
-        PendingChoices = result.NeedsChoice;
+        foreach (var found in result.New)
+        {
+            var entry = new GameEntry
+            {
+                Name = found.Name,
+                ExePath = found.ExePath!,
+                ProcessName = found.ProcessName!,
+                SteamAppId = found.SteamAppId,
+            };
+            (entry.Launcher, _, entry.Category) = LauncherDetector.Detect(entry);
+            _ = FetchArtAsync(AddGame(entry), false);
+        }
+        PendingChoices = result.NeedsChoice.ToList();
         foreach (var e in result.SourceErrors) Log.Log("scan: " + e);
         Log.Log($"scan: {result.New.Count} new, {result.NeedsChoice.Count} to choose, {result.AlreadyAdded.Count} already added");
         ScanCompleted?.Invoke(result);
         return result;
-    }
+    });
 
     /// <summary>Steam's own playtime onto the games that came from Steam.</summary>
     public void ReadSteamPlaytime(bool save)
@@ -277,7 +289,7 @@ public sealed class AppServices
         if (changed && save) SaveGames();
     }
 
-    private void SaveGames()
+    internal void SaveGames()
     {
         if (App.IsSnapshot || Docs.ReadOnly) return;
         try { lock (_gate) _games.Save(Doc); }

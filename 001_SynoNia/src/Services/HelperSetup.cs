@@ -37,7 +37,15 @@ public sealed class HelperSetup(AppServices s)
     /// </summary>
     private static string ThisVersion => Edition.DisplayVersion(typeof(HelperSetup).Assembly.GetName().Version ?? new Version(0, 0, 0));
 
-    public void Start() { }
+    /// <summary>The automatic pass: a first look once the start has settled, then once a minute
+    /// until it has decided (Tick, RunAsync).</summary>
+    public void Start()
+    {
+        if (_timer != null || App.IsSnapshot) return;
+        _timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(30) };
+        _timer.Tick += Tick;
+        _timer.Start();
+    }
 
     private void StopTimer() { _timer?.Stop(); _timer = null; }
 
