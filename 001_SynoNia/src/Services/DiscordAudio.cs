@@ -229,7 +229,7 @@ public sealed class DiscordServersService
     }
 
     /// One place knows how to open it, and adding your own build changes nothing here
-    public static bool CanConnect => "".Length > 0;
+    public static bool CanConnect => SynoNia.Core.Discord.DiscordApp.ClientId.Length > 0;
     public string Status { get; private set; } = "";
 
     public event Action? Changed;
@@ -262,7 +262,7 @@ public sealed class DiscordServersService
         // unguessable answer: without it someone else could give Talkie their login
         var state = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(16));
         var result = await Views.DiscordConnectWindow.AskAsync(
-            owner, SynoNia.Core.Discord.DiscordLinks.AuthorizeUrl("", state), state);
+            owner, SynoNia.Core.Discord.DiscordLinks.AuthorizeUrl(SynoNia.Core.Discord.DiscordApp.ClientId, state), state);
         if (result is null)
         {
             SetStatus("Not connected: the window was closed");
@@ -292,7 +292,7 @@ public sealed class DiscordServersService
         }
         try
         {
-            using var request = new HttpRequestMessage(HttpMethod.Get, "https://discord.com/api/v10/users/@me/guilds");
+            using var request = new HttpRequestMessage(HttpMethod.Get, SynoNia.Core.Discord.DiscordGuilds.ListUrl);
             request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", _token);
             request.Headers.UserAgent.ParseAdd("MELVITRA-HQ (https://valnovia.com/x3d, 1)");
             using var response = await Http.SendAsync(request);
