@@ -96,8 +96,8 @@ public sealed class UpdateService : IDisposable
             var manifest = m is { IsInstaller: true } ? m : null;
             var verdict = UpdateDecision.Decide(
                 CurrentVersion, manifest,
-                streamIsLive: false, autoUpdateEnabled: _s.Settings.AutoUpdate,
-                currentBeta: Edition.BetaNumber);
+                streamIsLive: StreamIsLive(), autoUpdateEnabled: _s.Settings.AutoUpdate,
+                inVoiceRoom: _s.InACall, currentBeta: Edition.BetaNumber);
             _s.Log.Log("update check: " + verdict.Reason);
 
             switch (verdict.Action)
