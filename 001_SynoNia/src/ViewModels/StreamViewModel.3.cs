@@ -465,7 +465,7 @@ public partial class StreamViewModel : ObservableObject, IDisposable
         if (!UsesStudio) return $"{s.Width}×{s.Height}";
         var canvas = _s.Studio.Collection.Canvas;
         var (width, height) = StreamSizes.Frame(canvas.Width, canvas.Height, s.Width, s.Height,
-                                                s.Codec == StreamCodec.Hevc || s.Encoder == StreamEncoder.X264);
+                                                s.Codec == StreamCodec.H264 || s.Encoder == StreamEncoder.X264);
         return $"{width}×{height}";
     }
 
