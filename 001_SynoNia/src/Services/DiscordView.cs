@@ -252,7 +252,7 @@ namespace SynoNia.Services
             catch { }
         }
 
-        [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto)]
+        [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential)]
         struct Rect { public int Left, Top, Right, Bottom; }
         [System.Runtime.InteropServices.DllImport("user32.dll")]
         static extern bool GetClientRect(nint hwnd, out Rect rect);
