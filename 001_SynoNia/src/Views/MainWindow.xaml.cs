@@ -131,7 +131,14 @@ public partial class MainWindow : FluentWindow
     {
         // Closing hides the window to the tray unless the app itself is ending.
         RememberPlace();
-        if (App.IsShuttingDown || App.IsSnapshot || !App.Services.Settings.CloseToTray) return;
+        if (App.IsShuttingDown || App.IsSnapshot) return;
+        if (!App.Services.Settings.CloseToTray)
+        {
+            // Without the tray, closing the window ends the app, even with an overlay or a notice up.
+            App.IsShuttingDown = true;
+            Dispatcher.BeginInvoke(() => Application.Current.Shutdown());
+            return;
+        }
         e.Cancel = true;
         Hide();
     }
