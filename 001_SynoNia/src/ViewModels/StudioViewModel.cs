@@ -1,5 +1,7 @@
 using System.Collections.ObjectModel;
 using System.Windows;
+using System.Windows.Media;
+using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Win32;
@@ -23,6 +25,14 @@ public partial class StudioViewModel : ObservableObject, IDisposable
         Live = new StreamViewModel(s);
         foreach (var t in StudioBackgrounds.Themes) BackgroundChoices.Add(new BackgroundChoice(t.Key, t.Title, t.Blurb));
         Refresh();
+        Studio.PreviewReady += OnPreviewReady;
+        Studio.Meters += OnMeters;
+        Studio.SourceState += OnSourceState;
+        Studio.Error += OnStudioError;
+        Studio.RunningChanged += OnRunningChanged;
+        _previewTimer.Tick += (_, _) => _preview?.Next();
+        StudioStatus = Studio.Stopped ?? "";
+        if (Studio.Preview is { } ready) OpenPreview(ready);
         Studio.Changed += OnStudioChanged;
         Studio.SceneSwitched += OnStudioChanged;
         Studio.Stats += OnStats;
@@ -104,6 +114,7 @@ public partial class StudioViewModel : ObservableObject, IDisposable
             {
                 SourceName = a.SourceId is { } id ? c.Source(id)?.Name ?? "" : "",
                 VolumeDb = a.VolumeDb, Muted = a.Muted, GameOnly = a.GameOnly, HasEffects = a.Effects is not null,
+                State = Studio.States.GetValueOrDefault(a.Id)?.Reason ?? "",
             });
     }
 
@@ -230,8 +241,62 @@ public partial class StudioViewModel : ObservableObject, IDisposable
     [RelayCommand]
     private void TogglePipHidden() => PipHidden = !PipHidden;
 
+    /// <summary>The engine's picture, while it shares one.</summary>
+    [ObservableProperty] private ImageSource? _previewImage;
+    /// <summary>The engine's last error, or why it is not running.</summary>
+    [ObservableProperty] private string _studioStatus = "";
+    private StudioPreview? _preview;
+    private readonly DispatcherTimer _previewTimer = new() { Interval = TimeSpan.FromMilliseconds(15) };
+
+    private void OnPreviewReady(ReadyMessage r) => Application.Current?.Dispatcher.BeginInvoke(() => OpenPreview(r));
+
+    private void OpenPreview(ReadyMessage? r)
+    {
+        _preview?.Dispose();
+        _preview = null;
+        PreviewImage = null;
+        _previewTimer.Stop();
+        if (r is null) return;
+        try { _preview = new StudioPreview(r); }
+        catch (Exception e) { _s.Log.Log("studio: the preview could not be opened: " + e.Message); return; }
+        PreviewImage = _preview.Bitmap;
+        _previewTimer.Start();
+    }
+
+    /// <summary>Each channel's peak after and before its effects, and what its compressor took off.</summary>
+    private void OnMeters(MetersMessage m) => Application.Current?.Dispatcher.BeginInvoke(() =>
+    {
+        foreach (var a in Audio)
+        {
+            a.Level = m.PeakDb.GetValueOrDefault(a.Id, -100);
+            a.InLevel = m.PeakDb.GetValueOrDefault(a.Id + ":in", -100);
+            a.ReductionDb = m.PeakDb.GetValueOrDefault(a.Id + ":gr");
+        }
+    });
+
+    /// <summary>A source's state goes to its layers, a sound channel's to its audio row.</summary>
+    private void OnSourceState(SourceStateMessage ss) => Application.Current?.Dispatcher.BeginInvoke(() =>
+    {
+        foreach (var r in Layers.Where(r => r.SourceId == ss.SourceId)) { r.State = ss.Reason; r.HasProblem = ss.State == "failed"; }
+        foreach (var a in Audio.Where(a => a.Id == ss.SourceId)) a.State = ss.Reason;
+    });
+
+    private void OnStudioError(string text) => Application.Current?.Dispatcher.BeginInvoke(() => StudioStatus = text);
+
+    private void OnRunningChanged() => Application.Current?.Dispatcher.BeginInvoke(() =>
+    {
+        StudioStatus = Studio.Running ? "" : Studio.Stopped ?? "The studio stopped.";
+        if (!Studio.Running) OpenPreview(null);
+    });
+
     public void Dispose()
     {
+        Studio.PreviewReady -= OnPreviewReady;
+        Studio.Meters -= OnMeters;
+        Studio.SourceState -= OnSourceState;
+        Studio.Error -= OnStudioError;
+        Studio.RunningChanged -= OnRunningChanged;
+        OpenPreview(null);
         Studio.Changed -= OnStudioChanged;
         Studio.SceneSwitched -= OnStudioChanged;
         Studio.Stats -= OnStats;
