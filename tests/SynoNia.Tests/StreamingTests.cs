@@ -112,13 +112,55 @@ public class StreamingTests
     }
 
     [Fact]
-    public void ASubscriptionBodyCanBeSentAgain()
+    public async Task TheEventClientSubscribesAfterTheWelcomeAndRaisesEachNotifiedEvent()
     {
-        var (type, version, condition) = EventSubSubscriptions.For("123", alerts: true, chat: false).First();
-        var body = EventSubSubscriptions.Body(type, version, condition, "sess-1");
-        // A 401 sends the same subscription again with the same condition.
-        Assert.Equal(body, EventSubSubscriptions.Body(type, version, condition, "sess-1"));
-        Assert.Contains("\"transport\":{\"method\":\"websocket\",\"session_id\":\"sess-1\"}", body);
+        var socket = new QueuedSocket(
+            """{"metadata":{"message_type":"session_welcome"},"payload":{"session":{"id":"sess-1","keepalive_timeout_seconds":10}}}""",
+            """{"metadata":{"message_type":"notification"},"payload":{"subscription":{"type":"channel.raid"},"event":{"from_broadcaster_user_name":"Raider","viewers":42}}}""");
+        var twitch = new Subscriptions();
+        var tokens = 0;
+        var client = new TwitchEventClient(() => socket, new HttpClient(twitch), "client-1",
+            _ => Task.FromResult<string?>("token-" + ++tokens), "123", alerts: true, chat: false);
+        var raised = new TaskCompletionSource<TwitchEvent>();
+        client.Event += e => raised.TrySetResult(e);
+        using var stop = new CancellationTokenSource();
+        var run = client.RunAsync(stop.Token);
+
+        Assert.Equal(new RaidEvent("Raider", 42), await raised.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+        stop.Cancel();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => run);
+        // Twitch refuses the first token once: a new one is fetched and the same subscription sent again.
+        Assert.Equal(["channel.follow", .. EventSubSubscriptions.For("123", true, false).Select(s => s.Type)],
+            twitch.Sent.Select(p => System.Text.Json.Nodes.JsonNode.Parse(p.Body)!["type"]!.GetValue<string>()));
+        Assert.Equal(["Bearer token-1", .. Enumerable.Repeat("Bearer token-2", 6)], twitch.Sent.Select(p => p.Auth));
+        Assert.All(twitch.Sent, p => Assert.Equal("client-1", p.ClientId));
+        Assert.All(twitch.Sent, p => Assert.Contains("\"transport\":{\"method\":\"websocket\",\"session_id\":\"sess-1\"}", p.Body));
+    }
+
+    /// <summary>Gives its messages in turn, then stays quiet until cancelled.</summary>
+    private sealed class QueuedSocket(params string[] messages) : IEventSocket
+    {
+        private readonly Queue<string> _messages = new(messages);
+        public Task ConnectAsync(Uri url, CancellationToken ct) => Task.CompletedTask;
+        public async Task<string> ReceiveAsync(CancellationToken ct)
+        {
+            if (_messages.TryDequeue(out var m)) return m;
+            await Task.Delay(Timeout.Infinite, ct);
+            return "";
+        }
+        public void Dispose() { }
+    }
+
+    /// <summary>Twitch's subscriptions endpoint: keeps each POST, answers the first 401 and the rest 202.</summary>
+    private sealed class Subscriptions : HttpMessageHandler
+    {
+        public List<(string Auth, string ClientId, string Body)> Sent { get; } = [];
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        {
+            Sent.Add((request.Headers.Authorization!.ToString(), request.Headers.GetValues("Client-Id").Single(),
+                await request.Content!.ReadAsStringAsync(ct)));
+            return new HttpResponseMessage(Sent.Count == 1 ? System.Net.HttpStatusCode.Unauthorized : System.Net.HttpStatusCode.Accepted);
+        }
     }
 
     [Theory]

@@ -116,7 +116,7 @@ public sealed class AppServices
     /// <summary>The beta leaves pinning to MELVITRA HQ (the normal app) while that runs.</summary>
     public bool PinningLeftToNormalApp { get; private set; }
 
-    /// <summary>The pinning tick every 2 s, the overlay, and the first look at the machine.</summary>
+    /// <summary>The pinning tick every 2 s, the overlay, the Twitch events, and the first look at the machine.</summary>
     public void Start()
     {
         _timer = new System.Threading.Timer(_ => Tick(), null, TimeSpan.Zero, TimeSpan.FromSeconds(2));
@@ -130,14 +130,20 @@ public sealed class AppServices
                 TaskContinuationOptions.OnlyOnFaulted);
         _ = Checkup.RefreshAsync().ContinueWith(t => Log.Log("checkup: " + t.Exception?.GetBaseException().Message),
             TaskContinuationOptions.OnlyOnFaulted);
+        // While Twitch is connected one event client runs, and each event goes to the Studio's
+        // Alerts and Twitch chat layers.
+        Stream.Twitch.Event += Studio.SendOverlayEvent;
+        Stream.Twitch.Changed += () => Stream.Twitch.RunEvents(true);
+        Stream.Twitch.RunEvents(true);
     }
 
-    /// <summary>Stops the tick and gives back everything Game mode changed.</summary>
+    /// <summary>Stops the tick and the Twitch events, and gives back everything Game mode changed.</summary>
     public void Stop()
     {
         _timer?.Dispose();
         _timer = null;
         try { GameMode.RestoreAll(); } catch (Exception e) { Log.Log("game mode: restore failed: " + e.Message); }
+        Stream.Twitch.RunEvents(false);
         try { Overlay.Dispose(); } catch { }
         try { Studio.Dispose(); } catch { }
         try { Stream.Dispose(); } catch { }

@@ -18,6 +18,8 @@ public sealed class TwitchService
     private readonly TwitchClient _client;
     /// <summary>The tokens of this run; only the refresh token is saved.</summary>
     private TwitchTokens? _tokens;
+    /// <summary>Stops the event client of this sign-in; null while none runs.</summary>
+    private CancellationTokenSource? _events;
 
     public TwitchService(AppServices s, StreamService stream)
     {
@@ -34,6 +36,25 @@ public sealed class TwitchService
     public string ChannelUrl => "https://www.twitch.tv/" + Profile.TwitchLogin;
     /// <summary>Connected, disconnected, or the sign-in was lost.</summary>
     public event Action? Changed;
+    /// <summary>The channel's alerts and chat, from a background thread, while an event client runs.</summary>
+    public event Action<TwitchEvent>? Event;
+
+    /// <summary>
+    /// Stops the event client that runs, then, when <paramref name="run"/> and Twitch is connected,
+    /// starts one for this sign-in.
+    /// </summary>
+    public void RunEvents(bool run)
+    {
+        _events?.Cancel();
+        _events = null;
+        if (!run || !Connected) return;
+        var stop = _events = new CancellationTokenSource();
+        var client = new TwitchEventClient(() => new ClientSocket(), _http, TwitchApp.ClientId,
+            async _ => await AccessAsync(), Profile.TwitchUserId, alerts: true, chat: true);
+        client.Event += e => Event?.Invoke(e);
+        client.State += m => _s.Log.Log("twitch events: " + m);
+        _ = Task.Run(() => client.RunAsync(stop.Token));
+    }
 
     /// <summary>Shows the code, opens Twitch's page to type it in, and waits until the sign-in is done, refused or expired.</summary>
     public async Task ConnectAsync(Action<TwitchDeviceCode> showCode, CancellationToken ct)
