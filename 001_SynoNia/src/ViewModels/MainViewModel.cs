@@ -64,6 +64,15 @@ public partial class MainViewModel : ObservableObject
             RefreshTalkieColumn();
         }));
         s.Stream.SettingsChanged += _ => Application.Current?.Dispatcher.BeginInvoke(new Action(RefreshTalkieColumn));
+        // The Stream Chat column's lines, from the Twitch event client; the newest 200 are kept.
+        s.Stream.Twitch.Event += e =>
+        {
+            if (e is ChatEvent c) Application.Current?.Dispatcher.BeginInvoke(new Action(() =>
+            {
+                ChatLines.Add(c);
+                if (ChatLines.Count > 200) ChatLines.RemoveAt(0);
+            }));
+        };
         s.Checkup.Changed += () => Application.Current?.Dispatcher.BeginInvoke(new Action(() =>
         {
             CheckupDot = s.Checkup.ShowDot;
@@ -139,6 +148,9 @@ public partial class MainViewModel : ObservableObject
 
     /// <summary>The user parks the Stream Chat column here with its grip (default 320).</summary>
     [ObservableProperty] private double chatColumnWidth = 320;
+
+    /// <summary>The stream's chat, oldest first, for the Stream Chat column.</summary>
+    public System.Collections.ObjectModel.ObservableCollection<ChatEvent> ChatLines { get; } = [];
 
     [ObservableProperty] private bool windowOnScreen;
     public const double TalkieColumnWidth = 264;
@@ -307,6 +319,17 @@ public partial class MainViewModel : ObservableObject
         _s.Settings.StreamChatWidth = 320;
         _s.SettingsStore.Save(_s.Settings);
         RefreshTalkieColumn();
+    }
+
+    /// <summary>The grip dragged by <paramref name="change"/>: toward the page widens the column, from 240 to 650.</summary>
+    public void DragChatGrip(double change) =>
+        ChatColumnWidth = Math.Clamp(ChatColumnWidth + (SideColumnsSwapped ? change : -change), 240, 650);
+
+    /// <summary>The width the grip is let go at is the one the next start opens with.</summary>
+    public void KeepChatWidth()
+    {
+        _s.Settings.StreamChatWidth = ChatColumnWidth;
+        _s.SettingsStore.Save(_s.Settings);
     }
 
     /// <summary>

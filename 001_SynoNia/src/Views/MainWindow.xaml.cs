@@ -1,6 +1,8 @@
 using System.ComponentModel;
 using System.Runtime.InteropServices;
 using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Media;
@@ -145,6 +147,18 @@ public partial class MainWindow : FluentWindow
 
     private void PanelVeil_MouseLeftButtonDown(object sender, MouseButtonEventArgs e) =>
         ViewModel.ClosePanelCommand.Execute(null);
+
+    // The Stream Chat column: new lines keep it scrolled to the newest; its grip sizes it.
+    private void ChatScroll_ScrollChanged(object sender, ScrollChangedEventArgs e)
+    {
+        if (e.ExtentHeightChange > 0) ((ScrollViewer)sender).ScrollToEnd();
+    }
+
+    private void ChatGrip_DragDelta(object sender, DragDeltaEventArgs e) => ViewModel.DragChatGrip(e.HorizontalChange);
+
+    private void ChatGrip_DragCompleted(object sender, DragCompletedEventArgs e) => ViewModel.KeepChatWidth();
+
+    private void ChatGrip_MouseDoubleClick(object sender, MouseButtonEventArgs e) => ViewModel.ResetChatWidthCommand.Execute(null);
 
     private static readonly ImageSource UnreadDot = MakeDot();
 
