@@ -1,21 +1,18 @@
-// Stand-in for WPF-UI's Wpf.Ui.Appearance (the package is not served): the theme the app asks for is
-// kept, and the windows made after it take its dark or light background.
+// Stand-in for WPF-UI's Wpf.Ui.Appearance (the package is not served): the theme the app asks for sets
+// the dark or light background and text colour the windows take.
 using System.Windows;
 using System.Windows.Media;
 using Wpf.Ui.Controls;
 
 namespace Wpf.Ui.Appearance;
 
-public enum ApplicationTheme { Unknown, Dark, Light, HighContrast }
+public enum ApplicationTheme { Dark, Light }
 
 public static class ApplicationThemeManager
 {
-    public static ApplicationTheme Current { get; private set; } = ApplicationTheme.Unknown;
-
     /// <summary>Sets the theme for the whole app: the window background and text colours.</summary>
     public static void Apply(ApplicationTheme applicationTheme, WindowBackdropType backgroundEffect = WindowBackdropType.Mica, bool updateAccent = true)
     {
-        Current = applicationTheme;
         if (System.Windows.Application.Current is not { } app) return;
         bool dark = applicationTheme != ApplicationTheme.Light;
         app.Resources["ApplicationBackgroundBrush"] = new SolidColorBrush(dark ? Color.FromRgb(0x20, 0x20, 0x20) : Color.FromRgb(0xF3, 0xF3, 0xF3));
