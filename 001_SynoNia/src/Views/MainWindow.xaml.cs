@@ -114,6 +114,8 @@ public partial class MainWindow : FluentWindow
 
     private void PutBack(WindowPlacementData? place)
     {
+        // The first start's size, kept unless a saved place is put back.
+        (Width, Height) = Core.Startup.WindowSizing.FirstStart(SystemParameters.WorkArea.Width, SystemParameters.WorkArea.Height);
         if (place is null || place.Right <= place.Left || place.Bottom <= place.Top) return;
         var r = new Rect(place.Left, place.Top, place.Right - place.Left, place.Bottom - place.Top);
         // A place off every screen (a monitor since unplugged) is not used.
