@@ -10,7 +10,6 @@ public static class MigrationCheck
     public static IReadOnlyList<string> Run(string dataDir, Version current, Action<string> log)
     {
         var problems = new List<string>();
-        var layout = new DataLayout(dataDir);
 
         // Snapshot the loose settings files before anything moves, so each block can later be
         // compared with the text it came from; a missing file is left out, not counted as empty.
@@ -43,7 +42,7 @@ public static class MigrationCheck
                 // is not compared with the database.
                 if (!IsJson(text))
                 {
-                    if (!File.Exists(Path.Combine(layout.Backup, DocNames.FileName(name) + ".bad")))
+                    if (!File.Exists(Path.Combine(dataDir, "Backup", DocNames.FileName(name) + ".bad")))
                         problems.Add(name + ": the unreadable file was not kept as .bad");
                     continue;
                 }
@@ -52,10 +51,10 @@ public static class MigrationCheck
                                  DocNames.FileName(name) + " was");
 
                 // and there is a copy that still reads as JSON
-                string copy = Path.Combine(layout.Backup, DbMigration.JsonBackupFolder, DocNames.FileName(name));
+                string copy = Path.Combine(dataDir, "Backup", "json-2.0", DocNames.FileName(name));
                 // A missing copy and a copy with different text count as the same problem.
                 if (!File.Exists(copy) || File.ReadAllText(copy) != text)
-                    problems.Add(name + ": no identical copy in Backup\\" + DbMigration.JsonBackupFolder);
+                    problems.Add(name + ": no identical copy in Backup\\json-2.0");
             }
         }
 
