@@ -166,13 +166,13 @@ public sealed partial class OverlayService : IDisposable
     }
 
     /// <summary>
-    /// The process the overlay is measuring, if any. "auto" is a running game from the
-    /// library, the one in front when there is one; "active window" is whatever has the
+    /// The process the overlay is measuring, if any. WhileGameRuns: a running game from the
+    /// library, the one in front when there is one; Always: whatever has the
     /// focus (while the MELVITRA HQ window has it, the last one is kept).
     /// </summary>
     private (int Pid, string Name)? FindTarget()
     {
-        // In Auto the game in front wins. Otherwise the first running process, in library order,
+        // In WhileGameRuns the game in front wins. Otherwise the first running game, in library order,
         // is used, and null is returned when none of them runs.
         var fg = _foreground.ForegroundPid();
         if (S.Show == OverlayShow.WhileGameRuns)
