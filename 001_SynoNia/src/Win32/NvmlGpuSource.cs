@@ -25,6 +25,7 @@ public sealed class NvmlGpuSource : IGpuSource
     [DllImport("nvml.dll", EntryPoint = "nvmlDeviceGetPowerUsage")] private static extern int Power(nint device, out uint milliwatts);
     [DllImport("nvml.dll", EntryPoint = "nvmlDeviceGetClockInfo")] private static extern int Clock(nint device, int type, out uint mhz);
     [DllImport("nvml.dll", EntryPoint = "nvmlDeviceGetMemoryInfo")] private static extern int MemoryInfo(nint device, out Memory value);
+    [DllImport("nvml.dll", EntryPoint = "nvmlDeviceGetBAR1MemoryInfo")] private static extern int Bar1Info(nint device, out Memory value);
     [DllImport("nvml.dll", EntryPoint = "nvmlDeviceGetFanSpeed")] private static extern int Fan(nint device, out uint percent);
     [DllImport("nvml.dll", EntryPoint = "nvmlDeviceGetEncoderUtilization")] private static extern int Encoder(nint device, out uint percent, out uint periodUs);
     [DllImport("nvml.dll", EntryPoint = "nvmlDeviceGetEncoderStats")] private static extern int EncoderStats(nint device, out uint sessions, out uint fps, out uint latencyUs);
@@ -51,6 +52,13 @@ public sealed class NvmlGpuSource : IGpuSource
             return new GpuStats(_name, temp, load, watts, core, mem,
                 haveMemory ? (long)memory.Used : null, haveMemory ? (long)memory.Total : null, fan);
         }
+    }
+
+    /// <summary>The BAR1 aperture in bytes (nvmlBAR1Memory_t is laid out as Memory); null when unknown.</summary>
+    public long? ReadBar1()
+    {
+        lock (_gate)
+            return Open() && Bar1Info(_device, out var bar1) == Success ? (long)bar1.Total : null;
     }
 
     /// <summary>The video encoder's load in percent and how many encode sessions run; nulls when

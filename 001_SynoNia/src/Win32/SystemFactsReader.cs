@@ -50,12 +50,12 @@ public static class SystemFactsReader
     [DllImport("powrprof.dll")] static extern uint PowerReadFriendlyName(nint root, ref Guid scheme, nint sub, nint setting, byte[]? buffer, ref uint size);
     [DllImport("kernel32.dll")] static extern nint LocalFree(nint mem);
 
-    public static SystemFacts Read(Topology topo, IGpuSource gpu, IReadOnlySet<string>? bootTweaks)
+    public static SystemFacts Read(Topology topo, NvmlGpuSource gpu, IReadOnlySet<string>? bootTweaks)
     {
         GpuStats? card = null;
         try { card = gpu.Read(); } catch { }
         var (plan, planName) = ReadPowerPlan();
-        var (hagsOn, hagsSupported) = Try(Hags.Read, (null, null));
+        var (hagsOn, _) = Try(Hags.Read, (null, null));
         return new SystemFacts
         {
             WindowsBuild = Environment.OSVersion.Version.Build,
@@ -65,10 +65,12 @@ public static class SystemFactsReader
             VCacheDriver = Try(() => (bool?)(Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\amd3dvcache") is not null), null),
             PowerPlan = plan,
             PowerPlanName = planName,
-            HagsSupported = hagsSupported,
+            // An adapter that answers the WDDM 2.7 caps query can run it, whether it is on or off.
+            HagsSupported = hagsOn is null ? null : true,
             HagsEnabled = hagsOn,
             MemoryIntegrityOn = Try(() => Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\DeviceGuard\Scenarios\HypervisorEnforcedCodeIntegrity")?.GetValue("Enabled") is int v ? v == 1 : (bool?)null, null),
             NvidiaGpu = card is not null,
+            Bar1Bytes = Try(gpu.ReadBar1, null),
             VramBytes = card?.VramTotalBytes,
             Memory = Try(ReadMemory, []),
             Screens = Try(ReadScreens, []),
