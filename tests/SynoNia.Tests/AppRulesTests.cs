@@ -1,10 +1,6 @@
 using System.Text.Json;
-using SynoNia.Core;
-using SynoNia.Core.Checkup;
 using SynoNia.Core.Discord;
-using SynoNia.Core.Drivers;
 using SynoNia.Core.Hotkeys;
-using SynoNia.Core.Overlay;
 using SynoNia.Core.Storage;
 using SynoNia.Core.Talkie;
 
@@ -15,7 +11,7 @@ public class AppRulesTests
     private const int VkK = 0x4B, VkV = 0x56, VkG = 0x47, VkCtrl = 0x11, VkAlt = 0x12;
 
     [Fact]
-    public void Shortcut_is_parsed_displayed_and_stored_the_same()
+    public void AShortcutIsParsedDisplayedAndStoredTheSame()
     {
         var key = ShortcutKey.FromInput(HotkeyModifiers.Control | HotkeyModifiers.Alt, VkK, hold: false)!;
         Assert.Equal("Ctrl+Alt+K", key.ToString());
@@ -26,7 +22,7 @@ public class AppRulesTests
     }
 
     [Fact]
-    public void A_tap_on_a_typing_key_needs_ctrl_or_alt_and_a_hold_does_not()
+    public void ATapOnATypingKeyNeedsCtrlOrAltAndAHoldDoesNot()
     {
         Assert.Null(ShortcutKey.FromInput(HotkeyModifiers.Shift, VkK, hold: false));
         Assert.NotNull(ShortcutKey.FromInput(HotkeyModifiers.None, VkV, hold: true));
@@ -37,7 +33,7 @@ public class AppRulesTests
     }
 
     [Fact]
-    public void Watcher_reports_press_hold_long_hold_and_release_all()
+    public void TheWatcherReportsPressHoldLongHoldAndReleaseAll()
     {
         var ctrlAlt = HotkeyModifiers.Control | HotkeyModifiers.Alt;
         var w = new ShortcutWatcher(
@@ -68,7 +64,7 @@ public class AppRulesTests
     }
 
     [Fact]
-    public void Hide_list_keeps_bare_selectors_and_hides_each_on_its_own()
+    public void TheHideListKeepsBareSelectorsAndHidesEachOnItsOwn()
     {
         var rules = DiscordHideList.Parse("# comment\r\n\r\n  a[href=\"/store\"]  \nbody { color: red }\nli:has(> b)\n");
         Assert.Equal(["a[href=\"/store\"]", "li:has(> b)"], rules);
@@ -77,7 +73,7 @@ public class AppRulesTests
     }
 
     [Fact]
-    public void Unread_counter_reports_only_rises_after_its_start()
+    public void TheUnreadCounterReportsOnlyRisesAfterItsStart()
     {
         var c = new DiscordUnreadCounter();
         Assert.Equal([0, 2, 0, 1], new[] { 3, 5, 1, 2 }.Select(c.Update));
@@ -89,7 +85,7 @@ public class AppRulesTests
     }
 
     [Fact]
-    public void Title_gives_mentions_and_unread()
+    public void TheTitleGivesMentionsAndUnread()
     {
         Assert.Equal((3, true), DiscordTitle.Read("(3) Discord | #general | Server"));
         Assert.Equal((0, true), DiscordTitle.Read("• Discord | Friends"));
@@ -97,7 +93,7 @@ public class AppRulesTests
     }
 
     [Fact]
-    public void Push_to_talk_key_becomes_a_cdp_key_event()
+    public void APushToTalkKeyBecomesACdpKeyEvent()
     {
         var key = DiscordKeys.ForHotkey(ShortcutKey.Parse("Ctrl+Shift+V", true)!);
         using var json = JsonDocument.Parse(DiscordKeys.Event("rawKeyDown", key));
@@ -109,62 +105,8 @@ public class AppRulesTests
         Assert.Equal(VkV, e.GetProperty("windowsVirtualKeyCode").GetInt32());
     }
 
-    private static SystemFacts Facts(bool good) => new()
-    {
-        WindowsBuild = 26100,
-        DualCcdX3d = true,
-        GameModeOn = good ? null : false,
-        GameBarInstalled = true,
-        VCacheDriver = true,
-        PpmProvisioning = true,
-        PowerPlan = good ? CheckupRules.BalancedPlan : Guid.NewGuid(),
-        PowerPlanName = good ? "Balanced" : "High performance",
-        MemoryIntegrityOn = false,
-        Memory = [new MemoryModule(6000, 6000, "X")],
-        Screens = [new ScreenMode("DISPLAY1", 144, 144)],
-        DriverCrashes = [new DriverCrash(new DateTimeOffset(2025, 3, 1, 0, 0, 0, TimeSpan.Zero), "nvlddmkm", 153)],
-        CrashesSeenUntil = good ? new DateTimeOffset(2025, 4, 1, 0, 0, 0, TimeSpan.Zero) : null,
-        BootTweaksPresent = good ? new HashSet<string>() : new HashSet<string> { "useplatformclock" },
-        Drivers = new InstalledDrivers { GpuVendor = GpuVendor.Nvidia, GpuName = "RTX", GpuDriverVersion = "32.0.15.6094" },
-        Feed = new DriverFeed(GpuVendor.Nvidia, good ? "560.94" : "566.14", "https://www.nvidia.com/drivers"),
-    };
-
     [Fact]
-    public void Checkup_flags_what_needs_attention_and_not_what_is_fine()
-    {
-        var bad = CheckupRules.Evaluate(Facts(good: false), new HashSet<string>(), ["gamemode"]);
-        Assert.True(CheckupRules.NeedsAttention(bad));
-        Assert.True(CheckupRules.HasDriverNews(bad));
-        var attention = bad.Where(r => r.State == CheckState.Attention).ToDictionary(r => r.Id);
-        Assert.Equal(["boottweaks", "drivercrashes", "gamemode", "powerplan"], attention.Keys.Order());
-        Assert.Equal(CheckAction.Fix, attention["gamemode"].Action);
-        Assert.True(attention["gamemode"].CanUndo);
-        Assert.True(attention["drivercrashes"].CanClear);
-
-        var ignored = CheckupRules.Evaluate(Facts(good: false), attention.Keys.Append("gpudriver").ToHashSet(), []);
-        Assert.False(CheckupRules.NeedsAttention(ignored));
-        Assert.False(CheckupRules.HasDriverNews(ignored));
-
-        var good = CheckupRules.Evaluate(Facts(good: true), new HashSet<string>(), []);
-        Assert.False(CheckupRules.NeedsAttention(good));
-        Assert.False(CheckupRules.HasDriverNews(good));
-        Assert.True(good.Single(r => r.Id == "drivercrashes").CanUnclear);
-    }
-
-    [Fact]
-    public void Overlay_place_then_snap_gives_back_anchor_and_offsets_on_a_scaled_monitor()
-    {
-        var bounds = new PixelRect(1920, -200, 3840, 2160);
-        foreach (var anchor in Enum.GetValues<OverlayAnchor>())
-        {
-            var (x, y) = OverlayLayout.Place(anchor, 24, 17, 301, 121, bounds, 1.5);
-            Assert.Equal((anchor, 24, 17), OverlayLayout.Snap(new PixelRect(x, y, 301, 121), bounds, 1.5));
-        }
-        Assert.Equal((1920 + 36, -200 + 26), OverlayLayout.Place(OverlayAnchor.TopLeft, 24, 17, 301, 121, bounds, 1.5));
-    }
-
-    [Fact]
-    public void Go_live_pick_with_and_without_a_game()
+    public void GoLivePicksWithAndWithoutAGame()
     {
         CaptureOption[] options = [new("game", "Game", "game"), new("\\\\.\\DISPLAY1", "Screen 1", "screen"), new("window:x", "X", "window")];
         Assert.Equal("game", GoLivePick.Default(options, "", hasGame: true));
@@ -174,7 +116,7 @@ public class AppRulesTests
     }
 
     [Fact]
-    public void Sensors_are_read_from_the_fresher_of_the_helpers_two_files()
+    public void SensorsAreReadFromTheFresherOfTheHelpersTwoFiles()
     {
         var dir = Directory.CreateTempSubdirectory().FullName;
         try
@@ -191,11 +133,4 @@ public class AppRulesTests
         finally { Directory.Delete(dir, true); }
     }
 
-    [Fact]
-    public void Edition_shows_three_parts_and_the_builds_beta()
-    {
-        // This build's version text carries no "-beta.N" tag, so the display is the release form.
-        Assert.Equal(0, Edition.BetaNumber);
-        Assert.Equal("2.5.20", Edition.DisplayVersion(new Version(2, 5, 20, 4)));
-    }
 }

@@ -65,4 +65,16 @@ public class OverlayTests
         Assert.Null(FramesJson.Parse("{\"pid\":1}"));
         Assert.Null(FramesJson.Parse("not json"));
     }
+
+    [Fact]
+    public void PlaceThenSnapGivesBackAnchorAndOffsetsOnAScaledMonitor()
+    {
+        var bounds = new PixelRect(1920, -200, 3840, 2160);
+        foreach (var anchor in Enum.GetValues<OverlayAnchor>())
+        {
+            var (x, y) = OverlayLayout.Place(anchor, 24, 17, 301, 121, bounds, 1.5);
+            Assert.Equal((anchor, 24, 17), OverlayLayout.Snap(new PixelRect(x, y, 301, 121), bounds, 1.5));
+        }
+        Assert.Equal((1920 + 36, -200 + 26), OverlayLayout.Place(OverlayAnchor.TopLeft, 24, 17, 301, 121, bounds, 1.5));
+    }
 }

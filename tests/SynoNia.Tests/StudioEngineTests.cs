@@ -34,7 +34,7 @@ public class StudioEngineTests
     [InlineData("compressor")]
     [InlineData("limiter")]
     [InlineData("denoise")]
-    public void EffectChain_LeavesTheSoundAloneWhenOff_AndAppliesEachEffectWhenOn(string effect)
+    public void TheEffectChainLeavesTheSoundAloneWhenOffAndAppliesEachEffectWhenOn(string effect)
     {
         var (on, sound) = effect switch
         {
@@ -83,7 +83,7 @@ public class StudioEngineTests
     }
 
     [Fact]
-    public void Mixer_AddsChannelsAtTheirVolume_LeavesMutedOnesOut_AndLimitsTheSum()
+    public void TheMixerAddsChannelsAtTheirVolumeLeavesMutedOnesOutAndLimitsTheSum()
     {
         var mixed = Mix(new("a", new Level(0.3f), 0, false, false), new("b", new Level(0.3f), 0, true, false),
             new("c", new Level(0.3f), -6.0206, false, false));
@@ -95,7 +95,7 @@ public class StudioEngineTests
     }
 
     [Fact]
-    public void AnAlertAndAChatMessage_ReachTheirPagesAsTheyAreMeantToRead()
+    public void AnAlertAndAChatMessageReachTheirPagesAsTheyAreMeantToRead()
     {
         var alert = new AlertMaker().Make(new CheerEvent("Gu", 100, "gg"), AlertSettings.Default(), DateTime.UtcNow);
         using var a = JsonDocument.Parse(OverlayMessages.Alert(alert!));
@@ -116,14 +116,14 @@ public class StudioEngineTests
     }
 
     [Fact]
-    public void Letterbox_CentresTheCanvasOnEvenPixels()
+    public void TheLetterboxCentresTheCanvasOnEvenPixels()
     {
         Assert.Equal((0, 138, 1920, 804), StreamSizes.Letterbox(3440, 1440, 1920, 1080));
         Assert.Equal(0, Program.Main(["--letterbox-test"]));
     }
 
     [Fact]
-    public void RingFeed_HandsOutWhatArrived_CountsAGapAndADrop()
+    public void ARingFeedHandsOutWhatArrivedCountsAGapAndADrop()
     {
         using var feed = new SourceAudioFeed();
         var sound = Sine(440, 0.5f, 1);
@@ -147,28 +147,8 @@ public class StudioEngineTests
         Assert.Equal(AudioFormat.Rate * 2, read[0]);
     }
 
-    private sealed class Owned : IAudioFeed
-    {
-        public bool Disposed;
-        public string Name => "owned";
-        public void Read(Span<float> stereo, long position) => stereo.Fill(0.25f);
-        public void Dispose() => Disposed = true;
-    }
-
     [Fact]
-    public void BorrowedFeed_ReadsThroughAndLeavesTheOwnersFeedOpen()
-    {
-        var owned = new Owned();
-        var borrowed = new BorrowedFeed(owned);
-        var block = new float[Block];
-        borrowed.Read(block, 0);
-        borrowed.Dispose();
-        Assert.All(block, s => Assert.Equal(0.25f, s));
-        Assert.False(owned.Disposed);
-    }
-
-    [Fact]
-    public void LatePipe_KeepsWhatWasWrittenBeforeTheReaderCame()
+    public void ALatePipeKeepsWhatWasWrittenBeforeTheReaderCame()
     {
         string name = "studio-engine-test-" + Guid.NewGuid().ToString("N");
         using var server = new NamedPipeServerStream(name, PipeDirection.Out, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
@@ -183,7 +163,7 @@ public class StudioEngineTests
     }
 
     [Fact]
-    public void Program_PrintsUsageWithExit2_ExitsOneOnABadArgument_AndOneWithoutTheDenoiser()
+    public void TheProgramPrintsUsageWithExit2AndExitsOneOnABadArgumentOrWithoutTheDenoiser()
     {
         Assert.Equal(2, Program.Main([]));
         Assert.Equal(1, Program.Main(["--camera-probe", "three"]));

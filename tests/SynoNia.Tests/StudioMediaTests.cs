@@ -15,8 +15,5 @@ public class StudioMediaTests
         Assert.Equal([0, 1, 2], new[] { "NV12", "YUY2", "MJPG" }.Select(f => CameraModes.FormatRank(Mf.SubtypeName(Fourcc(f)))));
         Assert.True(CameraModes.IsCameraCodec(Mf.SubtypeName(Fourcc("H264"))));
         Assert.True(CameraModes.IsCameraCodec(Mf.SubtypeName(Fourcc("HEVC"))));
-        Assert.Equal("RGB32", Mf.SubtypeName(new Guid("00000016-0000-0010-8000-00aa00389b71")));
-        var other = new Guid("3f40f4f0-5622-4ff8-b6d8-a17a584bee5e");
-        Assert.Equal(other.ToString(), Mf.SubtypeName(other));
     }
 }

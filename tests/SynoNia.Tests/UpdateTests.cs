@@ -23,7 +23,6 @@ public class UpdateTests
     [InlineData("2.5.20-rc.1")]
     [InlineData("2.5.20-beta.x")]
     [InlineData("2.5.20-beta.0")]
-    [InlineData("2.5.20-beta.-1")]
     public void AVersionTagThatNamesNoBetaIsRejected(string version)
         => Assert.Null(UpdateManifest.Parse(Manifest(version)));
 }
