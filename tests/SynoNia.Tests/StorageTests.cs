@@ -1,3 +1,4 @@
+using System.Text.Json.Nodes;
 using SynoNia.Core.Games;
 using SynoNia.Core.Storage;
 using SynoNia.Storage;
@@ -28,6 +29,23 @@ public sealed class StorageTests : IDisposable
         using var again = DataStore.OpenReadOnly(_dir);
         Assert.IsType<SettingsDb>(again);
         Assert.Equal("{\"a\":1}", again.Read("settings"));
+    }
+
+    [Fact]
+    public void ADamagedDatabaseIsPutAwayAndTheDailyCopyPutBack()
+    {
+        Json("settings", "{\"Theme\":\"Dark\"}");
+        DataStore.Open(_dir, _log.Add).Docs.Dispose();
+        var layout = new DataLayout(_dir);
+        File.WriteAllText(layout.Database, "not a database");
+
+        var opened = DataStore.Open(_dir, _log.Add);
+        using (opened.Docs)
+        {
+            Assert.Equal("{\"Theme\":\"Dark\"}", opened.Docs.Read("settings"));
+            Assert.Contains("put back the copy of", opened.Notice);
+        }
+        Assert.Single(Directory.GetFiles(layout.Backup, "SPKRHQ-damaged-*.db"));
     }
 
     [Fact]
@@ -83,6 +101,18 @@ public sealed class StorageTests : IDisposable
     }
 
     [Fact]
+    public void AMigrationCheckReportsAFolderItCouldNotMake()
+    {
+        var (from, to) = DataLayout.Moves.Folders[0];
+        Directory.CreateDirectory(Path.Combine(_dir, from));
+        File.WriteAllText(Path.Combine(_dir, from, "Cookies"), "c");
+        // A file where the new folder's parent goes.
+        File.WriteAllText(Path.Combine(_dir, Path.GetDirectoryName(to)!), "");
+
+        Assert.Contains(to + " was not made", MigrationCheck.Run(_dir, new Version(2, 0, 0), _log.Add));
+    }
+
+    [Fact]
     public void WithoutADatabaseTheGamesAreReadAndWrittenAsJsonFiles()
     {
         Json("settings", "{\"a\":1}");
@@ -104,5 +134,46 @@ public sealed class StorageTests : IDisposable
         store.Save(new GameStore.Document { SchemaVersion = 2 });
         Assert.Equal(2, store.Load().SchemaVersion);
         Assert.Null(store.LastLoadError);
+    }
+
+    [Fact]
+    public void ABetaGetsACopyOfTheSettingsWithoutTheTwitchSignInAndNotOverItsOwn()
+    {
+        using (var docs = DataStore.Open(_dir, _log.Add).Docs)
+        {
+            docs.Write("stream", "{\"TwitchLogin\":\"me\",\"TwitchEnc\":\"token\",\"Kbps\":6000}");
+            docs.Write("resume", "{}");
+        }
+        var stable = new DataLayout(_dir).Database;
+        var beta = Path.Combine(_dir, "Beta", "SPKRHQ.db");
+        BetaCopy.CopyDatabase(stable, beta);
+        using (var copy = SettingsDb.Open(beta))
+        {
+            var stream = JsonNode.Parse(copy.Read("stream")!)!;
+            Assert.Equal(("", "", 6000), ((string)stream["TwitchLogin"]!, (string)stream["TwitchEnc"]!, (int)stream["Kbps"]!));
+            Assert.Null(copy.Read("resume"));
+        }
+        Assert.Throws<IOException>(() => BetaCopy.CopyDatabase(stable, beta));
+    }
+
+    [Fact]
+    public void SettingsLeftInTheLegacyFolderMoveToTheNewOneAndAreFoundThere()
+    {
+        // LocalApplicationData is $XDG_DATA_HOME here (Linux).
+        var was = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dir);
+        try
+        {
+            var legacy = Path.Combine(_dir, "SPKRHQ Beta");
+            Directory.CreateDirectory(legacy);
+            File.WriteAllText(Path.Combine(legacy, "SPKRHQ.db"), "db");
+            Assert.Equal(legacy, DataFolders.Resolve());
+
+            Assert.True(DataFolderMove.Run(DataFolders.Legacy(_dir)!, DataFolders.New(_dir), _ => 0, null, TimeSpan.Zero, _log.Add));
+            Assert.Equal(DataFolders.New(_dir), DataFolders.Resolve());
+            Assert.Equal("db", File.ReadAllText(Path.Combine(DataFolders.Resolve(), "SPKRHQ.db")));
+            Assert.Null(DataFolders.Legacy(_dir));
+        }
+        finally { Environment.SetEnvironmentVariable("XDG_DATA_HOME", was); }
     }
 }
