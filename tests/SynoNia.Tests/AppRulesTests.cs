@@ -64,6 +64,15 @@ public class AppRulesTests
     }
 
     [Fact]
+    public void OldShortcutsCarryOverAndEachActionHasItsKind()
+    {
+        Assert.Equal([HotkeyKind.Hold, HotkeyKind.Hold, HotkeyKind.LongHold, HotkeyKind.Press],
+            new[] { "push-to-mute:2", HotkeyCatalog.DiscordPushToTalk, HotkeyCatalog.GoLive, HotkeyCatalog.TalkieMute }.Select(HotkeyCatalog.KindOf));
+        var map = HotkeyCatalog.FromOldSettings("Ctrl+M", "Shift+D", "V", new Dictionary<string, string> { ["mute"] = "ctrl + alt + m" });
+        Assert.Equal(["discord:mute=Ctrl+Alt+M", "discord:ptt=V", "talkie:mute=Ctrl+M"], map.Select(p => $"{p.Key}={p.Value}").Order());
+    }
+
+    [Fact]
     public void TheHideListKeepsBareSelectorsAndHidesEachOnItsOwn()
     {
         var rules = DiscordHideList.Parse("# comment\r\n\r\n  a[href=\"/store\"]  \nbody { color: red }\nli:has(> b)\n");

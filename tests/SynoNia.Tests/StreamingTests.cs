@@ -43,6 +43,22 @@ public class StreamingTests
         Assert.Contains(@"-f f32le -ar 48000 -ac 2 -thread_queue_size 4096 -i \\.\pipe\a", s);
     }
 
+    [Fact]
+    public void TheMuxerWritesTablesAndTheFrameIn188BytePacketsWithThePtsGiven()
+    {
+        var ts = new MemoryStream();
+        new TsMuxer(StreamCodec.H264).Write(ts, new byte[300], pts: 123456, dts: 123456, key: true);
+        var p = ts.ToArray().Chunk(TsMuxer.PacketSize).ToList();
+        Assert.Equal(4 * TsMuxer.PacketSize, ts.Length);
+        Assert.All(p, x => Assert.Equal(0x47, x[0]));
+        Assert.Equal([0x0000, 0x1000, 0x100, 0x100], p.Select(x => (x[1] & 0x1F) << 8 | x[2]));
+        Assert.Equal(0u, TsMuxer.Crc32(p[0].AsSpan(5, 16)));   // the PAT with its CRC
+        Assert.Equal(0x1B, p[1][17]);                          // the PMT names H.264
+        // The frame's PES starts after 8 adaptation bytes; its PTS is the one given.
+        var t = p[2].AsSpan(12 + 9);
+        Assert.Equal(123456L, (long)(t[0] >> 1 & 7) << 30 | (long)t[1] << 22 | (long)(t[2] >> 1) << 15 | (long)t[3] << 7 | (long)(t[4] >> 1));
+    }
+
     private const string Enhanced = """
         {"status":{"result":"warning","html_en_us":"<p>Your <b>upload</b> is tight.</p>"},
          "ingest_endpoints":[{"protocol":"RTMP","url_template":"rtmp://ingest.example/app/{stream_key}","authentication":"k1"},

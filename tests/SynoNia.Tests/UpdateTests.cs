@@ -19,6 +19,18 @@ public class UpdateTests
         Assert.Equal(UpdateAction.Install, UpdateDecision.Decide(new Version(2, 5, 20), UpdateManifest.Parse(Manifest("2.5.20")), false, true, currentBeta: 2).Action);
     }
 
+    [Fact]
+    public void AnUpdateWaitsForTheStreamOrCallAndIsSkippedWithAutomaticUpdatesOff()
+    {
+        var m = UpdateManifest.Parse(Manifest("2.5.20"));
+        var current = new Version(2, 5, 19);
+        Assert.Equal(new UpdateVerdict(UpdateAction.Defer, "2.5.20 is waiting for the stream to end"),
+            UpdateDecision.Decide(current, m, streamIsLive: true, autoUpdateEnabled: true, inVoiceRoom: true));
+        Assert.Equal(UpdateAction.Defer, UpdateDecision.Decide(current, m, false, true, inVoiceRoom: true).Action);
+        Assert.Equal(new UpdateVerdict(UpdateAction.Skip, "2.5.20 is available, automatic updates are off"),
+            UpdateDecision.Decide(current, m, streamIsLive: true, autoUpdateEnabled: false));
+    }
+
     [Theory]
     [InlineData("2.5.20-rc.1")]
     [InlineData("2.5.20-beta.x")]

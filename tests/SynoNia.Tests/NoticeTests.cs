@@ -1,0 +1,17 @@
+using SynoNia.Core.Notifications;
+
+namespace SynoNia.Tests;
+
+public class NoticeTests
+{
+    [Fact]
+    public void ANoticeIsACardInTheActiveWindowAndAPopupAndFlashBehindIt()
+    {
+        var notice = new Notice(NoticeSource.Talkie, NoticeKind.Mention, "Room", "hi");
+        Assert.Equal(NoticeWays.Card, Attention.Decide(notice, new(true, true, false), popupsOn: true));
+        Assert.Equal(NoticeWays.None, Attention.Decide(notice, new(true, true, true), true));
+        Assert.Equal(NoticeWays.Popup | NoticeWays.Flash, Attention.Decide(notice, new(true, false, false), true));
+        Assert.Equal(NoticeWays.Flash, Attention.Decide(notice, new(true, false, false, GameRunning: true), true, overGames: false));
+        Assert.Equal(NoticeWays.Flash, Attention.Decide(notice, new(true, false, false), true, quiet: true));
+    }
+}
