@@ -341,8 +341,8 @@ public partial class StreamViewModel : ObservableObject, IDisposable
 
     [ObservableProperty] private EncoderOption _selectedEncoder = null!;
     [ObservableProperty] private bool _isCpuMode;
-    [ObservableProperty] private string _selectedPreset = "";
-    [ObservableProperty] private string _coreSummary = "";
+    [ObservableProperty] private string _selectedPreset;
+    [ObservableProperty] private string _coreSummary;
     [ObservableProperty] private bool _audio;
     [ObservableProperty] private bool _cursor;
     [ObservableProperty] private bool _keepVoiceOut;
@@ -357,56 +357,56 @@ public partial class StreamViewModel : ObservableObject, IDisposable
 
     [ObservableProperty, NotifyPropertyChangedFor(nameof(ReadyToGoLive), nameof(NeedsSetUp))]
     private bool _twitchConnected;
-    [ObservableProperty] private string _twitchName = "";
-    [ObservableProperty] private string _twitchCode = "";
+    [ObservableProperty] private string _twitchName;
+    [ObservableProperty] private string _twitchCode;
     [ObservableProperty] private bool _isConnectingTwitch;
-    [ObservableProperty] private string _platformError = "";
-    [ObservableProperty] private string _twitchEnhancedCheck = "";
+    [ObservableProperty] private string _platformError;
+    [ObservableProperty] private string _twitchEnhancedCheck;
     [ObservableProperty] private bool _isCheckingEnhanced;
 
     [ObservableProperty, NotifyPropertyChangedFor(nameof(ReadyToGoLive), nameof(NeedsSetUp))]
     private bool _hasYouTubeKey;
-    [ObservableProperty] private string _youTubeKeyInput = "";
+    [ObservableProperty] private string _youTubeKeyInput;
 
     [ObservableProperty, NotifyPropertyChangedFor(nameof(ReadyToGoLive), nameof(NeedsSetUp), nameof(ShowCustomForm), nameof(ShowCustomSaved))]
     private bool _hasCustomServer;
     [ObservableProperty, NotifyPropertyChangedFor(nameof(ShowCustomForm), nameof(ShowCustomSaved))]
     private bool _customFormOpen;
-    [ObservableProperty] private string _customServerName = "";
-    [ObservableProperty] private string _customUrlInput = "";
-    [ObservableProperty] private string _customNameInput = "";
-    [ObservableProperty] private string _customKeyInput = "";
-    [ObservableProperty] private string _talkieTarget = "";
+    [ObservableProperty] private string _customServerName;
+    [ObservableProperty] private string _customUrlInput;
+    [ObservableProperty] private string _customNameInput;
+    [ObservableProperty] private string _customKeyInput;
+    [ObservableProperty] private string _talkieTarget;
     [ObservableProperty] private int _audienceIndex;
 
     [ObservableProperty] private bool _isLive;
     [ObservableProperty] private bool _canEdit;
-    [ObservableProperty] private string _goLiveLabel = "";
-    [ObservableProperty] private string _statusText = "";
-    [ObservableProperty] private string _errorText = "";
-    [ObservableProperty] private string _bitrateText = "";
-    [ObservableProperty] private string _fpsText = "";
-    [ObservableProperty] private string _dropText = "";
-    [ObservableProperty] private string _uptimeText = "";
-    [ObservableProperty] private string _encoderLoadText = "";
-    [ObservableProperty] private string _liveSummary = "";
+    [ObservableProperty] private string _goLiveLabel;
+    [ObservableProperty] private string _statusText;
+    [ObservableProperty] private string _errorText;
+    [ObservableProperty] private string _bitrateText;
+    [ObservableProperty] private string _fpsText;
+    [ObservableProperty] private string _dropText;
+    [ObservableProperty] private string _uptimeText;
+    [ObservableProperty] private string _encoderLoadText;
+    [ObservableProperty] private string _liveSummary;
     [ObservableProperty] private bool _showTwitchPlayer;
     internal bool PretendTwitchLive;
     [ObservableProperty] private bool _liveIsTest;
 
-    [ObservableProperty] private string _healthLevel = "";
-    [ObservableProperty] private string _healthHeadline = "";
-    [ObservableProperty] private string _healthDetail = "";
-    [ObservableProperty] private string _healthNumbers = "";
-    [ObservableProperty] private string _lastReport = "";
+    [ObservableProperty] private string _healthLevel;
+    [ObservableProperty] private string _healthHeadline;
+    [ObservableProperty] private string _healthDetail;
+    [ObservableProperty] private string _healthNumbers;
+    [ObservableProperty] private string _lastReport;
 
-    [ObservableProperty] private string _ffmpegText = "";
+    [ObservableProperty] private string _ffmpegText;
     [ObservableProperty] private bool _ffmpegMissing;
     [ObservableProperty] private bool _isDownloading;
     [ObservableProperty] private double _downloadProgress;
 
     [ObservableProperty] private bool _isPrivateCoStream;
-    [ObservableProperty] private string _coStreamWaitText = "";
+    [ObservableProperty] private string _coStreamWaitText;
     private CancellationTokenSource _coStreamWait;
     [ObservableProperty] private bool _hasCoStreamRequests;
     private IReadOnlyList<CoStreamRequest> _pretendRequests;
