@@ -381,7 +381,7 @@ public partial class StreamViewModel : ObservableObject, IDisposable
             // A token source only when joining a channel, so CancelCoStream can stop waiting for
             // the owner's answer. Otherwise the default token is used.
             _coStreamWait = channel is null ? null : new CancellationTokenSource();
-            await _svc.GoLiveAsync(settings, source, Title, Game, channel!, false, _coStreamWait?.Token ?? default);
+            await _svc.GoLiveAsync(settings, source, Title, Game, channel!, _svc.Profile.Private, _coStreamWait?.Token ?? default);
         }
         catch (OperationCanceledException) when (_coStreamWait?.IsCancellationRequested == true)
         {
