@@ -117,6 +117,8 @@ public partial class StreamViewModel : ObservableObject, IDisposable
         }
 
         SelectedDestination = choice;
+        // A co-stream goes into their channel on the site, whatever destination was saved.
+        GoLiveTo = Destination.Site;
         // An empty owner name falls back to the slug.
         var who = choice.Channel.Owner.Length > 0 ? choice.Channel.Owner : choice.Channel.Slug;
         LinkHint = $"Ready to co-stream with {who}: check the settings below and press Go live. {who} is asked first and has to say yes.";
