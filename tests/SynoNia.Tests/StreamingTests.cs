@@ -43,6 +43,15 @@ public class StreamingTests
         Assert.Contains(@"-f f32le -ar 48000 -ac 2 -thread_queue_size 4096 -i \\.\pipe\a", s);
     }
 
+    [Fact]
+    public void WithoutAVoicePlanTheSoundKeepsTheAppOutOnlyWhenAsked()
+    {
+        Assert.Equal([new SoundPart(SoundSource.PcWithoutApp)], new StreamSettings { KeepAppSoundOut = true }.Sound);
+        Assert.Equal([new SoundPart(SoundSource.WholePc)], new StreamSettings { KeepAppSoundOut = false }.Sound);
+        IReadOnlyList<SoundPart> plan = [new SoundPart(SoundSource.OnlyProcess, 42)];
+        Assert.Same(plan, new StreamSettings { KeepAppSoundOut = false, Sound = plan }.Sound);
+    }
+
     private const string Enhanced = """
         {"status":{"result":"warning","html_en_us":"<p>Your <b>upload</b> is tight.</p>"},
          "ingest_endpoints":[{"protocol":"RTMP","url_template":"rtmp://ingest.example/app/{stream_key}","authentication":"k1"},

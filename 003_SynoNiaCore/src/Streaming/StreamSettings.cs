@@ -17,7 +17,10 @@ public sealed record StreamSettings
     /// go under the average.</summary>
     public RateControl RateControl { get; init; } = RateControl.Cbr;
     public bool KeepAppSoundOut { get; init; } = true;
-    public IReadOnlyList<SoundPart> Sound { get; init; } = SoundParts.ForIntent(true, false);
+    /// <summary>The voice plan's parts when one is set; otherwise the PC's sound, with this app's
+    /// own left out as <see cref="KeepAppSoundOut"/> says.</summary>
+    public IReadOnlyList<SoundPart> Sound { get => _sound ?? SoundParts.ForIntent(true, !KeepAppSoundOut); init => _sound = value; }
+    private readonly IReadOnlyList<SoundPart>? _sound;
     public StreamEncoder Encoder { get; init; } = StreamEncoder.X264;
     public StreamCodec Codec { get; init; } = StreamCodec.H264;
     public int OutputIndex { get; init; }
