@@ -59,6 +59,15 @@ public class StreamingTests
         Assert.Equal(123456L, (long)(t[0] >> 1 & 7) << 30 | (long)t[1] << 22 | (long)(t[2] >> 1) << 15 | (long)t[3] << 7 | (long)(t[4] >> 1));
     }
 
+    [Fact]
+    public void WithoutAVoicePlanTheSoundKeepsTheAppOutOnlyWhenAsked()
+    {
+        Assert.Equal([new SoundPart(SoundSource.PcWithoutApp)], new StreamSettings { KeepAppSoundOut = true }.Sound);
+        Assert.Equal([new SoundPart(SoundSource.WholePc)], new StreamSettings { KeepAppSoundOut = false }.Sound);
+        IReadOnlyList<SoundPart> plan = [new SoundPart(SoundSource.OnlyProcess, 42)];
+        Assert.Same(plan, new StreamSettings { KeepAppSoundOut = false, Sound = plan }.Sound);
+    }
+
     private const string Enhanced = """
         {"status":{"result":"warning","html_en_us":"<p>Your <b>upload</b> is tight.</p>"},
          "ingest_endpoints":[{"protocol":"RTMP","url_template":"rtmp://ingest.example/app/{stream_key}","authentication":"k1"},

@@ -117,6 +117,8 @@ public partial class StreamViewModel : ObservableObject, IDisposable
         }
 
         SelectedDestination = choice;
+        // A co-stream goes into their channel on the site, whatever destination was saved.
+        GoLiveTo = Destination.Site;
         // An empty owner name falls back to the slug.
         var who = choice.Channel.Owner.Length > 0 ? choice.Channel.Owner : choice.Channel.Slug;
         LinkHint = $"Ready to co-stream with {who}: check the settings below and press Go live. {who} is asked first and has to say yes.";
@@ -381,7 +383,7 @@ public partial class StreamViewModel : ObservableObject, IDisposable
             // A token source only when joining a channel, so CancelCoStream can stop waiting for
             // the owner's answer. Otherwise the default token is used.
             _coStreamWait = channel is null ? null : new CancellationTokenSource();
-            await _svc.GoLiveAsync(settings, source, Title, Game, channel!, false, _coStreamWait?.Token ?? default);
+            await _svc.GoLiveAsync(settings, source, Title, Game, channel!, _svc.Profile.Private, _coStreamWait?.Token ?? default);
         }
         catch (OperationCanceledException) when (_coStreamWait?.IsCancellationRequested == true)
         {
