@@ -26,6 +26,11 @@ namespace SynoNia.ViewModels {
     /// </summary>
     bool _filling = true;
     public ObservableCollection<FilterSetting> Settings { get; } = new();
+    // The settings by kind, for the card to show each with its own control.
+    public IEnumerable<FilterChoiceSetting> Choices => Settings.OfType<FilterChoiceSetting>();
+    public IEnumerable<FilterColorSetting> Colors => Settings.OfType<FilterColorSetting>();
+    public IEnumerable<FilterFileSetting> Files => Settings.OfType<FilterFileSetting>();
+    public IEnumerable<FilterSliderSetting> Sliders => Settings.OfType<FilterSliderSetting>();
     [ObservableProperty] string note = "";
 
     public FilterRow(LayerFilter model, Action changed, bool expanded = false) {

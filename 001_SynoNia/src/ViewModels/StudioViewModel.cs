@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using System.ComponentModel;
 using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
@@ -23,6 +24,8 @@ public partial class StudioViewModel : ObservableObject, IDisposable
         Live = new StreamViewModel(s);
         foreach (var t in StudioBackgrounds.Themes) BackgroundChoices.Add(new BackgroundChoice(t.Key, t.Title, t.Blurb));
         Refresh();
+        Studio.CameraControlsChanged += OnCameraReport;
+        Studio.CameraFormatLearned += OnCameraReport;
         Studio.Changed += OnStudioChanged;
         Studio.SceneSwitched += OnStudioChanged;
         Studio.Stats += OnStats;
@@ -63,7 +66,7 @@ public partial class StudioViewModel : ObservableObject, IDisposable
 
     private Scene? Program(StudioCollection c) => c.ProgramScene;
 
-    private void OnStudioChanged() => Application.Current?.Dispatcher.BeginInvoke(Refresh);
+    private void OnStudioChanged() { if (!_editing) Application.Current?.Dispatcher.BeginInvoke(Refresh); }
 
     private void OnStats(StatsMessage st) => Application.Current?.Dispatcher.BeginInvoke(() =>
         StatsText = $"Studio {st.Fps:F0} fps · draw {st.RenderMs:F1} ms · {st.Repeated} repeated");
@@ -105,6 +108,8 @@ public partial class StudioViewModel : ObservableObject, IDisposable
                 SourceName = a.SourceId is { } id ? c.Source(id)?.Name ?? "" : "",
                 VolumeDb = a.VolumeDb, Muted = a.Muted, GameOnly = a.GameOnly, HasEffects = a.Effects is not null,
             });
+        foreach (var l in Layers) l.PropertyChanged += OnLayerEdited;
+        foreach (var a in Audio) a.PropertyChanged += OnAudioEdited;
     }
 
     /// <summary>The add menu's key for a source.</summary>
@@ -200,7 +205,7 @@ public partial class StudioViewModel : ObservableObject, IDisposable
     private void NewFolder()
     {
         string id = "";
-        Studio.Update(c => { if (Program(c) is { } scene) id = LayerTree.AddFolder(scene, "Folder").Id; });
+        Edit(c => { if (Program(c) is { } scene) id = LayerTree.AddFolder(scene, "Folder").Id; });
         Refresh();
         if (Layers.FirstOrDefault(r => r.ItemId == id) is { } row) row.IsRenaming = true;
     }
@@ -224,6 +229,180 @@ public partial class StudioViewModel : ObservableObject, IDisposable
     [RelayCommand]
     private void OpenEffects(AudioRow? row) => EffectsFor = row;
 
+    // ---- Edits on the page reaching the studio: rows, effects, filters, a layer's settings, the camera card ----
+
+    /// <summary>Set while this page hands one of its own edits to the studio: the rows already show it, so they are
+    /// not rebuilt under the slider being dragged or the name being typed.</summary>
+    private bool _editing;
+
+    private void Edit(Action<StudioCollection> change)
+    {
+        _editing = true;
+        try { Studio.Update(change); }
+        finally { _editing = false; }
+    }
+
+    private static SceneItem? ItemOf(StudioCollection c, string itemId) =>
+        c.ProgramScene?.Items.FirstOrDefault(i => i.Id == itemId);
+
+    private static LayerFolder? FolderOf(StudioCollection c, string folderId) =>
+        c.ProgramScene?.Folders.FirstOrDefault(f => f.Id == folderId);
+
+    /// <summary>Visible, Locked, a new name or a folder folded: into the scene going out.</summary>
+    private void OnLayerEdited(object? sender, PropertyChangedEventArgs e)
+    {
+        if (sender is not LayerRow row) return;
+        switch (e.PropertyName)
+        {
+            case nameof(LayerRow.Visible) or nameof(LayerRow.Locked):
+                Edit(c => { if (ItemOf(c, row.ItemId) is { } item) { item.Visible = row.Visible; item.Locked = row.Locked; } });
+                break;
+            case nameof(LayerRow.Name):
+                Edit(c =>
+                {
+                    if (FolderOf(c, row.ItemId) is { } folder) folder.Name = row.Name;
+                    else if (c.Source(row.SourceId) is { } src) { src.Name = row.Name; src.NamedByUser = true; }
+                });
+                break;
+            case nameof(LayerRow.Collapsed):
+                // Studio.Update, not Edit: the list is read again, with the folder's layers hidden or shown.
+                Studio.Update(c => { if (FolderOf(c, row.ItemId) is { } folder) folder.Collapsed = row.Collapsed; });
+                break;
+        }
+    }
+
+    /// <summary>Mute, volume and game only: into the channel.</summary>
+    private void OnAudioEdited(object? sender, PropertyChangedEventArgs e)
+    {
+        if (sender is not AudioRow row || e.PropertyName is not (nameof(AudioRow.Muted) or nameof(AudioRow.VolumeDb) or nameof(AudioRow.GameOnly))) return;
+        Edit(c =>
+        {
+            if (c.Audio.FirstOrDefault(a => a.Id == row.Id) is not { } a) return;
+            a.Muted = row.Muted; a.VolumeDb = row.VolumeDb; a.GameOnly = row.GameOnly;
+        });
+    }
+
+    /// <summary>The effects card: the channel's effects, as edited until Save.</summary>
+    [ObservableProperty] private AudioEffects? _effects;
+
+    partial void OnEffectsForChanged(AudioRow? value) => Effects = value is null ? null
+        : Studio.Collection.Audio.FirstOrDefault(a => a.Id == value.Id)?.Effects?.Normalized(value.Kind) ?? AudioEffects.Default(value.Kind);
+
+    [RelayCommand]
+    private void SaveEffects()
+    {
+        if (EffectsFor is not { } row || Effects is not { } fx) return;
+        Edit(c => { if (c.Audio.FirstOrDefault(a => a.Id == row.Id) is { } a) a.Effects = fx.Normalized(row.Kind); });
+        row.HasEffects = true;
+    }
+
+    /// <summary>The filter kinds the layer card offers: the catalogue's.</summary>
+    public IReadOnlyList<FilterInfo> FilterKinds => FilterCatalog.All;
+
+    /// <summary>The kind the layer card's Add filter puts on.</summary>
+    [ObservableProperty] private FilterInfo? _filterToAdd = FilterCatalog.All[0];
+
+    [RelayCommand]
+    private void AddFilter()
+    {
+        if (FilterToAdd is { } info) LayerEditor?.AddFilter(info.Kind);
+    }
+
+    [RelayCommand]
+    private void CopyFilters() => LayerEditor?.Copy();
+
+    [RelayCommand]
+    private void PasteFilters() => LayerEditor?.Paste();
+
+    /// <summary>What the engine's Text and Web page sources read, with the engine's own defaults.</summary>
+    private static readonly Dictionary<SourceKind, (string Key, string Label, string Default)[]> SourceFields = new()
+    {
+        [SourceKind.Text] =
+        [
+            ("text", "Text", "Text"), ("font", "Font", "Segoe UI Semibold"), ("size", "Size (px)", "64"), ("color", "Colour", "#FFFFFF"),
+            ("box", "Box colour", ""), ("align", "Align (left, center, right)", "center"),
+            ("boxWidth", "Box width (0 fits the text)", "0"), ("boxHeight", "Box height (0 fits the text)", "0"),
+        ],
+        [SourceKind.Browser] =
+        [
+            ("url", "Address", ""), ("file", "Or a file", ""), ("width", "Width", "1920"), ("height", "Height", "1080"), ("css", "Own CSS", ""),
+        ],
+    };
+
+    /// <summary>The settings of the opened layer's source, for a Text or Web page layer.</summary>
+    public ObservableCollection<SourceSetting> LayerSettings { get; } = [];
+
+    partial void OnLayerEditorChanged(LayerEditor? value)
+    {
+        LayerSettings.Clear();
+        if (value is null || Studio.Collection.Source(value.Row.SourceId) is not { } src || src.Get("builtIn").Length > 0
+            || !SourceFields.TryGetValue(src.Kind, out var fields)) return;
+        foreach (var (key, label, fallback) in fields)
+            LayerSettings.Add(new SourceSetting(key, label, src.Get(key, fallback),
+                (k, v) => Edit(c => { if (c.Source(src.Id) is { } s) s.Settings[k] = v; })));
+    }
+
+    /// <summary>The camera card's modes: the camera's, less the formats it was found to refuse.</summary>
+    public ObservableCollection<CameraMode> WebcamModes { get; } = [];
+    /// <summary>One row per control the engine reports for the card's camera.</summary>
+    public ObservableCollection<CameraControlRow> CameraControls { get; } = [];
+    /// <summary>The mode the card's camera runs at; a pick is saved on its source.</summary>
+    [ObservableProperty] private CameraMode? _webcamMode;
+
+    private StudioSource? WebcamSource(StudioCollection c) => WebcamCard is { } cam
+        ? c.Sources.LastOrDefault(s => s.Kind == SourceKind.Webcam && s.Get("camera") == cam.Id) : null;
+
+    private static bool RunsAt(StudioSource s, CameraMode m) =>
+        s.GetInt("width", 0) == m.Width && s.GetInt("height", 0) == m.Height && s.GetInt("fps", 0) == m.Fps && s.Get("format") == m.Format;
+
+    partial void OnWebcamCardChanged(CameraInfo? value) => FillWebcamCard();
+
+    private void FillWebcamCard()
+    {
+        WebcamModes.Clear();
+        CameraControls.Clear();
+        if (WebcamCard is not { } cam) return;
+        var src = WebcamSource(Studio.Collection);
+        var bad = CameraModes.ParseFormats(src?.Get("badFormats") ?? "");
+        foreach (var m in cam.Modes.Where(m => !bad.Contains(m.Format.ToUpperInvariant()))) WebcamModes.Add(m);
+        if (src is null) return;
+        WebcamMode = WebcamModes.FirstOrDefault(m => RunsAt(src, m));
+        var id = src.Id;
+        foreach (var info in Studio.CameraControlsOf(id) ?? [])
+            CameraControls.Add(new CameraControlRow(info, src.Settings.GetValueOrDefault("ctl." + info.Id), (control, v) => Edit(c =>
+            {
+                // "default" leaves the saved value out, which the engine takes as the control's default.
+                if (c.Source(id) is not { } s) return;
+                if (v == "default") s.Settings.Remove("ctl." + control);
+                else s.Settings["ctl." + control] = v;
+            })));
+    }
+
+    partial void OnWebcamModeChanged(CameraMode? value)
+    {
+        if (value is null || WebcamSource(Studio.Collection) is not { } src || RunsAt(src, value)) return;
+        Edit(c =>
+        {
+            if (c.Source(src.Id) is not { } s) return;
+            s.Settings["width"] = value.Width.ToString(System.Globalization.CultureInfo.InvariantCulture);
+            s.Settings["height"] = value.Height.ToString(System.Globalization.CultureInfo.InvariantCulture);
+            s.Settings["fps"] = value.Fps.ToString(System.Globalization.CultureInfo.InvariantCulture);
+            s.Settings["format"] = value.Format;
+        });
+    }
+
+    /// <summary>The engine reported the card camera's controls, or a format it refuses: the card is filled again.</summary>
+    private void OnCameraReport(string sourceId) => Application.Current?.Dispatcher.BeginInvoke(() =>
+    {
+        if (WebcamSource(Studio.Collection)?.Id == sourceId) FillWebcamCard();
+    });
+
+    [RelayCommand]
+    private void ResetCameraControl(CameraControlRow? row) => row?.Reset();
+
+    [RelayCommand]
+    private void CloseWebcamCard() => WebcamCard = null;
+
     [RelayCommand]
     private void TogglePipSwap() => PipSwapped = !PipSwapped;
 
@@ -232,6 +411,8 @@ public partial class StudioViewModel : ObservableObject, IDisposable
 
     public void Dispose()
     {
+        Studio.CameraControlsChanged -= OnCameraReport;
+        Studio.CameraFormatLearned -= OnCameraReport;
         Studio.Changed -= OnStudioChanged;
         Studio.SceneSwitched -= OnStudioChanged;
         Studio.Stats -= OnStats;
@@ -260,6 +441,16 @@ public sealed class LayerEditor
     public void AddFilter(FilterKind kind)
     {
         Filters.Add(new FilterRow(LayerFilter.New(kind), Save, expanded: true));
+        Save();
+    }
+
+    /// <summary>Copies the chain for <see cref="FilterClipboard"/>.</summary>
+    public void Copy() => FilterClipboard.Filters = Filters.Select(f => f.Model.Copy()).ToList();
+
+    /// <summary>Puts the copied filters at the end of the chain, each with an id of its own.</summary>
+    public void Paste()
+    {
+        foreach (var f in FilterClipboard.Paste()) Filters.Add(new FilterRow(f, Save));
         Save();
     }
 
