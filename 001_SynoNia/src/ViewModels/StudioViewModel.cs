@@ -293,7 +293,6 @@ public partial class StudioViewModel : ObservableObject, IDisposable
     {
         if (EffectsFor is not { } row || Effects is not { } fx) return;
         Edit(c => { if (c.Audio.FirstOrDefault(a => a.Id == row.Id) is { } a) a.Effects = fx.Normalized(row.Kind); });
-        row.HasEffects = true;
     }
 
     /// <summary>The filter kinds the layer card offers: the catalogue's.</summary>
@@ -450,6 +449,7 @@ public sealed class LayerEditor
     /// <summary>Puts the copied filters at the end of the chain, each with an id of its own.</summary>
     public void Paste()
     {
+        if (!FilterClipboard.HasFilters) return;
         foreach (var f in FilterClipboard.Paste()) Filters.Add(new FilterRow(f, Save));
         Save();
     }
