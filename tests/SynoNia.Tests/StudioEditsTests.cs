@@ -9,7 +9,7 @@ public class StudioEditsTests
 
     /// <summary>A layer dropped into a folder joins it as its top layer; a folder dropped below a layer moves as one run.</summary>
     [Fact]
-    public void DroppedLayersAndFolders_LandWhereTheRowSays()
+    public void DroppedLayersAndFoldersLandWhereTheRowSays()
     {
         var scene = new Scene { Items = [Item("a"), Item("b"), Item("c")] };
         var folder = LayerTree.AddFolder(scene, "Folder");
@@ -23,7 +23,7 @@ public class StudioEditsTests
 
     /// <summary>A folded folder keeps its row and hides its layers.</summary>
     [Fact]
-    public void AFoldedFolder_HidesItsLayers()
+    public void AFoldedFolderHidesItsLayers()
     {
         var scene = new Scene { Items = [Item("a"), Item("b")] };
         var folder = LayerTree.AddFolder(scene, "Folder");
@@ -35,7 +35,7 @@ public class StudioEditsTests
     /// <summary>Every kind the layer card offers carries its own settings at the catalogue's defaults; a pasted
     /// copy is edited apart from what was copied, and saving clamps a slider to its ends.</summary>
     [Fact]
-    public void EveryFilterKind_IsOfferedWithTheSettingsItCarries()
+    public void EveryFilterKindIsOfferedWithTheSettingsItCarries()
     {
         Assert.Equal(Enum.GetValues<FilterKind>(), FilterCatalog.All.Select(f => f.Kind).Order());
         var lut = LayerFilter.New(FilterKind.Lut);
@@ -51,7 +51,7 @@ public class StudioEditsTests
 
     /// <summary>What the effects card and the volume slider save is kept inside the engine's ranges.</summary>
     [Fact]
-    public void SavedEffectsAndVolume_StayInsideTheirRanges()
+    public void SavedEffectsAndVolumeStayInsideTheirRanges()
     {
         var fx = new AudioEffects { GateDb = -90, CompRatio = 50, BassDb = double.NaN }.Normalized(AudioKind.Mic);
         Assert.Equal((-60.0, 20.0, 0.0), (fx.GateDb, fx.CompRatio, fx.BassDb));
@@ -63,7 +63,7 @@ public class StudioEditsTests
 
     /// <summary>A format the camera refused is kept on its source once, whatever its case, as the card reads it back.</summary>
     [Fact]
-    public void RefusedCameraFormats_AreKeptOnce()
+    public void RefusedCameraFormatsAreKeptOnce()
     {
         var kept = CameraModes.JoinFormats([.. CameraModes.ParseFormats("nv12, MJPG"), "mjpg"]);
         Assert.Equal("MJPG,NV12", kept);
