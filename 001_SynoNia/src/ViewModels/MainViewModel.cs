@@ -82,6 +82,7 @@ public partial class MainViewModel : ObservableObject
         {
             UpdateStatus();
             GoLiveOverlay?.RefreshTalkieTarget();
+            (CurrentPage as StudioViewModel)?.Live.RefreshTalkieTarget();
             RefreshTalkieColumn();
         }));
         s.Talkie.UnreadChanged += () => Application.Current?.Dispatcher.BeginInvoke(new Action(() =>

@@ -24,6 +24,7 @@ public partial class StudioViewModel : ObservableObject, IDisposable
     {
         _s = s;
         Live = new StreamViewModel(s);
+        Live.RefreshTalkieTarget();
         foreach (var t in StudioBackgrounds.Themes) BackgroundChoices.Add(new BackgroundChoice(t.Key, t.Title, t.Blurb));
         Refresh();
         Studio.PreviewReady += OnPreviewReady;
@@ -33,6 +34,7 @@ public partial class StudioViewModel : ObservableObject, IDisposable
         Studio.RunningChanged += OnRunningChanged;
         _previewTimer.Tick += (_, _) => _preview?.Next();
         StudioStatus = Studio.Stopped ?? "";
+        CanRestart = Studio.Stopped is not null;
         if (Studio.Preview is { } ready) OpenPreview(ready);
         Studio.CameraControlsChanged += OnCameraReport;
         Studio.CameraFormatLearned += OnCameraReport;
@@ -233,9 +235,24 @@ public partial class StudioViewModel : ObservableObject, IDisposable
         Refresh();
     }
 
+    /// <summary>Dissolves a folder: its layers stay where they are.</summary>
     [RelayCommand]
-    private void OpenLayerCard(LayerRow? row) =>
+    private void RemoveFolder(LayerRow? row)
+    {
+        if (row is not { IsFolder: true }) return;
+        Studio.Update(c => { if (Program(c) is { } scene) LayerTree.RemoveFolder(scene, row.ItemId); });
+        Refresh();
+    }
+
+    /// <summary>Opens a layer's card; a webcam layer's camera card opens with it.</summary>
+    [RelayCommand(AllowConcurrentExecutions = true)]
+    private async Task OpenLayerCard(LayerRow? row)
+    {
         LayerEditor = row is null || row.IsFolder ? null : new LayerEditor(Studio, row);
+        if (row is null || Studio.Collection.Source(row.SourceId) is not { Kind: SourceKind.Webcam } src) return;
+        var cameras = await Studio.ListCamerasAsync(TimeSpan.FromSeconds(5));
+        if (cameras.FirstOrDefault(cam => cam.Id == src.Get("camera")) is { } camera) WebcamCard = camera;
+    }
 
     [RelayCommand]
     private void OpenEffects(AudioRow? row) => EffectsFor = row;
@@ -423,6 +440,12 @@ public partial class StudioViewModel : ObservableObject, IDisposable
     [ObservableProperty] private ImageSource? _previewImage;
     /// <summary>The engine's last error, or why it is not running.</summary>
     [ObservableProperty] private string _studioStatus = "";
+    /// <summary>The studio stopped and stays stopped until restarted.</summary>
+    [ObservableProperty] private bool _canRestart;
+
+    /// <summary>On the thread pool, as the engine can take up to 15 seconds to connect.</summary>
+    [RelayCommand]
+    private void RestartStudio() => Task.Run(Studio.Restart);
     private StudioPreview? _preview;
     private readonly DispatcherTimer _previewTimer = new() { Interval = TimeSpan.FromMilliseconds(15) };
 
@@ -464,6 +487,7 @@ public partial class StudioViewModel : ObservableObject, IDisposable
     private void OnRunningChanged() => Application.Current?.Dispatcher.BeginInvoke(() =>
     {
         StudioStatus = Studio.Running ? "" : Studio.Stopped ?? "The studio stopped.";
+        CanRestart = Studio.Stopped is not null;
         if (!Studio.Running) OpenPreview(null);
     });
 

@@ -78,8 +78,9 @@ public partial class StudioPage : UserControl
             e.Effects = DragDropEffects.None;
             return;
         }
+        // What the drop will do: a layer goes into a folder it is dropped on; a folder goes above or below a row.
         var y = e.GetPosition(element).Y / Math.Max(1, element.ActualHeight);
-        target.DropHint = target.IsFolder && y is > 0.25 and < 0.75 ? "into" : y < 0.5 ? "above" : "below";
+        target.DropHint = !dragged.IsFolder && target.IsFolder ? "into" : y < 0.5 ? "above" : "below";
         e.Effects = DragDropEffects.Move;
     }
 
