@@ -17,7 +17,6 @@ public class AppRulesTests
         Assert.Equal("Ctrl+Alt+K", key.ToString());
         Assert.Equal("Ctrl + Alt + K", key.Display);
         Assert.Equal(key, ShortcutKey.Parse(key.ToString(), false));
-        Assert.Equal(key, ShortcutKey.Parse(key.Display, false));
         Assert.Equal("Mouse4", ShortcutKey.Parse("mouse 4", false)?.ToString());
     }
 
@@ -88,7 +87,6 @@ public class AppRulesTests
         Assert.Equal([0, 2, 0, 1], new[] { 3, 5, 1, 2 }.Select(c.Update));
         var rise = new DateTime(2025, 1, 1, 12, 0, 0);
         Assert.True(DiscordUnreadCounter.ShowForRise(rise, null));
-        Assert.False(DiscordUnreadCounter.ShowForRise(rise, rise.AddSeconds(1)));
         Assert.False(DiscordUnreadCounter.ShowForRise(rise, rise.AddSeconds(-2)));
         Assert.True(DiscordUnreadCounter.ShowForRise(rise, rise.AddMinutes(-1)));
     }

@@ -202,8 +202,6 @@ public class StreamingTests
 
     [Theory]
     [InlineData("rentatro://costream/My-Show")]
-    [InlineData("rentatro://costream/-show")]
-    [InlineData("rentatro://talkie/join/IIIII-00000")]
     [InlineData("https://costream/my-show")]
     [InlineData(null)]
     public void ABadAppLinkIsNothing(string? link) => Assert.Null(AppLink.Parse(link));

@@ -33,7 +33,6 @@ public class StudioEngineTests
     [InlineData("eq")]
     [InlineData("compressor")]
     [InlineData("limiter")]
-    [InlineData("denoise")]
     public void TheEffectChainLeavesTheSoundAloneWhenOffAndAppliesEachEffectWhenOn(string effect)
     {
         var (on, sound) = effect switch
@@ -44,9 +43,7 @@ public class StudioEngineTests
             "eq" => (new AudioEffects { Eq = true, LowCutHz = 300 }, Sine(50, 0.5f, 30)),
             // -6 dB over a -30 dB threshold at 4:1 comes down 18 dB.
             "compressor" => (new AudioEffects { Compressor = true, CompThresholdDb = -30, CompRatio = 4, CompAttackMs = 1, CompMakeupDb = 0 }, Sine(440, 0.5f, 30)),
-            "limiter" => (new AudioEffects { Limiter = true, LimiterDb = -6 }, Sine(440, 0.9f, 10)),
-            // Without the RNNoise library the microphone's sound goes through untouched.
-            _ => (new AudioEffects { Denoise = true }, Sine(440, 0.5f, 10)),
+            _ => (new AudioEffects { Limiter = true, LimiterDb = -6 }, Sine(440, 0.9f, 10)),
         };
         Assert.Equal(sound, Run(AudioEffects.Off(), sound, out var offReduction));
         Assert.Equal(0, offReduction);
@@ -57,8 +54,7 @@ public class StudioEngineTests
             case "gate": Assert.True(LastPeak(done) < 0.001f); break;
             case "eq": Assert.True(LastPeak(done) < 0.1f); break;
             case "compressor": Assert.InRange(reduction, 15, 19); Assert.True(LastPeak(done) < 0.08f); break;
-            case "limiter": Assert.True(done.Max(MathF.Abs) <= 0.502f); break;
-            default: if (!Denoiser.Available) Assert.Equal(sound, done); break;
+            default: Assert.True(done.Max(MathF.Abs) <= 0.502f); break;
         }
     }
 

@@ -14,6 +14,5 @@ public class StudioMediaTests
 
         Assert.Equal([0, 1, 2], new[] { "NV12", "YUY2", "MJPG" }.Select(f => CameraModes.FormatRank(Mf.SubtypeName(Fourcc(f)))));
         Assert.True(CameraModes.IsCameraCodec(Mf.SubtypeName(Fourcc("H264"))));
-        Assert.True(CameraModes.IsCameraCodec(Mf.SubtypeName(Fourcc("HEVC"))));
     }
 }

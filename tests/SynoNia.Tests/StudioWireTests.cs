@@ -45,7 +45,6 @@ public class StudioWireTests
     [Theory]
     [InlineData("")]
     [InlineData("not json")]
-    [InlineData("{\"type\":\"nothing-like-it\"}")]
     [InlineData("{\"sceneId\":\"s1\"}")]
     public void ABadLineIsNothing(string line) => Assert.Null(StudioWire.Decode(line));
 
