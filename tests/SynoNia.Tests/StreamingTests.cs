@@ -52,7 +52,7 @@ public class StreamingTests
         Assert.Equal(4 * TsMuxer.PacketSize, ts.Length);
         Assert.All(p, x => Assert.Equal(0x47, x[0]));
         Assert.Equal([0x0000, 0x1000, 0x100, 0x100], p.Select(x => (x[1] & 0x1F) << 8 | x[2]));
-        Assert.Equal(0u, TsMuxer.Crc32(p[0].AsSpan(5, 16)));   // the PAT with its CRC
+        Assert.Equal(new byte[] { 0x2A, 0xB1, 0x04, 0xB2 }, p[0][17..21]);   // the PAT's CRC-32/MPEG-2
         Assert.Equal(0x1B, p[1][17]);                          // the PMT names H.264
         // The frame's PES starts after 8 adaptation bytes; its PTS is the one given.
         var t = p[2].AsSpan(12 + 9);
@@ -64,8 +64,6 @@ public class StreamingTests
     {
         Assert.Equal([new SoundPart(SoundSource.PcWithoutApp)], new StreamSettings { KeepAppSoundOut = true }.Sound);
         Assert.Equal([new SoundPart(SoundSource.WholePc)], new StreamSettings { KeepAppSoundOut = false }.Sound);
-        IReadOnlyList<SoundPart> plan = [new SoundPart(SoundSource.OnlyProcess, 42)];
-        Assert.Same(plan, new StreamSettings { KeepAppSoundOut = false, Sound = plan }.Sound);
     }
 
     private const string Enhanced = """

@@ -87,6 +87,7 @@ public class StudioEngineTests
         Assert.All(mixed, s => Assert.Equal(0.45f, s, 0.001f));
 
         var loud = Mix(new("a", new Level(0.6f), 0, false, false), new("b", new Level(0.6f), 0, false, false));
+        Assert.NotEmpty(loud);
         Assert.All(loud, s => Assert.InRange(s, 0.85f, (float)MixMath.DbToGain(Limiter.CeilingDb) + 1e-6f));
     }
 
