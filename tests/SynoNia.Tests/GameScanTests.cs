@@ -49,4 +49,24 @@ public class GameScanTests
         }
         finally { Directory.Delete(dir, true); }
     }
+
+    [Fact]
+    public void AGameAddedByHandIsNamedByItsLauncherFolderAndAnAppAsAnApplication()
+    {
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        try
+        {
+            // As the Add game panel makes its entry from the picked exe.
+            (string, string?, string) Add(params string[] path)
+            {
+                var exe = Path.Combine([dir, .. path]);
+                Directory.CreateDirectory(Path.GetDirectoryName(exe)!);
+                File.WriteAllBytes(exe, new byte[10]);
+                return LauncherDetector.Detect(new GameEntry { Name = "Added", ExePath = exe, ProcessName = ExeResolver.ProcessNameOf(exe) });
+            }
+            Assert.Equal(("Ubisoft", (string?)null, "Game"), Add("Ubisoft", "Ubisoft Game Launcher", "games", "Night Road", "NightRoad.exe"));
+            Assert.Equal(("Standalone", (string?)null, "Application"), Add("Tools", "Blender", "blender.exe"));
+        }
+        finally { Directory.Delete(dir, true); }
+    }
 }
