@@ -2,15 +2,14 @@ using SynoNia.Core.Studio;
 
 namespace SynoNia.Tests;
 
-/// <summary>The rules the Studio page's edits rest on once they reach the studio's collection.</summary>
 public class StudioEditsTests
 {
     private static SceneItem Item(string id) => new() { Id = id, SourceId = "s" + id };
 
-    /// <summary>A layer dropped into a folder joins it as its top layer; a folder dropped below a layer moves as one run.</summary>
     [Fact]
     public void DroppedLayersAndFoldersLandWhereTheRowSays()
     {
+        // Into a folder a layer goes on top; a folder moves with its layers as one run.
         var scene = new Scene { Items = [Item("a"), Item("b"), Item("c")] };
         var folder = LayerTree.AddFolder(scene, "Folder");
         LayerTree.MoveItem(scene, "a", folder.Id, below: false);
@@ -21,7 +20,6 @@ public class StudioEditsTests
         Assert.Equal(["c", folder.Id, "b", "a"], LayerTree.Rows(scene).Select(r => r.Id));
     }
 
-    /// <summary>A folded folder keeps its row and hides its layers.</summary>
     [Fact]
     public void AFoldedFolderHidesItsLayers()
     {
@@ -32,8 +30,6 @@ public class StudioEditsTests
         Assert.Equal([folder.Id, "b"], LayerTree.Rows(scene).Select(r => r.Id));
     }
 
-    /// <summary>Every kind the layer card offers carries its own settings at the catalogue's defaults; a pasted
-    /// copy is edited apart from what was copied, and saving clamps a slider to its ends.</summary>
     [Fact]
     public void EveryFilterKindIsOfferedWithTheSettingsItCarries()
     {
@@ -42,6 +38,7 @@ public class StudioEditsTests
         Assert.Equal(("warm", 100.0), (lut.T("look"), lut.V("amount")));
         Assert.Equal("look=file", FilterCatalog.Of(FilterKind.Lut).Field("file").When);
 
+        // A pasted copy is edited apart from what was copied; saving clamps a slider to its ends.
         var pasted = lut.Copy();
         pasted.Text["look"] = "file";
         pasted.Values["amount"] = 250;
@@ -49,7 +46,6 @@ public class StudioEditsTests
         Assert.Equal(100, FilterCatalog.Normalize([pasted]).Single().V("amount"));
     }
 
-    /// <summary>What the effects card and the volume slider save is kept inside the engine's ranges.</summary>
     [Fact]
     public void SavedEffectsAndVolumeStayInsideTheirRanges()
     {
@@ -61,7 +57,6 @@ public class StudioEditsTests
         Assert.Equal(12, StudioJson.Normalize(c).Audio.First(a => a.Kind == AudioKind.Mic).VolumeDb);
     }
 
-    /// <summary>A format the camera refused is kept on its source once, whatever its case, as the card reads it back.</summary>
     [Fact]
     public void RefusedCameraFormatsAreKeptOnce()
     {
