@@ -282,10 +282,10 @@ public sealed class StreamService : IDisposable
     public string CustomServerName => CustomServer.Name(Profile.CustomName, Profile.CustomUrl);
 
     /// <summary>Stores the custom server; an empty pasted key keeps the stored one.</summary>
-    public void SaveCustomServer(string url, string name, string pastedKey)
+    public void SaveCustomServer(string url, string? name, string pastedKey)
     {
         Profile.CustomUrl = CustomServer.CleanUrl(url) ?? "";
-        Profile.CustomName = name.Trim();
+        Profile.CustomName = name?.Trim() ?? "";
         // A pasted key that is empty after cleaning leaves the stored key as it is. An address
         // that does not clean up is stored as "".
         var key = CustomServer.CleanKey(pastedKey);
