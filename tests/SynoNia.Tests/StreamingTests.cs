@@ -143,9 +143,8 @@ public class StreamingTests
             """{"metadata":{"message_type":"session_welcome"},"payload":{"session":{"id":"sess-1","keepalive_timeout_seconds":10}}}""",
             """{"metadata":{"message_type":"notification"},"payload":{"subscription":{"type":"channel.raid"},"event":{"from_broadcaster_user_name":"Raider","viewers":42}}}""");
         var twitch = new Subscriptions();
-        var tokens = 0;
         var client = new TwitchEventClient(() => socket, new HttpClient(twitch), "client-1",
-            _ => Task.FromResult<string?>("token-" + ++tokens), "123", alerts: true, chat: false);
+            (refused, _) => Task.FromResult<string?>(refused ? "token-2" : "token-1"), "123", alerts: true, chat: false);
         var raised = new TaskCompletionSource<TwitchEvent>();
         client.Event += e => raised.TrySetResult(e);
         using var stop = new CancellationTokenSource();
@@ -154,7 +153,7 @@ public class StreamingTests
         Assert.Equal(new RaidEvent("Raider", 42), await raised.Task.WaitAsync(TimeSpan.FromSeconds(10)));
         stop.Cancel();
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => run);
-        // Twitch refuses the first token once: a new one is fetched and the same subscription sent again.
+        // Twitch refuses the first token once: a new one is asked for as refused and the same subscription sent again.
         Assert.Equal(["channel.follow", .. EventSubSubscriptions.For("123", true, false).Select(s => s.Type)],
             twitch.Sent.Select(p => System.Text.Json.Nodes.JsonNode.Parse(p.Body)!["type"]!.GetValue<string>()));
         Assert.Equal(["Bearer token-1", .. Enumerable.Repeat("Bearer token-2", 6)], twitch.Sent.Select(p => p.Auth));

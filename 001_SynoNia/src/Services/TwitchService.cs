@@ -50,7 +50,7 @@ public sealed class TwitchService
         if (!run || !Connected) return;
         var stop = _events = new CancellationTokenSource();
         var client = new TwitchEventClient(() => new ClientSocket(), _http, TwitchApp.ClientId,
-            async _ => await AccessAsync(), Profile.TwitchUserId, alerts: true, chat: true);
+            async (refused, _) => await AccessAsync(refused), Profile.TwitchUserId, alerts: true, chat: true);
         client.Event += e => Event?.Invoke(e);
         client.State += m => _s.Log.Log("twitch events: " + m);
         _ = Task.Run(() => client.RunAsync(stop.Token));
@@ -110,10 +110,10 @@ public sealed class TwitchService
         Changed?.Invoke();
     }
 
-    /// <summary>A fresh access token; a refresh Twitch refuses forgets the sign-in.</summary>
-    private async Task<string> AccessAsync()
+    /// <summary>A fresh access token, new from Twitch when it <paramref name="refused"/> the last; a refresh Twitch refuses forgets the sign-in.</summary>
+    private async Task<string> AccessAsync(bool refused = false)
     {
-        if (_tokens is { } t && t.ExpiresAt > DateTimeOffset.UtcNow.AddMinutes(1)) return t.AccessToken;
+        if (!refused && _tokens is { } t && t.ExpiresAt > DateTimeOffset.UtcNow.AddMinutes(1)) return t.AccessToken;
         var refresh = StreamStore.Unprotect(Profile.TwitchEnc);
         if (refresh.Length == 0) throw new InvalidOperationException("Connect Twitch first, in the stream settings.");
         try { _tokens = await _client.RefreshAsync(refresh); }

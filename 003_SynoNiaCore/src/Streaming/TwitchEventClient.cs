@@ -56,14 +56,15 @@ public sealed class TwitchEventClient
     private readonly Func<IEventSocket> _newSocket;
     private readonly HttpClient _http;
     private readonly string _clientId;
-    private readonly Func<CancellationToken, Task<string?>> _token;
+    /// <summary>Gives the access token; true asks for a new one because Twitch refused the last.</summary>
+    private readonly Func<bool, CancellationToken, Task<string?>> _token;
     private readonly string _userId;
     private readonly bool _alerts;
     private readonly bool _chat;
 
     public TwitchEventClient(
         Func<IEventSocket> newSocket, HttpClient http, string clientId,
-        Func<CancellationToken, Task<string?>> token, string userId,
+        Func<bool, CancellationToken, Task<string?>> token, string userId,
         bool alerts, bool chat)
     {
         _newSocket = newSocket;
@@ -181,7 +182,7 @@ public sealed class TwitchEventClient
     /// </summary>
     private async Task SubscribeAsync(string sessionId, CancellationToken ct)
     {
-        var access = await _token(ct);
+        var access = await _token(false, ct);
         foreach (var (type, version, condition) in EventSubSubscriptions.For(_userId, _alerts, _chat))
         {
             for (var attempt = 0; attempt < 2; attempt++)
@@ -195,7 +196,7 @@ public sealed class TwitchEventClient
                 using var res = await _http.SendAsync(req, ct);
                 if (res.StatusCode == HttpStatusCode.Unauthorized && attempt == 0)
                 {
-                    access = await _token(ct);
+                    access = await _token(true, ct);
                     continue;
                 }
                 if (!res.IsSuccessStatusCode && res.StatusCode != HttpStatusCode.Conflict)
