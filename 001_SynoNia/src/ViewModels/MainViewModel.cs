@@ -72,6 +72,18 @@ public partial class MainViewModel : ObservableObject
                 ChatLines.Add(c);
                 if (ChatLines.Count > 200) ChatLines.RemoveAt(0);
             }));
+            // As in the Studio's chat layer, a deleted message, a cleared chat and a cleared user's lines go.
+            Func<ChatEvent, bool>? gone = e switch
+            {
+                ChatDeleteEvent d => l => l.Id == d.MessageId,
+                ChatClearEvent => _ => true,
+                ChatClearUserEvent u => l => string.Equals(l.Name, u.UserName, StringComparison.OrdinalIgnoreCase),
+                _ => null,
+            };
+            if (gone is not null) Application.Current?.Dispatcher.BeginInvoke(new Action(() =>
+            {
+                foreach (var l in ChatLines.Where(gone).ToList()) ChatLines.Remove(l);
+            }));
         };
         s.Checkup.Changed += () => Application.Current?.Dispatcher.BeginInvoke(new Action(() =>
         {
