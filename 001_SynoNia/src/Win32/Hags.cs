@@ -34,9 +34,9 @@ public static class Hags
     [DllImport("gdi32.dll")]
     static extern int D3DKMTCloseAdapter(ref CloseAdapter c);
 
-    /// <summary>Caps bit 0 on any adapter, and bits 0 and 1 together on any
-    /// adapter; null when no adapter's caps are readable.</summary>
-    public static (bool? on, bool? pageFaultSupported) Read()
+    /// <summary>Caps bit 0 (supported) on any adapter, and bits 0 and 1 (supported and
+    /// enabled) together on any adapter; null when no adapter's caps are readable.</summary>
+    public static (bool? supported, bool? enabled) Read()
     {
         var enum2 = new EnumAdapters2();
         const int maxAdapters = 64;
@@ -52,7 +52,7 @@ public static class Hags
         {
             // The second call fills the buffer. A failure here also gives null.
             if (D3DKMTEnumAdapters2(ref enum2) != 0) return (null, null);
-            bool any = false, pf = false, anyPf = false;
+            bool supported = false, enabled = false, answered = false;
             for (int i = 0; i < enum2.Count; i++)
             {
                 var ad = Marshal.PtrToStructure<AdapterInfo>(enum2.Adapters + i * adapterSize);
@@ -62,19 +62,19 @@ public static class Hags
                 if (D3DKMTQueryAdapterInfo(ref q) == 0)
                 {
                     // Set once any adapter answers, whatever its caps.
-                    anyPf = true;
+                    answered = true;
                     int caps = Marshal.ReadInt32(data);
-                    // Example: caps 0x3 gives on and page-fault; 0x1 gives on only; 0x2 gives
-                    // neither, because bit 1 counts only with bit 0.
-                    bool on = (caps & 0x1) != 0;
-                    any |= on;
-                    pf |= on && (caps & 0x2) != 0;
+                    // Bit 0 is "supported", bit 1 "enabled". Example: caps 0x3 gives both; 0x1 gives
+                    // supported only; 0x2 gives neither, because bit 1 counts only with bit 0.
+                    bool can = (caps & 0x1) != 0;
+                    supported |= can;
+                    enabled |= can && (caps & 0x2) != 0;
                 }
                 // Every adapter handle is closed, whether or not its query succeeded.
                 var close = new CloseAdapter { Handle = ad.Handle };
                 D3DKMTCloseAdapter(ref close);
             }
-            return anyPf ? (any, pf) : (null, null);   // no adapter answered
+            return answered ? (supported, enabled) : (null, null);   // no adapter answered
         }
         finally
         {

@@ -55,7 +55,7 @@ public static class SystemFactsReader
         GpuStats? card = null;
         try { card = gpu.Read(); } catch { }
         var (plan, planName) = ReadPowerPlan();
-        var (hagsOn, _) = Try(Hags.Read, (null, null));
+        var (hagsSupported, hagsEnabled) = Try(Hags.Read, (null, null));
         return new SystemFacts
         {
             WindowsBuild = Environment.OSVersion.Version.Build,
@@ -65,9 +65,8 @@ public static class SystemFactsReader
             VCacheDriver = Try(() => (bool?)(Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\amd3dvcache") is not null), null),
             PowerPlan = plan,
             PowerPlanName = planName,
-            // An adapter that answers the WDDM 2.7 caps query can run it, whether it is on or off.
-            HagsSupported = hagsOn is null ? null : true,
-            HagsEnabled = hagsOn,
+            HagsSupported = hagsSupported,
+            HagsEnabled = hagsEnabled,
             MemoryIntegrityOn = Try(() => Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\DeviceGuard\Scenarios\HypervisorEnforcedCodeIntegrity")?.GetValue("Enabled") is int v ? v == 1 : (bool?)null, null),
             NvidiaGpu = card is not null,
             Bar1Bytes = Try(gpu.ReadBar1, null),
