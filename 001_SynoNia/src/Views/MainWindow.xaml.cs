@@ -116,8 +116,10 @@ public partial class MainWindow : FluentWindow
 
     private void PutBack(WindowPlacementData? place)
     {
-        // The first start's size, kept unless a saved place is put back.
-        (Width, Height) = Core.Startup.WindowSizing.FirstStart(SystemParameters.WorkArea.Width, SystemParameters.WorkArea.Height);
+        // The first start's size, centred in the work area, kept unless a saved place is put back.
+        var work = SystemParameters.WorkArea;
+        (Width, Height) = Core.Startup.WindowSizing.FirstStart(work.Width, work.Height);
+        (Left, Top) = (work.Left + (work.Width - Width) / 2, work.Top + (work.Height - Height) / 2);
         if (place is null || place.Right <= place.Left || place.Bottom <= place.Top) return;
         var r = new Rect(place.Left, place.Top, place.Right - place.Left, place.Bottom - place.Top);
         // A place off every screen (a monitor since unplugged) is not used.
