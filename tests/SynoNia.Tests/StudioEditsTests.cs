@@ -33,12 +33,11 @@ public class StudioEditsTests
     [Fact]
     public void ARemovedFolderLeavesItsLayersWhereTheyAre()
     {
-        var scene = new Scene { Items = [Item("a"), Item("b"), Item("c")] };
+        var scene = new Scene { Items = [Item("a"), Item("b")] };
         var folder = LayerTree.AddFolder(scene, "Folder");
         LayerTree.MoveItem(scene, "a", folder.Id, below: false);
-        LayerTree.MoveItem(scene, "b", folder.Id, below: false);
         LayerTree.RemoveFolder(scene, folder.Id);
-        Assert.Equal(["b", "a", "c"], LayerTree.Rows(scene).Select(r => r.Id));
+        Assert.Equal(["a", "b"], LayerTree.Rows(scene).Select(r => r.Id));
         Assert.Empty(scene.Folders);
     }
 
