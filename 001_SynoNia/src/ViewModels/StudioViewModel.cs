@@ -34,7 +34,6 @@ public partial class StudioViewModel : ObservableObject, IDisposable
         Studio.RunningChanged += OnRunningChanged;
         _previewTimer.Tick += (_, _) => _preview?.Next();
         StudioStatus = Studio.Stopped ?? "";
-        CanRestart = Studio.Stopped is not null;
         if (Studio.Preview is { } ready) OpenPreview(ready);
         Studio.CameraControlsChanged += OnCameraReport;
         Studio.CameraFormatLearned += OnCameraReport;
@@ -138,7 +137,7 @@ public partial class StudioViewModel : ObservableObject, IDisposable
     private void AddSource(SourceKind kind, string name, Dictionary<string, string> settings)
     {
         var source = new StudioSource { Id = StudioIds.New(), Kind = kind, Name = name, Settings = settings };
-        Studio.Update(c =>
+        Edit(c =>
         {
             if (Program(c) is not { } scene) return;
             c.Sources.Add(source);
@@ -201,7 +200,7 @@ public partial class StudioViewModel : ObservableObject, IDisposable
     private void ApplyBackground()
     {
         var key = BackgroundChoices.FirstOrDefault(b => b.IsSelected)?.Key ?? "";
-        Studio.Update(c => StudioBackgrounds.Apply(c, key, StudioBackgrounds.CurrentName(c)));
+        Edit(c => StudioBackgrounds.Apply(c, key, StudioBackgrounds.CurrentName(c)));
         IsPickingBackground = false;
         Refresh();
     }
@@ -226,7 +225,7 @@ public partial class StudioViewModel : ObservableObject, IDisposable
     /// <summary>Moves a layer or a folder onto another row: "into" a folder, or "above"/"below" a row.</summary>
     public void DropLayer(string id, string targetId, string where)
     {
-        Studio.Update(c =>
+        Edit(c =>
         {
             if (Program(c) is not { } scene) return;
             if (scene.Folders.Any(f => f.Id == id)) LayerTree.MoveFolder(scene, id, targetId, where == "below");
@@ -240,7 +239,7 @@ public partial class StudioViewModel : ObservableObject, IDisposable
     private void RemoveFolder(LayerRow? row)
     {
         if (row is not { IsFolder: true }) return;
-        Studio.Update(c => { if (Program(c) is { } scene) LayerTree.RemoveFolder(scene, row.ItemId); });
+        Edit(c => { if (Program(c) is { } scene) LayerTree.RemoveFolder(scene, row.ItemId); });
         Refresh();
     }
 
@@ -248,7 +247,7 @@ public partial class StudioViewModel : ObservableObject, IDisposable
     [RelayCommand(AllowConcurrentExecutions = true)]
     private async Task OpenLayerCard(LayerRow? row)
     {
-        LayerEditor = row is null || row.IsFolder ? null : new LayerEditor(Studio, row);
+        LayerEditor = row is null || row.IsFolder ? null : new LayerEditor(Studio.Collection, row, Edit);
         if (row is null || Studio.Collection.Source(row.SourceId) is not { Kind: SourceKind.Webcam } src) return;
         var cameras = await Studio.ListCamerasAsync(TimeSpan.FromSeconds(5));
         if (cameras.FirstOrDefault(cam => cam.Id == src.Get("camera")) is { } camera) WebcamCard = camera;
@@ -259,8 +258,8 @@ public partial class StudioViewModel : ObservableObject, IDisposable
 
     // ---- Edits on the page reaching the studio: rows, effects, filters, a layer's settings, the camera card ----
 
-    /// <summary>Set while this page hands one of its own edits to the studio: the rows already show it, so they are
-    /// not rebuilt under the slider being dragged or the name being typed.</summary>
+    /// <summary>Set while this page hands one of its own edits to the studio: the rows already show it, or the page
+    /// reads them again itself, so they are not rebuilt under the slider being dragged or the name being typed.</summary>
     private bool _editing;
 
     private void Edit(Action<StudioCollection> change)
@@ -441,7 +440,7 @@ public partial class StudioViewModel : ObservableObject, IDisposable
     /// <summary>The engine's last error, or why it is not running.</summary>
     [ObservableProperty] private string _studioStatus = "";
     /// <summary>The studio stopped and stays stopped until restarted.</summary>
-    [ObservableProperty] private bool _canRestart;
+    public bool CanRestart => Studio.Stopped is not null;
 
     /// <summary>On the thread pool, as the engine can take up to 15 seconds to connect.</summary>
     [RelayCommand]
@@ -487,7 +486,7 @@ public partial class StudioViewModel : ObservableObject, IDisposable
     private void OnRunningChanged() => Application.Current?.Dispatcher.BeginInvoke(() =>
     {
         StudioStatus = Studio.Running ? "" : Studio.Stopped ?? "The studio stopped.";
-        CanRestart = Studio.Stopped is not null;
+        OnPropertyChanged(nameof(CanRestart));
         if (!Studio.Running) OpenPreview(null);
     });
 
@@ -511,13 +510,14 @@ public partial class StudioViewModel : ObservableObject, IDisposable
 /// <summary>The card of one layer: its filters, in order, each feeding the next.</summary>
 public sealed class LayerEditor
 {
-    private readonly StudioHost _studio;
+    private readonly Action<Action<StudioCollection>> _edit;
 
-    public LayerEditor(StudioHost studio, LayerRow row)
+    /// <summary><paramref name="edit"/> hands a change to the studio as the page's own edit.</summary>
+    public LayerEditor(StudioCollection collection, LayerRow row, Action<Action<StudioCollection>> edit)
     {
-        _studio = studio;
+        _edit = edit;
         Row = row;
-        foreach (var f in Item(studio.Collection)?.Filters ?? []) Filters.Add(new FilterRow(f, Save));
+        foreach (var f in Item(collection)?.Filters ?? []) Filters.Add(new FilterRow(f, Save));
     }
 
     public LayerRow Row { get; }
@@ -544,7 +544,7 @@ public sealed class LayerEditor
     }
 
     /// <summary>Hands the chain as it stands to the studio.</summary>
-    private void Save() => _studio.Update(c =>
+    private void Save() => _edit(c =>
     {
         if (Item(c) is { } item) item.Filters = Filters.Select(f => f.Model).ToList();
     });
