@@ -243,7 +243,7 @@ public static class SensorHelper
             { UseShellExecute = true, Verb = "runas", WindowStyle = ProcessWindowStyle.Hidden };
             using var p = Process.Start(psi);
             if (p == null) return false;
-            p.WaitForExit(60000);
+            if (!p.WaitForExit(60000)) return false;
             return p.ExitCode == 0;
         }
         catch (System.ComponentModel.Win32Exception) { return false; } // the prompt was declined
