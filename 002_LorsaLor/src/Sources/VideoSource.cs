@@ -282,7 +282,7 @@ public sealed class VideoSource : IStudioSource, IDisposable, IReportsStatus, IS
                             reader.Seek(TimeSpan.Zero);
                         }
                         else
-                            lock (_gate) _decodeEnded = true;   // the layer reports "ended" at the right moment
+                            lock (_gate) { if (!_seek) _decodeEnded = true; }   // the layer reports "ended" at the right moment
                         break;
 
                     case MfPacketKind.Video:
