@@ -82,8 +82,12 @@ public sealed class WebcamSource : IStudioSource, IDisposable, IReportsStatus, I
         {
             _offAt = 0;
             // A thread that is already running is kept. Showing the camera again within the grace
-            // period only cancels the pending switch-off.
-            if (_thread is not null) return;
+            // period only cancels the pending switch-off; a thread told to stop carries on instead.
+            if (_thread is not null)
+            {
+                if (_stop) { _stop = false; Status = _live is null ? SourceStatus.Waiting($"starting {_name}") : SourceStatus.Running; }
+                return;
+            }
             _stop = false;
             Status = SourceStatus.Waiting($"starting {_name}");
             _thread = new Thread(Capture) { IsBackground = true, Name = "webcam " + _name };
@@ -106,22 +110,25 @@ public sealed class WebcamSource : IStudioSource, IDisposable, IReportsStatus, I
         lock (_gate)
         {
             // Zero means the scene shows the camera, or no switch-off is due. Past the deadline,
-            // the thread is only told to stop and is let go here, and the next Shown starts a
-            // fresh one.
+            // the thread is only told to stop and stays in the field until it exits, so a Shown
+            // before then lets it carry on rather than starting a second one.
             if (_offAt == 0 || Stopwatch.GetTimestamp() < _offAt) return;
             _offAt = 0;
             _stop = true;
-            // The old thread may still be running after this. Clearing the field lets Shown start
-            // a new thread without waiting, and the last line of Capture sees the null and keeps
-            // the "off" status.
-            _thread = null;
+            // The old thread may still be running after this. The last lines of Capture clear the
+            // field and keep the "off" status, or start a fresh thread if Shown came meanwhile.
             Status = SourceStatus.Waiting("camera off: not in the live scene");
         }
     }
 
     private void Capture()
     {
-        if (_link.Length == 0) { Status = SourceStatus.Waiting("no camera chosen"); return; }
+        if (_link.Length == 0)
+        {
+            Status = SourceStatus.Waiting("no camera chosen");
+            lock (_gate) if (_thread == Thread.CurrentThread) _thread = null;
+            return;
+        }
 
         do
         {
@@ -187,7 +194,15 @@ public sealed class WebcamSource : IStudioSource, IDisposable, IReportsStatus, I
         while (!_stop);
 
         lock (_gate)
+        {
+            // After Dispose the field is null. A Shown that came after the loop ended starts a fresh thread.
             if (_thread is null) Status = SourceStatus.Waiting("camera off: not in the live scene");
+            else if (_thread == Thread.CurrentThread)
+            {
+                if (_stop) { _thread = null; Status = SourceStatus.Waiting("camera off: not in the live scene"); }
+                else { _thread = new Thread(Capture) { IsBackground = true, Name = "webcam " + _name }; _thread.Start(); }
+            }
+        }
     }
 
     /// <summary>
