@@ -212,9 +212,11 @@ public sealed class SteamArt
                 var bytes = await resp.Content.ReadAsByteArrayAsync(ct);
                 // Bodies under 1000 bytes are taken as error pages, not images.
                 if (bytes.Length < 1_000) continue;   // an HTML error page, not art
-                // Writes straight to the final path, so a cancelled write can leave a partial file
-                // that later counts as cached.
-                await File.WriteAllBytesAsync(target, bytes, ct);
+                // Writes to a temporary file first and moves it into place, so a cancelled write
+                // never leaves a partial file at the cached path.
+                var tmp = target + ".tmp";
+                await File.WriteAllBytesAsync(tmp, bytes, ct);
+                File.Move(tmp, target, overwrite: true);
                 return target;
             }
             catch (HttpRequestException) { /* next candidate */ }
