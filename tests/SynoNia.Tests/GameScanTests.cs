@@ -69,4 +69,24 @@ public class GameScanTests
         }
         finally { Directory.Delete(dir, true); }
     }
+
+    [Fact]
+    public void SteamPlaytimeIsReadPastANestedBlockAndTheUserWithTheMostTimeWins()
+    {
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        try
+        {
+            void User(string id, string app)
+            {
+                Directory.CreateDirectory(Path.Combine(dir, "userdata", id, "config"));
+                File.WriteAllText(Path.Combine(dir, "userdata", id, "config", "localconfig.vdf"),
+                    $"\"UserLocalConfigStore\" {{ \"Software\" {{ \"Valve\" {{ \"Steam\" {{ \"apps\" {{ {app} }} }} }} }} }}");
+            }
+            User("1", "\"10\" { \"cloud\" { \"last_sync_state\" \"synchronized\" } \"LastPlayed\" \"1716422555\" \"Playtime\" \"9210\" }");
+            User("2", "\"10\" { \"Playtime\" \"60\" }");
+            var play = SteamPlaytime.Read(dir);
+            Assert.Equal(new SteamPlay(9210, DateTimeOffset.FromUnixTimeSeconds(1716422555)), Assert.Single(play).Value);
+        }
+        finally { Directory.Delete(dir, true); }
+    }
 }

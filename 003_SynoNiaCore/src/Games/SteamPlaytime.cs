@@ -115,7 +115,7 @@ public static class SteamPlaytime
         while (i < vdf.Length)
         {
             char c = vdf[i];
-            if (c == '{') { depth++; i++; continue; }
+            if (c == '{') { depth++; i++; pendingKey = null; continue; }
             // Braces are matched here rather than by the caller, so nested blocks inside an app
             // never leak their keys into the outer loop.
             if (c == '}') { depth--; i++; if (depth <= fieldsDepth) break; continue; }
@@ -124,8 +124,8 @@ public static class SteamPlaytime
             while (i < vdf.Length && vdf[i] != '"') i += vdf[i] == '\\' ? 2 : 1;
             var token = vdf[a..Math.Min(i, vdf.Length)];
             if (i < vdf.Length) i++;
-            // Strings alternate key, value; a key followed by a nested block stays pending and
-            // pairs with the first string after it, which is only used at field depth.
+            // Strings alternate key, value; a key followed by a nested block is dropped when the
+            // block opens, and only pairs read at field depth are used.
             if (pendingKey == null) { pendingKey = token; continue; }
             if (depth == fieldsDepth + 1)
             {
