@@ -46,7 +46,7 @@ public static class Attention
         ? (!view.WindowShown || view.WindowActive ? NoticeWays.None : NoticeWays.Flash)
         : view.WindowShown && view.WindowActive
             ? (view.LookingAtSource
-                ? (notice.Source == NoticeSource.Discord && notice.Kind == NoticeKind.TalkieRoom
+                ? (notice.Source == NoticeSource.Discord && notice.Kind == NoticeKind.Mention
                     ? NoticeWays.Card
                     : NoticeWays.None)
                 : NoticeWays.Card)
