@@ -165,7 +165,7 @@ public static class Layout
             // Negative inward uncrops, at most back to zero crop; cropping stops with
             // MinSourceLeft pixels still shown. Rounding to whole pixels keeps the crop integral.
             var pixels = (int)Math.Round(Math.Clamp(inward / scale,
-                -(side == Handle.Left ? crop.Left : crop.Right), shown - MinSourceLeft));
+                -(side == Handle.Left ? crop.Left : crop.Right), Math.Max(0, shown - MinSourceLeft)));
             // The item edge moves by the rounded pixel count, not the raw drag, so the content
             // stays aligned with the crop: at scale 0.5 a 7-unit drag is 14 pixels and 7 units.
             var moved = pixels * scale;
@@ -186,7 +186,7 @@ public static class Layout
             if (shown <= 0 || i.Height <= 0) return;
             var scale = i.Height / shown;
             var pixels = (int)Math.Round(Math.Clamp(inward / scale,
-                -(side == Handle.Top ? crop.Top : crop.Bottom), shown - MinSourceLeft));
+                -(side == Handle.Top ? crop.Top : crop.Bottom), Math.Max(0, shown - MinSourceLeft)));
             var moved = pixels * scale;
             if (side == Handle.Top)
             {
