@@ -53,7 +53,7 @@ public static partial class LegacyTask
             { UseShellExecute = true, Verb = "runas", WindowStyle = ProcessWindowStyle.Hidden, WorkingDirectory = Environment.SystemDirectory };
             using Process? p = Process.Start(psi);
             if (p == null) return false;
-            p.WaitForExit(30000);
+            if (!p.WaitForExit(30000)) return false;
             return p.ExitCode == 0;
         }
         catch (System.ComponentModel.Win32Exception) { return false; }     // prompt refused
