@@ -22,8 +22,8 @@ public static class FfmpegCommand
     {
         // The flag is set for H.264 or x264 and passed to StreamSizes.Fit, so it can constrain the
         // output size; every other codec/encoder pair passes false.
-        bool av1Family = s.Codec == StreamCodec.H264 || s.Encoder == StreamEncoder.X264;
-        var (cw, ch) = StreamSizes.Fit(source.Width, source.Height, s.Width, s.Height, av1Family);
+        bool h264 = s.Codec == StreamCodec.H264 || s.Encoder == StreamEncoder.X264;
+        var (cw, ch) = StreamSizes.Fit(source.Width, source.Height, s.Width, s.Height, h264);
         // Any difference from the source size turns on the scale stage below, unless a later
         // branch clears it again.
         bool resize = cw != source.Width || ch != source.Height;
