@@ -436,8 +436,8 @@ public sealed class StudioHost : IDisposable
         const string prefix = @"\\.\pipe\melvitra-studio-";
         // A unique suffix each start, so a new output never meets the pipes of an old one.
         var id = Guid.NewGuid().ToString("N")[..10];
-        var piped = prefix + "v-" + id;
-        var auded = prefix + "a-" + id;
+        var videoPipe = prefix + "v-" + id;
+        var audioPipe = prefix + "a-" + id;
         // The completion must exist *before* the message goes out: the engine's ready
         // reply can come back before Send returns.
         var ready = new TaskCompletionSource<OutputReadyMessage>(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -450,7 +450,7 @@ public sealed class StudioHost : IDisposable
         var h = Math.Clamp(height & ~1, 180, 2160);
         // one pipe per encoded track, named by its position
         var enc = tracks?.Select((t, i) => t with { Pipe = prefix + "e" + i + "-" + id }).ToList();
-        Send(new OutputMessage(true, w, h, fps, piped, auded, enc));
+        Send(new OutputMessage(true, w, h, fps, videoPipe, audioPipe, enc));
 
         // This blocks the caller for up to 10 seconds. If the engine stops meanwhile, Wait throws
         // an AggregateException around the IOException.
@@ -462,11 +462,11 @@ public sealed class StudioHost : IDisposable
             if (ready.Task.Result.Encoded)
             {
                 _s.Log.Log("studio: encodes on the graphics card: " + string.Join(" + ", enc.Select(t => t.Describe)));
-                return CaptureSource.FromStudio(w, h, piped, auded, fps) with { StudioTracks = enc };
+                return CaptureSource.FromStudio(w, h, videoPipe, audioPipe, fps) with { StudioTracks = enc };
             }
             _s.Log.Log("studio: NVENC could not start (" + ready.Task.Result.EncodeError + "), raw frames to FFmpeg instead");
         }
-        return CaptureSource.FromStudio(w, h, piped, auded, fps);
+        return CaptureSource.FromStudio(w, h, videoPipe, audioPipe, fps);
     }
 
     /// <summary>The reply to the newest output request. One waiter at a time: Go live stops the old output first.</summary>
