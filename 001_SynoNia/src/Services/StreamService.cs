@@ -509,13 +509,13 @@ public sealed class StreamService : IDisposable
                 throw new InvalidOperationException("Sign in first (the stored key cannot be read on this Windows account).");
             }
             // A co-stream asks the host first and waits for the answer.
-            string? aimed = null;
+            string? requestId = null;
             if (coStream is not null)
             {
-                aimed = await AskHostAsync(key, coStream, ct);
+                requestId = await AskHostAsync(key, coStream, ct);
             }
             var start = await new StrmApi(_http, Profile.Server).StartAsync(
-                key, title.Trim(), game.Trim(), coStream?.Slug, coStream?.IsPrivate ?? isPrivate, aimed);
+                key, title.Trim(), game.Trim(), coStream?.Slug, coStream?.IsPrivate ?? isPrivate, requestId);
             // A co-stream takes the host channel's privacy; isPrivate applies only to a solo
             // stream.
             IsPrivateLive = coStream?.IsPrivate ?? isPrivate;
@@ -933,7 +933,7 @@ public sealed class StreamService : IDisposable
         }
         var key = _liveKey;
         _liveKey = "";
-        var aimed = _liveRoom;
+        var room = _liveRoom;
         _liveRoom = null;
         WatchCoStreamRequests(false);
         // Empty for platform streams and for the offline file target: there is no site session to
@@ -944,7 +944,7 @@ public sealed class StreamService : IDisposable
         }
         try
         {
-            await new StrmApi(_http, Profile.Server).StopAsync(key, aimed);
+            await new StrmApi(_http, Profile.Server).StopAsync(key, room);
         }
         catch (Exception e)
         {
