@@ -154,9 +154,9 @@ public sealed class HotkeyService : IDisposable
         if (_s.Stream.IsLive) { await main.ViewModel.StopStreamAsync(); Beep(false); App.ShowPopup("Stream", "The stream stopped (your shortcut).", () => main.ViewModel.OpenGoLive()); return; }
         // Studio when available, else the profile's talkie capture if it is non-empty, else
         // "game".
-        string action = _s.Studio.Available ? "studio" : _s.Stream.Profile.TalkieCapture is { Length: > 0 } tc ? tc : "game";
+        string capture = _s.Studio.Available ? "studio" : _s.Stream.Profile.TalkieCapture is { Length: > 0 } tc ? tc : "game";
         Beep(true);
-        await main.ViewModel.QuickGoLiveAsync(action);
+        await main.ViewModel.QuickGoLiveAsync(capture);
         App.ShowPopup("Stream", _s.Stream.IsLive ? "You are live (your shortcut)." : "Going live did not work: MELVITRA HQ shows why.", () => main.ViewModel.OpenGoLive());
     }
 
