@@ -146,7 +146,7 @@ public static class SensorHelper
         var ok = RunElevated(exe, "--install");
         // The request is removed whatever the outcome, so a helper started later is not stopped by
         // one left over.
-        Asked(dataDir);
+        RemoveStopRequest(dataDir);
         // The return value still reports that the elevated install failed.
         if (!ok && IsInstalled()) TryStartTask();   // already registered: start it anyway
         return ok;
@@ -161,7 +161,7 @@ public static class SensorHelper
         var exe = SetupCopy(dataDir);
         // With no carried helper this returns false without showing a prompt.
         var ok = exe != null && RunElevated(exe, "--install --repair");
-        Asked(dataDir);
+        RemoveStopRequest(dataDir);
         return ok;
     }
 
@@ -177,7 +177,7 @@ public static class SensorHelper
         // the one before failed, such as when a task is absent.
         var ok = RunElevated(Sys("cmd.exe"),
             $"/c {sc} /End /TN \"{TaskName}\" & {sc} /Delete /TN \"{TaskName}\" /F & {sc} /End /TN \"{OldTaskName}\" & {sc} /Delete /TN \"{OldTaskName}\" /F");
-        Asked(dataDir);
+        RemoveStopRequest(dataDir);
         return ok;
     }
 
@@ -189,7 +189,7 @@ public static class SensorHelper
         try { File.WriteAllText(StopRequest(dataDir), ""); } catch { }
     }
 
-    private static void Asked(string dataDir)
+    private static void RemoveStopRequest(string dataDir)
     {
         try { File.Delete(StopRequest(dataDir)); } catch { }
     }
