@@ -30,16 +30,16 @@ public sealed class NoticeSoundPlayer(AppServices s)
 
     public void Play(string id, int volume)
     {
-        SynoNia.Core.Notifications.NoticeSound ch = Core.Notifications.NoticeSounds.ById(id);
+        SynoNia.Core.Notifications.NoticeSound sound = Core.Notifications.NoticeSounds.ById(id);
         try
         {
             // _last is already updated, so a silent "none" or zero volume still holds back the
             // next notice.
-            if (ch.Id == "none" || volume <= 0) return;
+            if (sound.Id == "none" || volume <= 0) return;
             // The Windows sound ignores the volume setting. SndNoDefault plays nothing, rather
             // than a fallback sound, when the alias is missing.
-            if (ch.Id == "windows") { PlaySound("Notification.Default", IntPtr.Zero, SndAsync | SndNoDefault | SndAlias); return; }
-            using Stream? res = Application.GetResourceStream(new Uri($"pack://application:,,,/Assets/Sounds/notice-{ch.Id}.wav"))?.Stream;
+            if (sound.Id == "windows") { PlaySound("Notification.Default", IntPtr.Zero, SndAsync | SndNoDefault | SndAlias); return; }
+            using Stream? res = Application.GetResourceStream(new Uri($"pack://application:,,,/Assets/Sounds/notice-{sound.Id}.wav"))?.Stream;
             if (res == null) return;
             using MemoryStream ms = new();
             // AtVolume works on a byte array, so the resource is copied out before its stream is
