@@ -62,11 +62,10 @@ public sealed class CheckupService
             var feed = await _feedClient.LoadAsync();
             // The feed and the installed drivers are layered onto the read facts with a
             // with-expression.
-            var facts = await Task.Run<SystemFacts>(() =>
+            _facts = await Task.Run<SystemFacts>(() =>
                 SystemFactsReader.Read(_s.Topology, _s.Gpu, _bootTweaks)
                 with { Drivers = ReadDrivers(), Feed = feed,
                        DriverNoticesOn = Journal.DriverNotices, AmdCpu = InstalledDriversReader.IsAmdCpu() });
-            _facts = facts;
             Judge();
             CheckedAt = DateTime.Now;
         }
@@ -389,10 +388,9 @@ public sealed class CheckupService
         {
             var info = new FileInfo(outFile);
             // Only a file written at or after the request time counts as this run's answer.
-            var result = info != null && info.Exists && info.LastWriteTimeUtc >= asked
+            return info != null && info.Exists && info.LastWriteTimeUtc >= asked
                 ? AdminResult.Parse(await File.ReadAllTextAsync(outFile))
                 : new AdminResult(false, "The helper gave no answer.", null, null);
-            return result;
         }
         catch (Exception ex)
         {

@@ -117,8 +117,7 @@ public sealed class StudioHost : IDisposable
         security.AddAccessRule(new PipeAccessRule(System.Security.Principal.WindowsIdentity.GetCurrent().User!, PipeAccessRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
         // There is one instance only, and access is granted to the current Windows user alone.
         _pipe = NamedPipeServerStreamAcl.Create(name, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 0, 0, security);
-        var exe = EnginePath;
-        var si = new ProcessStartInfo(exe, $"--studio --pipe {name}" + (App.IsSnapshot ? " --no-camera --test-run" : ""))
+        var si = new ProcessStartInfo(EnginePath, $"--studio --pipe {name}" + (App.IsSnapshot ? " --no-camera --test-run" : ""))
         { UseShellExecute = false, CreateNoWindow = true, RedirectStandardError = true, WorkingDirectory = AppContext.BaseDirectory };
         var p = Process.Start(si) ?? throw new InvalidOperationException("no process");
         _job.Add(p);
