@@ -22,8 +22,8 @@ public partial class StreamViewModel : ObservableObject, IDisposable
     /// </summary>
     (int width, int height)? WantedCanvas()
     {
-        // A PICKED SIZE ALWAYS WINS OVER THE BOXES. THE TYPED TEXT COUNTS ONLY WHEN THE PICK IS
-        // MISSING OR HAS NO SIZE.
+        // A picked size always wins over the boxes. The typed text counts only when the pick is
+        // missing or has no size.
         var size = SelectedCanvas?.Size;
         if (size != null) return (size.Width, size.Height);
         if (int.TryParse(CanvasWidth, out var w) && int.TryParse(CanvasHeight, out var h)
@@ -32,13 +32,13 @@ public partial class StreamViewModel : ObservableObject, IDisposable
         return null;
     }
 
-    // THE STUDIO OWNS THE SIZE.
+    // The studio owns the size.
     void LoadCanvas()
     {
         if (!UsesStudio) return;
         var canvas = _s.Studio.Collection.Canvas;
-        // THE FLAG IS RESTORED, NOT CLEARED, BECAUSE THE CONSTRUCTOR CALLS THIS WHILE STILL
-        // LOADING AND CLEARS THE FLAG ITSELF AT THE END.
+        // The flag is restored, not cleared, because the constructor calls this while still
+        // loading and clears the flag itself at the end.
         var wasLoading = _loading;
         _loading = true;
         SelectedCanvas = Sizes.FirstOrDefault(x => x.Size?.Is(canvas.Width, canvas.Height) == true)
@@ -54,23 +54,23 @@ public partial class StreamViewModel : ObservableObject, IDisposable
     [RelayCommand]
     void ApplyCanvas()
     {
-        // THE SIZE NEVER CHANGES WHILE LIVE. A NULL WANTED SIZE MEANS THE INPUT IS UNUSABLE, SO
-        // NOTHING IS DONE.
+        // The size never changes while live. A null wanted size means the input is unusable, so
+        // nothing is done.
         if (IsLive || WantedCanvas() is not { } size) return;
         _s.Studio.ChangeCanvas(size.width, size.height);
-        // THE CANVAS IS READ BACK FROM THE STUDIO AFTER THE CHANGE, SO THE SCREEN SHOWS WHAT THE
-        // STUDIO HOLDS.
+        // The canvas is read back from the studio after the change, so the screen shows what the
+        // studio holds.
         LoadCanvas();
         UpdateAdvice();
         _svc.SettingsSaved(this);
     }
 
-    // ENCODER: NVIDIA, AMD OR CPU. FILLED AFTER FFMPEG HAS BEEN LOOKED FOR.
+    // Encoder: NVIDIA, AMD or CPU. Filled after FFmpeg has been looked for.
     public ObservableCollection<EncoderOption> Encoders { get; } = new();
     public IReadOnlyList<string> X264Presets => FfmpegCommand.X264Presets;
     public ObservableCollection<CoreToggle> Cores { get; } = new();
 
-    /// <summary>WHAT PICK CORES FOLLOWS: "Other die" ON A PINNED ENGINE (AND NEVER THE GAMES' DIE).</summary>
+    /// <summary>What pick cores follows: "Other die" on a pinned engine (and never the games' die).</summary>
     public string DefaultCoresLabel => _s.Topology.CanPin ? "Other die only" : "Upper half";
 
     public string CoresHint => !_s.Topology.CanPin
@@ -83,36 +83,36 @@ public partial class StreamViewModel : ObservableObject, IDisposable
     public bool IsCustomTarget => GoLiveTo == Destination.Custom;
     public bool IsTalkieTarget => GoLiveTo == Destination.Talkie;
 
-    /// <summary>WHAT GOES OUT: RESOLUTION, FPS, KB/S, CODEC, ENCODER.</summary>
+    /// <summary>What goes out: resolution, FPS, kb/s, codec, encoder.</summary>
     public string PresetText
     {
         get
         {
-            // TWITCH ENHANCED BROADCASTING: TWITCH'S OWN LADDER, HEVC, NVENC.
+            // Twitch Enhanced Broadcasting: Twitch's own ladder, HEVC, NVENC.
             if (GoLiveTo == Destination.Twitch && _svc.Profile.TwitchEnhanced)
             {
                 var top = $"{EnhancedTop.Height}p{EnhancedTop.Fps}";
-                // INTEGER DIVISION: 12000 SHOWS AS "12 Mb/s". A CAP OF 0 MEANS NO CAP AND SHOWS AS
+                // Integer division: 12000 shows as "12 Mb/s". A cap of 0 means no cap and shows as
                 // "auto".
                 var cap = _svc.Profile.TwitchEnhancedMaxKbps > 0
                     ? $"{_svc.Profile.TwitchEnhancedMaxKbps / 1000} Mb/s" : "auto";
                 var tracks = _svc.Profile.TwitchEnhancedMaxTracks;
-                // 0 TRACKS MEANS TWITCH DECIDES, SO IT IS SHOWN AS ITS MAXIMUM OF 5.
+                // 0 tracks means Twitch decides, so it is shown as its maximum of 5.
                 var want = tracks > 0 ? $"up to {tracks} qualities" : "up to 5 qualities";
                 return $"Twitch · Enhanced Broadcasting · up to {top} HEVC ({want}, max {cap}) · NVENC";
             }
             var o = _svc.Profile.OutputFor(GoLiveTo);
             var enc = EncoderFor(GoLiveTo);
-            // WHEN FFMPEG HAS NOT BEEN FOUND, AV1 AND HEVC COUNT AS UNAVAILABLE.
+            // When FFmpeg has not been found, AV1 and HEVC count as unavailable.
             var codec = PlatformRules.Codec(GoLiveTo, enc,
                 _svc.Ffmpeg?.Av1 == true, _svc.Ffmpeg?.Hevc == true);
             var size = $"{o.Width}×{o.Height}";
-            if (UsesStudio) // THE STUDIO CANVAS DECIDES THE FRAME
+            if (UsesStudio) // The studio canvas decides the frame
             {
                 var canvas = _s.Studio.Collection.Canvas;
                 var (w, h) = StreamSizes.Frame(canvas.Width, canvas.Height, o.Width, o.Height,
                     codec == StreamCodec.H264);
-                // THE FRAME SIZE IS SHOWN ONLY WHEN IT DIFFERS FROM THE SAVED OUTPUT SIZE.
+                // The frame size is shown only when it differs from the saved output size.
                 if (w != o.Width || h != o.Height) size = $"{w}×{h}";
             }
             return $"{Name(GoLiveTo)} · {size} · {o.Fps} fps · {o.VideoKbps} kb/s {(o.RateControl == RateControl.Vbr ? "VBR" : "CBR")} · "
@@ -130,16 +130,16 @@ public partial class StreamViewModel : ObservableObject, IDisposable
     static bool IsPlatform(Destination destination)
         => destination is Destination.Twitch or Destination.YouTube or Destination.Custom;
 
-    /// <summary>THE ENCODER THE ENGINE WILL USE FOR THIS DESTINATION (WHAT THE CHIP DRAWS FROM).</summary>
+    /// <summary>The encoder the engine will use for this destination (what the chip draws from).</summary>
     StreamEncoder EncoderFor(Destination destination)
     {
-        // WITH NO ENCODER PICKED, CPU IS USED.
+        // With no encoder picked, CPU is used.
         var chosen = SelectedEncoder?.Value ?? StreamEncoder.X264;
         if (!IsPlatform(destination)) return chosen;
         var ff = _svc.Ffmpeg;
-        // FOR TWITCH, YOUTUBE AND CUSTOM, THE PICK IS IGNORED WHENEVER HARDWARE EXISTS. THE ORDER
-        // IS NVENC BEFORE AMF, AND FFMPEG'S DETECTION BEFORE THE ENCODER LIST. THE PICK IS KEPT
-        // ONLY WHEN NEITHER IS FOUND.
+        // For Twitch, YouTube and custom, the pick is ignored whenever hardware exists. The order
+        // is NVENC before AMF, and FFmpeg's detection before the encoder list. The pick is kept
+        // only when neither is found.
         return chosen switch
         {
             _ when ff?.Nvenc == true => StreamEncoder.Nvenc,
@@ -151,7 +151,7 @@ public partial class StreamViewModel : ObservableObject, IDisposable
     }
 
     /// <summary>
-    /// READY TO GO LIVE TO THE CHOSEN DESTINATION.
+    /// Ready to go live to the chosen destination.
     /// </summary>
     public bool ReadyToGoLive => GoLiveTo switch
     {
@@ -174,7 +174,7 @@ public partial class StreamViewModel : ObservableObject, IDisposable
     [RelayCommand]
     void SetUp()
     {
-        // WITH NO MAIN WINDOW OF THIS TYPE, NOTHING HAPPENS.
+        // With no main window of this type, nothing happens.
         if (Application.Current?.MainWindow is MainWindow window)
             window.ViewModel.ShowStreamSettings(GoLiveTo);
     }
@@ -186,7 +186,7 @@ public partial class StreamViewModel : ObservableObject, IDisposable
             window.ViewModel.GoToStreamTab();
     }
 
-    // TWITCH: SHOW THE DEVICE CODE AND WAIT FOR THE SIGN-IN
+    // Twitch: show the device code and wait for the sign-in
     CancellationTokenSource? _twitchConnect;
 
     [RelayCommand]
@@ -195,12 +195,12 @@ public partial class StreamViewModel : ObservableObject, IDisposable
         PlatformError = "";
         TwitchCode = "";
         IsConnectingTwitch = true;
-        // CANCELTWITCH CANCELS THIS SOURCE, SO IT MUST EXIST BEFORE THE WAIT STARTS.
+        // CancelTwitch cancels this source, so it must exist before the wait starts.
         _twitchConnect = new CancellationTokenSource();
         try
         {
-            // THE CODE IS SET THROUGH THE UI DISPATCHER BECAUSE THE CALLBACK MAY RUN OFF THE UI
-            // THREAD.
+            // The code is set through the UI dispatcher because the callback may run off the UI
+            // thread.
             await _svc.Twitch.ConnectAsync(code =>
                 Application.Current?.Dispatcher.BeginInvoke(() => TwitchCode = code.UserCode), _twitchConnect.Token);
         }
@@ -213,8 +213,8 @@ public partial class StreamViewModel : ObservableObject, IDisposable
         }
         finally
         {
-            // THIS RUNS ON SUCCESS, FAILURE OR CANCEL: THE CODE IS HIDDEN AND THE CONNECTION STATE
-            // IS READ AGAIN.
+            // This runs on success, failure or cancel: the code is hidden and the connection state
+            // is read again.
             IsConnectingTwitch = false;
             TwitchCode = "";
             RefreshPlatforms();
@@ -224,8 +224,8 @@ public partial class StreamViewModel : ObservableObject, IDisposable
     [RelayCommand]
     void CancelTwitch() => _twitchConnect?.Cancel();
 
-    // TWITCH ENHANCED BROADCASTING: THE CAP FOR THE WHOLE LADDER AND HOW MANY QUALITIES MAKE THE LIST.
-    /// <summary>WHETHER THE SIGN-IN THE PAGE ALREADY HOLDS OFFERS THE SWITCH (NOTHING TO SWITCH WITHOUT ONE).</summary>
+    // Twitch Enhanced Broadcasting: the cap for the whole ladder and how many qualities make the list.
+    /// <summary>Whether the sign-in the page already holds offers the switch (nothing to switch without one).</summary>
     public bool ShowTwitchEnhanced => TwitchConnected;
     public IReadOnlyList<Choice> EnhancedUploadChoices { get; } =
     [
@@ -246,8 +246,8 @@ public partial class StreamViewModel : ObservableObject, IDisposable
     ];
     public TopQuality EnhancedTop
     {
-        // A SAVED COMBINATION THAT IS NOT IN THE LIST SHOWS AS THE FIRST CHOICE. THE PROFILE IS
-        // NOT CHANGED BY READING.
+        // A saved combination that is not in the list shows as the first choice. The profile is
+        // not changed by reading.
         get => EnhancedTopChoices.FirstOrDefault(c =>
                    c.Width == _svc.Profile.TwitchEnhancedWidth
                    && c.Height == _svc.Profile.TwitchEnhancedHeight
@@ -255,15 +255,15 @@ public partial class StreamViewModel : ObservableObject, IDisposable
                ?? EnhancedTopChoices[0];
         set
         {
-            // BINDINGS CAN PUSH NULL WHILE A LIST REFRESHES. THAT NULL IS IGNORED SO THE PROFILE
-            // KEEPS ITS VALUES.
+            // Bindings can push null while a list refreshes. That null is ignored so the profile
+            // keeps its values.
             if (value is null) return;
             (_svc.Profile.TwitchEnhancedWidth, _svc.Profile.TwitchEnhancedHeight,
                 _svc.Profile.TwitchEnhancedFps) = (value.Width, value.Height, value.Fps);
             _svc.SettingsSaved(this);
             OnPropertyChanged(nameof(EnhancedTop));
             OnPropertyChanged(nameof(PresetText));
-            // AN EARLIER TWITCH ANSWER WAS FOR THE OLD SETTINGS, SO IT IS CLEARED.
+            // An earlier Twitch answer was for the old settings, so it is cleared.
             TwitchEnhancedCheck = "";
         }
     }
@@ -279,7 +279,7 @@ public partial class StreamViewModel : ObservableObject, IDisposable
         get => _svc.Profile.TwitchTestStream;
         set
         {
-            // SETTING THE SAME VALUE DOES NOT SAVE OR REFRESH.
+            // Setting the same value does not save or refresh.
             if (_svc.Profile.TwitchTestStream == value) return;
             _svc.Profile.TwitchTestStream = value;
             _svc.SettingsSaved(this);
@@ -303,8 +303,8 @@ public partial class StreamViewModel : ObservableObject, IDisposable
             _svc.Profile.TwitchEnhanced = value;
             _svc.SettingsSaved(this);
             OnPropertyChanged(nameof(TwitchEnhanced));
-            // ENHANCED BROADCASTING DECIDES THE OUTPUT, SO EDITABILITY AND ADVICE DEPEND ON THIS
-            // SWITCH.
+            // Enhanced Broadcasting decides the output, so editability and advice depend on this
+            // switch.
             OnPropertyChanged(nameof(OutputEditable));
             OnPropertyChanged(nameof(EnhancedDecides));
             OnPropertyChanged(nameof(PresetText));
@@ -313,7 +313,7 @@ public partial class StreamViewModel : ObservableObject, IDisposable
     }
     public Choice EnhancedUpload
     {
-        // A CAP OF 0 MATCHES "AS MUCH AS TWITCH OFFERS". ANY UNLISTED VALUE SHOWS AS 12 Mb/s.
+        // A cap of 0 matches "As much as Twitch offers". Any unlisted value shows as 12 Mb/s.
         get => EnhancedUploadChoices.FirstOrDefault(c => c.Value == _svc.Profile.TwitchEnhancedMaxKbps)
                ?? EnhancedUploadChoices[0];
         set
@@ -329,7 +329,7 @@ public partial class StreamViewModel : ObservableObject, IDisposable
 
     public Choice EnhancedTracks
     {
-        // ANY UNLISTED VALUE SHOWS AS "AT MOST 3".
+        // Any unlisted value shows as "At most 3".
         get => EnhancedTrackChoices.FirstOrDefault(c => c.Value == _svc.Profile.TwitchEnhancedMaxTracks)
                ?? EnhancedTrackChoices[0];
         set
@@ -377,20 +377,20 @@ public partial class StreamViewModel : ObservableObject, IDisposable
         RefreshPlatforms();
     }
 
-    // YOUTUBE: PASTE THE STREAM KEY
+    // YouTube: paste the stream key
     [RelayCommand]
     void SaveYouTubeKey()
     {
         PlatformError = "";
-        // THE LENGTH CHECK IS MADE ON THE CLEANED KEY, SO SPACES DO NOT COUNT TOWARDS THE 8
-        // CHARACTERS.
+        // The length check is made on the cleaned key, so spaces do not count towards the 8
+        // characters.
         if (YouTubeKey.Clean(YouTubeKeyInput).Length < 8)
         {
             PlatformError = "That does not look like a YouTube stream key. Copy it from YouTube Studio › Go live › Stream.";
             return;
         }
         _svc.SaveYouTubeKey(YouTubeKeyInput);
-        // THE BOX IS EMPTIED AFTER SAVING SO THE KEY DOES NOT STAY ON SCREEN.
+        // The box is emptied after saving so the key does not stay on screen.
         YouTubeKeyInput = "";
         RefreshPlatforms();
     }
@@ -398,12 +398,12 @@ public partial class StreamViewModel : ObservableObject, IDisposable
     [RelayCommand]
     void ChangeYouTubeKey()
     {
-        // SAVING AN EMPTY KEY DROPS THE STORED ONE, WHICH BRINGS BACK THE PASTE FORM.
+        // Saving an empty key drops the stored one, which brings back the paste form.
         _svc.SaveYouTubeKey("");
         RefreshPlatforms();
     }
 
-    // ANY SERVER: AN RTMP(S) ADDRESS AND A STREAM KEY
+    // Any server: an RTMP(S) address and a stream key
     public bool ShowCustomForm => !HasCustomServer || CustomFormOpen;
     public bool ShowCustomSaved => HasCustomServer && !CustomFormOpen;
 
@@ -416,8 +416,8 @@ public partial class StreamViewModel : ObservableObject, IDisposable
             PlatformError = "The server address starts with rtmp:// or rtmps:// (your platform shows it next to the stream key).";
             return;
         }
-        // AN EMPTY KEY IS ACCEPTED ONLY WHEN ONE IS ALREADY STORED. THAT LETS THE ADDRESS OR NAME
-        // CHANGE WITHOUT PASTING THE KEY AGAIN.
+        // An empty key is accepted only when one is already stored. That lets the address or name
+        // change without pasting the key again.
         if (CustomServer.CleanKey(CustomKeyInput).Length == 0 && _svc.Profile.CustomKeyEnc.Length == 0)
         {
             PlatformError = "Paste the stream key of that server too.";
@@ -432,7 +432,7 @@ public partial class StreamViewModel : ObservableObject, IDisposable
     [RelayCommand]
     void ChangeCustomServer()
     {
-        // CHANGE KEEPS WHAT IS SAVED (THE KEY NEVER COMES BACK TO A BOX): ONLY THE ADDRESS AND NAME ARE FILLED IN
+        // Change keeps what is saved (the key never comes back to a box): only the address and name are filled in
         PlatformError = "";
         CustomUrlInput = _svc.Profile.CustomUrl;
         CustomNameInput = _svc.Profile.CustomName;
@@ -476,11 +476,11 @@ public partial class StreamViewModel : ObservableObject, IDisposable
         OnPropertyChanged(nameof(NeedsSetUp));
     }
 
-    /// <summary>WHERE A TALKIE STREAM WOULD GO RIGHT NOW.</summary>
+    /// <summary>Where a Talkie stream would go right now.</summary>
     public void RefreshTalkieTarget()
     {
         var voice = _s.Talkie.Voice;
-        // A QUICK CALL: NO ROOM, JUST THE PEOPLE IN IT
+        // A quick call: no room, just the people in it
         TalkieTarget = voice is { Connected: true, Quick: true }
             ? "Your quick call: only the people in it can watch. Nothing goes to the website."
             : voice is not { Connected: true }
@@ -498,15 +498,15 @@ public partial class StreamViewModel : ObservableObject, IDisposable
         Audio = p.Audio;
         Cursor = p.Cursor;
         KeepVoiceOut = p.KeepVoiceOut;
-        // INDEX 1 IS PRIVATE, INDEX 0 IS PUBLIC.
+        // Index 1 is private, index 0 is public.
         AudienceIndex = p.Private ? 1 : 0;
         SelectedPreset = p.X264Preset;
 
         Screens.Add(_gameChoice);
         foreach (var source in _svc.Screens())
             Screens.Add(new CaptureChoice(source) { Label = source.Label });
-        // THE ORDER IS THE SAVED DEVICE, THEN THE PRIMARY SCREEN, THEN ANY SCREEN, AND THE GAME
-        // ONLY WHEN NO SCREEN EXISTS.
+        // The order is the saved device, then the primary screen, then any screen, and the game
+        // only when no screen exists.
         SelectedScreen = !p.CaptureGame
             ? Screens.FirstOrDefault(x => x.Screen?.DeviceName == p.ScreenDevice)
               ?? Screens.FirstOrDefault(x => x.Screen?.Primary == true)
@@ -514,11 +514,11 @@ public partial class StreamViewModel : ObservableObject, IDisposable
             : _gameChoice;
         UpdateGameChoice();
 
-        // THE CPU MASK (WHICH CORES ENCODING MAY USE): THE SAVED MASK, REDUCED TO THIS PC;
-        // WITHOUT ONE, THE DEFAULT FOR ENCODING (THE OTHER DIE ON A PINNED ENGINE, ELSE THE UPPER HALF)
+        // The CPU mask (which cores encoding may use): the saved mask, reduced to this PC;
+        // without one, the default for encoding (the other die on a pinned engine, else the upper half)
         var mask = p.CpuMask & s.Topology.AllCpusMask;
         if (mask == 0) mask = CoreMask.DefaultForEncoding(s.Topology);
-        // THE MASK IS 64 BITS WIDE, SO CPUS PAST THE 64TH GET NO TOGGLE.
+        // The mask is 64 bits wide, so CPUs past the 64th get no toggle.
         for (var i = 0; i < Math.Min(s.Topology.LogicalCpuCount, 64); i++)
             Cores.Add(new CoreToggle(i,
                 s.Topology.VCacheCcd?.Contains(i) == true,
@@ -526,7 +526,7 @@ public partial class StreamViewModel : ObservableObject, IDisposable
 
         SelectedDestination = Destinations[0];
         BuildEncoders(null);
-        // A SAVED TALKIE DESTINATION THAT CANNOT BE OFFERED NOW FALLS BACK TO THE SITE.
+        // A saved Talkie destination that cannot be offered now falls back to the site.
         GoLiveTo = p.Destination == Destination.Talkie && !ShowTalkieDestination
             ? Destination.Site
             : p.Destination;
@@ -534,14 +534,14 @@ public partial class StreamViewModel : ObservableObject, IDisposable
         LoadOutput();
         LoadCanvas();
         RefreshPlatforms();
-        // LOADING ENDS ONLY AFTER EVERY VALUE ABOVE IS SET, SO THE CORE AND REFRESH CALLS BELOW
-        // ARE THE FIRST TO RUN NORMALLY.
+        // Loading ends only after every value above is set, so the core and refresh calls below
+        // are the first to run normally.
         _loading = false;
         OnCoresChanged();
         Refresh();
 
-        // THESE HANDLERS ARE ATTACHED ONLY AFTER THE PAGE IS FILLED, SO NO EVENT SEES IT HALF
-        // LOADED.
+        // These handlers are attached only after the page is filled, so no event sees it half
+        // loaded.
         _svc.Changed += OnServiceChanged;
         _svc.Twitch.Changed += OnServiceChanged;
         _svc.SettingsChanged += OnSettingsChanged;
@@ -550,17 +550,17 @@ public partial class StreamViewModel : ObservableObject, IDisposable
         _timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
         _timer.Tick += (_, _) => Tick();
         _timer.Start();
-        // NOT AWAITED. THE ENCODER LIST STARTS WITHOUT FFMPEG AND IS REBUILT WHEN THE SEARCH ENDS.
+        // Not awaited. The encoder list starts without FFmpeg and is rebuilt when the search ends.
         _ = FindFfmpegAsync();
     }
 
     async Task FindFfmpegAsync()
     {
-        // A RESULT FOUND EARLIER IS REUSED INSTEAD OF SEARCHING AGAIN.
+        // A result found earlier is reused instead of searching again.
         var ff = _svc.Ffmpeg ?? await _svc.FindFfmpegAsync();
         BuildEncoders(ff);
         UpdateAdvice();
-        // THIS COUNTS AS MISSING BOTH WHEN NOTHING IS FOUND AND WHEN A FOUND COPY CANNOT STREAM.
+        // This counts as missing both when nothing is found and when a found copy cannot stream.
         FfmpegMissing = ff is not { CanStream: true };
         FfmpegText = ff is null
             ? "FFmpeg is not installed yet. MELVITRA HQ downloads its own copy by itself (one time, about 80 MB); the button does it right now."
