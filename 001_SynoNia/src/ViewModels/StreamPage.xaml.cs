@@ -42,10 +42,10 @@ public partial class StreamViewModel : ObservableObject, IDisposable
         }
         catch { /* gone */ }
 
-        var (si, sessions) = _s.Gpu.ReadEncoder();
-        var nvenc = si is null
+        var (percent, sessions) = _s.Gpu.ReadEncoder();
+        var nvenc = percent is null
             ? ""
-            : $"NVENC {si}" +
+            : $"NVENC {percent}" +
               $" %" +
               $"{(sessions is { } n ? $" · {n} session{(n == 1 ? "" : "s")}" : "")}";
 
