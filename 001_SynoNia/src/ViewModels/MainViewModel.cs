@@ -470,10 +470,10 @@ public partial class MainViewModel : ObservableObject
             stream.Profile.TalkieCapture, game is not null);
         bool unavailable = stream.IsLive || stream.Engine.IsBusy;
         // Sign-in is checked first. An empty value means nothing blocks going live.
-        string value = !_s.Talkie.SignedIn ? "Sign in on the Stream page first."
+        string note = !_s.Talkie.SignedIn ? "Sign in on the Stream page first."
             : game is null && pick == "game" ? "No game from your list is running: pick a screen." : "";
         return SynoNia.Core.Talkie.TalkieMessages.GoLiveOptions(options, pick, unavailable,
-            value.Length == 0, value, game is not null, _s.Talkie.SignedIn, stream.Profile.GoLiveSettings());
+            note.Length == 0, note, game is not null, _s.Talkie.SignedIn, stream.Profile.GoLiveSettings());
     }
 
     /// <summary>
