@@ -78,7 +78,7 @@ public partial class SettingsViewModel : ObservableObject, IDisposable
     /// <summary>
     /// Counts the trimmed message: "  hi  " shows "2 / 4000".
     /// </summary>
-    public string FeedbackCount => $"{FeedbackMessage.Trim().Length} / {4000}";
+    public string FeedbackCount => $"{FeedbackMessage.Trim().Length} / {Feedback.MaxLength}";
 
     /// <summary>The address to answer by, when there is no account to take it from.</summary>
     [ObservableProperty] private string feedbackEmail = "";
