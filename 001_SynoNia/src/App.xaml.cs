@@ -1140,7 +1140,7 @@ public partial class App : System.Windows.Application
 
         // "overlay-list-clear" gives style "list" with background transparency 100, and
         // "overlay-list" gives 25. A style that does not parse uses Card.
-        bool clear = page[((int)"overlay-".Length)..] is var rest && rest.EndsWith("-clear");
+        bool clear = page["overlay-".Length..] is var rest && rest.EndsWith("-clear");
 
         string style = clear ? rest[..^"-clear".Length] : rest;
 
