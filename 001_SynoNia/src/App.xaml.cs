@@ -828,9 +828,9 @@ public partial class App : System.Windows.Application
 
         {
 
-            var assert = SynoNia.Services.StartupRegistration.Repair();
+            var oldCommand = SynoNia.Services.StartupRegistration.Repair();
 
-            if (assert is not null) Services.Log.Log("autostart entry brought up to date: " + assert);
+            if (oldCommand is not null) Services.Log.Log("autostart entry brought up to date: " + oldCommand);
 
         }
 
