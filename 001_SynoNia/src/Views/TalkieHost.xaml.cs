@@ -313,13 +313,13 @@ public partial class TalkieHost : UserControl
             {
                 // Only the microphone or the camera, and only where MayUseMicrophone agrees; every
                 // other permission is denied.
-                bool mic = e.PermissionKind is CoreWebView2PermissionKind.Microphone or CoreWebView2PermissionKind.Camera
+                bool allowed = e.PermissionKind is CoreWebView2PermissionKind.Microphone or CoreWebView2PermissionKind.Camera
                            && SynoNia.Core.Talkie.TalkieOrigin.MayUseMicrophone(e.Uri, core.Source);
-                e.State = mic ? CoreWebView2PermissionState.Allow : CoreWebView2PermissionState.Deny;
+                e.State = allowed ? CoreWebView2PermissionState.Allow : CoreWebView2PermissionState.Deny;
                 // Not saved, so every later request comes through this handler again.
                 e.SavesInProfile = false;
                 if (e.PermissionKind == CoreWebView2PermissionKind.Microphone)
-                    App.Services.Log.Log("talkie: microphone " + (mic ? "allowed" : "refused"));
+                    App.Services.Log.Log("talkie: microphone " + (allowed ? "allowed" : "refused"));
             };
             // A microphone permission saved earlier goes back to the default.
             try { await core.Profile.SetPermissionStateAsync(CoreWebView2PermissionKind.Microphone,
