@@ -644,13 +644,13 @@ public partial class TalkieHost : UserControl
 
                 // The page's go-live question asks for the current options.
                 case "go-live-options":
-                    if (_vm is not null && Core is { } lo
-                        && SynoNia.Core.Talkie.TalkieOrigin.IsTalkiePage(lo.Source))
-                        lo.PostWebMessageAsJson(_vm.GoLiveOptions());
+                    if (_vm is not null && Core is { } c
+                        && SynoNia.Core.Talkie.TalkieOrigin.IsTalkiePage(c.Source))
+                        c.PostWebMessageAsJson(_vm.GoLiveOptions());
                     break;
                 // Its own checkboxes are saved.
                 case "go-live-settings":
-                    if (m.GoLive is { } staked) _vm?.SaveGoLiveSettings(staked);
+                    if (m.GoLive is { } goLiveSettings) _vm?.SaveGoLiveSettings(goLiveSettings);
                     break;
                 // "start" asks the consent question, "stop" ends the stream,
                 // anything else opens the go-live dialog.
