@@ -2,7 +2,7 @@ using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using Sp = SynoNia.Win32.OverlayNative;
+using Native = SynoNia.Win32.OverlayNative;
 
 namespace SynoNia.Views;
 
@@ -37,8 +37,8 @@ public partial class OverlayWindow : Window
             Handle = new System.Windows.Interop.WindowInteropHelper(this).Handle;
             // Click-through is the inverse of Previewing, so mouse input reaches the window only
             // while previewing.
-            Sp.SetClickThrough(Handle, !_vm.Previewing);
-            Sp.ExcludeFromCapture(Handle, _excluded);
+            Native.SetClickThrough(Handle, !_vm.Previewing);
+            Native.ExcludeFromCapture(Handle, _excluded);
         };
         vm.PropertyChanged += OnVmChanged;
         BoundTrack.SizeChanged += (_, _) => PlaceBoundMarker();
@@ -52,7 +52,7 @@ public partial class OverlayWindow : Window
     public void ExcludeFromCapture(bool exclude)
     {
         _excluded = exclude;
-        if (Handle != IntPtr.Zero) Sp.ExcludeFromCapture(Handle, exclude);
+        if (Handle != IntPtr.Zero) Native.ExcludeFromCapture(Handle, exclude);
     }
 
     /// <summary>Pixel dimensions of the content at the given monitor scale.</summary>
@@ -69,7 +69,7 @@ public partial class OverlayWindow : Window
         {
             // Before the HWND exists only the cursor changes; SourceInitialized applies
             // click-through later.
-            if (Handle != IntPtr.Zero) Sp.SetClickThrough(Handle, !_vm.Previewing);
+            if (Handle != IntPtr.Zero) Native.SetClickThrough(Handle, !_vm.Previewing);
             Cursor = _vm.Previewing ? Cursors.SizeAll : null;
         }
         else if (e.PropertyName == nameof(ViewModels.OverlayViewModel.BoundMarker))
@@ -96,6 +96,6 @@ public partial class OverlayWindow : Window
         try { DragMove(); }
         catch (InvalidOperationException) { return; } // released before the drag began — nothing moved
         // No rect means no Dropped event.
-        if (Sp.WindowRect(Handle) is { } rect) Dropped?.Invoke(rect);
+        if (Native.WindowRect(Handle) is { } rect) Dropped?.Invoke(rect);
     }
 }

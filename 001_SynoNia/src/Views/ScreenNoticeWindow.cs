@@ -1,7 +1,7 @@
 using System.Windows;
 using System.Windows.Interop;
 using System.Windows.Media;
-using Sp = SynoNia.Win32.OverlayNative;
+using Native = SynoNia.Win32.OverlayNative;
 
 namespace SynoNia.Views;
 
@@ -32,8 +32,8 @@ public sealed class ScreenNoticeWindow : Window
         {
             var handle = new WindowInteropHelper(this).Handle;
             // Explicitly not click-through, so the cards stay clickable while hidden from capture.
-            Sp.SetClickThrough(handle, false);
-            Sp.ExcludeFromCapture(handle, true);
+            Native.SetClickThrough(handle, false);
+            Native.ExcludeFromCapture(handle, true);
         };
     }
 
@@ -52,7 +52,7 @@ public sealed class ScreenNoticeWindow : Window
         // Needs the HWND and a shown window. Add shows first, and SizeChanged repeats the
         // placement once the height settles.
         if (handle == IntPtr.Zero || !IsVisible) return;
-        var monitors = Sp.Monitors();
+        var monitors = Native.Monitors();
         // Primary monitor, else the first listed. With no monitors the window stays where it is.
         var target = monitors.FirstOrDefault(monitor => monitor.Primary) ?? monitors.FirstOrDefault();
         if (target is null) return;
@@ -65,9 +65,9 @@ public sealed class ScreenNoticeWindow : Window
         var area = target.WorkArea;
         // For a 1920×1040 work area at 1.5 scale: 360×200 DIPs become 540×300 px and the gap 24
         // px, giving 1356,716.
-        Sp.MoveTo(handle, area.X + area.Width - widthPx - gapPx, area.Y + area.Height - heightPx - gapPx);
+        Native.MoveTo(handle, area.X + area.Width - widthPx - gapPx, area.Y + area.Height - heightPx - gapPx);
         // Topmost is reasserted after every move.
-        Sp.KeepOnTop(handle);
+        Native.KeepOnTop(handle);
     }
 
     private const double Gap = 16;
