@@ -144,9 +144,7 @@ public partial class App : System.Windows.Application
 
         {
 
-            var dataLayout = new DataLayout(DataDir);
-
-            var path = dataLayout.SelfTest;
+            var path = new DataLayout(DataDir).SelfTest;
 
             Directory.CreateDirectory(Path.GetDirectoryName(path));
 
