@@ -217,8 +217,8 @@ public static class VideoTest
         int x = (int)description.Width / 2, y = (int)description.Height / 2;
         gpu.Context.CopySubresourceRegion(staging, 0, 0, 0, 0, texture, 0, new Vortice.Mathematics.Box(x, y, 0, x + 1, y + 1, 1));
         var map = gpu.Context.Map(staging, 0, Vortice.Direct3D11.MapMode.Read);
-        int r = Marshal.ReadByte(map.DataPointer, 0), g = Marshal.ReadByte(map.DataPointer, 1), b = Marshal.ReadByte(map.DataPointer, 2);
+        int b = Marshal.ReadByte(map.DataPointer, 0), g = Marshal.ReadByte(map.DataPointer, 1), r = Marshal.ReadByte(map.DataPointer, 2);
         gpu.Context.Unmap(staging, 0);
-        return (b * 299 + g * 587 + r * 114) / 1000;
+        return (r * 299 + g * 587 + b * 114) / 1000;
     }
 }
