@@ -130,7 +130,7 @@ public static class VideoTest
         bool lifted = false;
         bool speech = false;
         int quiet = 0;
-        int ticks = 0;
+        int dryTicks = 0;
         using var clock = new FrameClock(60);
         // Frames are counted from here, so any shown while opening do not add to the total.
         long shown = video.FramesShown;
@@ -162,7 +162,7 @@ public static class VideoTest
                     // playing, is the sound running dry.
                     if (feed.Available / 2 < due && t > 0.2)
                         if (t < (loop ? duration.TotalSeconds - 0.2 : 2.8))
-                            ticks++;
+                            dryTicks++;
 
                     // The feed is interleaved stereo, so one 48 kHz tick is two floats. The buffer
                     // of 96000 floats holds one second. If more is due than that, the cursor
@@ -194,7 +194,7 @@ public static class VideoTest
             staging?.Dispose();
         }
 
-        return new Result(video.FramesShown - shown, flashes, beeps, ended, ticks, "");
+        return new Result(video.FramesShown - shown, flashes, beeps, ended, dryTicks, "");
     }
 
     /// <summary>
