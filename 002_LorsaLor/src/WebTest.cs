@@ -150,14 +150,14 @@ public static class WebTest
                 // Half a second is thrown away so pictures already in flight before hiding are not
                 // counted; up to 3 in the next 1.5 s still count as paused.
                 Count(0.5);
-                long forHalfASecond = Count(1.5);
+                long whileHidden = Count(1.5);
                 browser.Shown();
                 // The short wait after showing gives the page time to start drawing again before
                 // the rate is measured.
                 Count(0.3);
                 double after = Count(1.0);
-                bool paused = forHalfASecond <= 3 && after >= 40;
-                Console.WriteLine($"web-test: {(paused ? "ok  " : "FAIL")} a hidden background pauses ({forHalfASecond} pictures in 1.5 s) and goes on when shown ({after:F0} a second)");
+                bool paused = whileHidden <= 3 && after >= 40;
+                Console.WriteLine($"web-test: {(paused ? "ok  " : "FAIL")} a hidden background pauses ({whileHidden} pictures in 1.5 s) and goes on when shown ({after:F0} a second)");
                 ok &= paused;
             }
         }
