@@ -204,7 +204,7 @@ public sealed class OutputPump : IDisposable
         var timer = CreateWaitableTimerExW(nint.Zero, null, 0x00000002, 0x001F0003);
         // This is the writer's own buffer. It is traded with _latest, so the buffer being written
         // is never the one Read fills.
-        var pendingBlack = Black(_w, _h);
+        var toWrite = Black(_w, _h);
         var period = (double)System.Diagnostics.Stopwatch.Frequency / _fps;
 
         try
@@ -231,11 +231,11 @@ public sealed class OutputPump : IDisposable
                 lock (_handover)
                 {
                     read = _hasNew;
-                    // With no new frame, pendingBlack still holds the last frame taken, and that
+                    // With no new frame, toWrite still holds the last frame taken, and that
                     // frame is written again.
-                    if (read) { (_latest, pendingBlack) = (pendingBlack, _latest); _hasNew = false; }
+                    if (read) { (_latest, toWrite) = (toWrite, _latest); _hasNew = false; }
                 }
-                // With no new frame, pendingBlack still holds the last frame taken, and that frame
+                // With no new frame, toWrite still holds the last frame taken, and that frame
                 // is written again. Slot 0 is not counted as a repeat.
                 if (!read && absolute > 0) // slot-0 gap is the preroll
                 {
@@ -246,7 +246,7 @@ public sealed class OutputPump : IDisposable
                 var w0 = System.Diagnostics.Stopwatch.GetTimestamp();
                 // A blocking sink delays later slots. The loop then writes those slots back to
                 // back until it catches up with the clock.
-                _sink.Write(pendingBlack, 0, pendingBlack.Length);
+                _sink.Write(toWrite, 0, toWrite.Length);
                 var writeMs = System.Diagnostics.Stopwatch.GetElapsedTime(w0).TotalMilliseconds;
                 _writeMsTotal += writeMs;
                 MaxWriteMs = Math.Max(MaxWriteMs, writeMs);
