@@ -103,13 +103,13 @@ public static class DenoiseTest {
             v.Speak("The quick brown fox jumps over the lazy dog. Streaming with a clean microphone sounds much better.", 0);
             s.Close();
             var b = File.ReadAllBytes(wav);
-            int at = 12, got = 0, bits = 0, at16 = 0;
+            int at = 12, sampleRate = 0, bits = 0, channels = 0;
             // Walks the RIFF chunks from just after the 12-byte header up to "data", reading rate,
             // channels and bit depth from "fmt ".
             while (at + 8 <= b.Length && Encoding.ASCII.GetString(b, at, 4) != "data") {
                 if (Encoding.ASCII.GetString(b, at, 4) == "fmt ") {
-                    at16 = BitConverter.ToInt16(b, at + 10);
-                    got = BitConverter.ToInt32(b, at + 12);
+                    channels = BitConverter.ToInt16(b, at + 10);
+                    sampleRate = BitConverter.ToInt32(b, at + 12);
                     bits = BitConverter.ToInt16(b, at + 22);
                 }
                 // Chunk headers are 8 bytes; a bad size can move this position outside the file,
@@ -117,8 +117,8 @@ public static class DenoiseTest {
                 at += 8 + BitConverter.ToInt32(b, at + 4);
             }
             if (at + 8 > b.Length) return null;
-            if (got != Rate || at16 != 1 || bits != 16) {
-                Console.WriteLine($"denoise-test: Windows voice gave {got} Hz, {at16} ch, {bits} bit; speech part skipped");
+            if (sampleRate != Rate || channels != 1 || bits != 16) {
+                Console.WriteLine($"denoise-test: Windows voice gave {sampleRate} Hz, {channels} ch, {bits} bit; speech part skipped");
                 return null;
             }
             // Clamped to the bytes actually present, in case the data size in the header is larger
