@@ -23,7 +23,7 @@ public static class CameraControls
     /// Each control: its id, its display name, whether it belongs to IAMVideoProcAmp (otherwise
     /// IAMCameraControl), and its property number there.
     /// </summary>
-    private static readonly (string Id, string Name, bool UsesVideoProc, int ClsId)[] Known =
+    private static readonly (string Id, string Name, bool UsesVideoProc, int Property)[] Known =
     [
         ("brightness",  "Brightness",              true,  0),
         ("contrast",    "Contrast",                true,  1),
@@ -55,8 +55,8 @@ public static class CameraControls
             {
                 var item = k.UsesVideoProc ? proc : camera;
                 // A control the camera lacks, or will not read out, is left out.
-                if (item == 0 || GetRange(item, k.ClsId, out var min, out var max, out var step, out var def, out var caps) != 0 ||
-                    Get(item, k.ClsId, out var value, out var flags) != 0) continue;
+                if (item == 0 || GetRange(item, k.Property, out var min, out var max, out var step, out var def, out var caps) != 0 ||
+                    Get(item, k.Property, out var value, out var flags) != 0) continue;
                 list.Add(new CameraControlInfo(k.Id, k.Name, min, max, step, def, value, (flags & FlagAuto) != 0, (caps & FlagAuto) != 0));
             }
         }
@@ -81,8 +81,8 @@ public static class CameraControls
         try
         {
             // Automatic keeps the value the camera has now, since some refuse one outside the range.
-            if (automatic && Get(item, k.ClsId, out var now, out _) == 0) value = now;
-            Marshal.ThrowExceptionForHR(SetValue(item, k.ClsId, value, automatic ? FlagAuto : FlagManual));
+            if (automatic && Get(item, k.Property, out var now, out _) == 0) value = now;
+            Marshal.ThrowExceptionForHR(SetValue(item, k.Property, value, automatic ? FlagAuto : FlagManual));
         }
         finally { Marshal.Release(item); }
     }
