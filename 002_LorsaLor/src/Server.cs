@@ -560,20 +560,20 @@ public sealed class Server : IDisposable
         EnsureCanvas();
         if (_comp == null) return;
         long t0 = Stopwatch.GetTimestamp();
-        foreach (var (raw, v) in _sources)
+        foreach (var (id, v) in _sources)
         {
             var src = v.source;
             if (src == null) continue;
             long t = Stopwatch.GetTimestamp();
             try { src.Tick(frame); }
-            catch (Exception e) { ReportState(raw, SourceStatus.Failed(e.Message), 0, 0); continue; }
+            catch (Exception e) { ReportState(id, SourceStatus.Failed(e.Message), 0, 0); continue; }
             double ms = Stopwatch.GetElapsedTime(t).TotalMilliseconds;
             if (ms > _slowSourceMs)
             {
                 _slowSourceMs = ms;
-                _slowSource = (_c.Source(raw)?.Kind.ToString() ?? "?") + " \"" + (_c.Source(raw)?.Name ?? raw) + "\"";
+                _slowSource = (_c.Source(id)?.Kind.ToString() ?? "?") + " \"" + (_c.Source(id)?.Name ?? id) + "\"";
             }
-            ReportState(raw, (src as IReportsStatus)?.Status ?? SourceStatus.Running, src.Width, src.Height);
+            ReportState(id, (src as IReportsStatus)?.Status ?? SourceStatus.Running, src.Width, src.Height);
         }
 
         // The program scene goes on the canvas; during a fade the old scene is blended with
