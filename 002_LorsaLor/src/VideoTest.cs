@@ -203,7 +203,7 @@ public static class VideoTest
     /// </summary>
     private static int CentreLuma(GpuDevice gpu, Vortice.Direct3D11.ID3D11ShaderResourceView view, ref ID3D11Texture2D? staging)
     {
-        using var resource = ((Vortice.Direct3D11.ID3D11View)view).Resource;
+        using var resource = view.Resource;
         using var texture = resource.QueryInterface<ID3D11Texture2D>();
         var description = texture.Description;
         // The staging texture is made once with the view's format and reused on every call. Play

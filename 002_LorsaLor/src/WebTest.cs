@@ -167,7 +167,7 @@ public static class WebTest
     private static Bgra Pixel(GpuDevice gpu, Vortice.Direct3D11.ID3D11ShaderResourceView view, int x, int y)
     {
         using var resource = view.Resource;
-        using var texture = ((SharpGen.Runtime.ComObject)resource).QueryInterface<Vortice.Direct3D11.ID3D11Texture2D>();
+        using var texture = resource.QueryInterface<Vortice.Direct3D11.ID3D11Texture2D>();
         var d = texture.Description;
         var description = new Vortice.Direct3D11.Texture2DDescription(
             d.Format, 1, 1, 1, 1, 0,

@@ -93,10 +93,10 @@ public sealed class ImageSource : IStudioSource
         // texture takes its contents at creation and cannot be updated after.
         fixed (byte* p = px)
         {
-            tex = ((ID3D11Device)gpu.Device).CreateTexture2D(new Texture2DDescription(Vortice.DXGI.Format.B8G8R8A8_UNorm,
+            tex = gpu.Device.CreateTexture2D(new Texture2DDescription(Vortice.DXGI.Format.B8G8R8A8_UNorm,
                 (uint)w, (uint)h, 1, 1, BindFlags.ShaderResource, ResourceUsage.Immutable), new SubresourceData((nint)p, (uint)stride, 0));
         }
-        return new ImageSource(tex, ((ID3D11Device)gpu.Device).CreateShaderResourceView(tex), w, h);
+        return new ImageSource(tex, gpu.Device.CreateShaderResourceView(tex), w, h);
     }
 
     /// <summary>

@@ -43,9 +43,9 @@ public sealed class TestPatternSource : IStudioSource
         Height = Math.Max(height, 16);
         _frozen = frozen;
         _pixels = new uint[Width * Height];
-        _tex = ((ID3D11Device)gpu.Device).CreateTexture2D(new Texture2DDescription(
+        _tex = gpu.Device.CreateTexture2D(new Texture2DDescription(
             Vortice.DXGI.Format.B8G8R8A8_UNorm, (uint)Width, (uint)Height, 1, 1, BindFlags.ShaderResource));
-        View = ((ID3D11Device)gpu.Device).CreateShaderResourceView(_tex);
+        View = gpu.Device.CreateShaderResourceView(_tex);
         // Fills the texture at once so that View has a picture before the first tick.
         Tick(0);
     }

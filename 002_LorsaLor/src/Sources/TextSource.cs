@@ -42,10 +42,10 @@ public sealed class TextSource : IStudioSource
         Height = Even(s.GetInt("boxHeight", 0) > 0 ? s.GetInt("boxHeight", 0) : (int)Math.Ceiling(metrics.Height) + 2 * pad);
         // RenderTarget is needed because D2D draws straight into this texture through its DXGI
         // surface.
-        _tex = ((ID3D11Device)gpu.Device).CreateTexture2D(new Texture2DDescription(Vortice.DXGI.Format.B8G8R8A8_UNorm,
+        _tex = gpu.Device.CreateTexture2D(new Texture2DDescription(Vortice.DXGI.Format.B8G8R8A8_UNorm,
             (uint)Width, (uint)Height, 1, 1,
             BindFlags.ShaderResource | BindFlags.RenderTarget));
-        View = ((ID3D11Device)gpu.Device).CreateShaderResourceView(_tex);
+        View = gpu.Device.CreateShaderResourceView(_tex);
 
         using var d2d = D2D1.D2D1CreateFactory<ID2D1Factory1>(Vortice.Direct2D1.FactoryType.SingleThreaded);
         using var dxgiDevice = gpu.Device.QueryInterface<IDXGIDevice>();
