@@ -271,9 +271,8 @@ float4 PS(FOut i) : SV_Target
 
     private (ID3D11Texture2D Tex, ID3D11RenderTargetView Target, ID3D11ShaderResourceView View) Target(int w, int h)
     {
-        var d = _gpu.Device;
         // Each screen-sized target is both drawn into and sampled from, so it gets both bindings.
-        var tex = d.CreateTexture2D(new Texture2DDescription(Format.B8G8R8A8_UNorm, (uint)w, (uint)h, 1, 1, BindFlags.ShaderResource | BindFlags.RenderTarget));
+        var tex = _gpu.Device.CreateTexture2D(new Texture2DDescription(Format.B8G8R8A8_UNorm, (uint)w, (uint)h, 1, 1, BindFlags.ShaderResource | BindFlags.RenderTarget));
         return (tex, _gpu.Device.CreateRenderTargetView(tex), _gpu.Device.CreateShaderResourceView(tex));
     }
 

@@ -34,8 +34,7 @@ internal sealed class FilterTextures : IDisposable
             ? FromFile("lut|" + path, path, LoadLutFile)
             : Fixed("look|" + look, () =>
             {
-                var lut = LutData.Look(look, 33);
-                return Upload(lut);
+                return Upload(LutData.Look(look, 33));
             });
         size = e?.Size ?? 0;
         return e?.View!;
