@@ -57,7 +57,7 @@ public sealed partial class ProcessLoopbackFeed : RingFeed
             try
             {
                 Marshal.WriteInt16(fmt, 0, 3);                          // WAVE_FORMAT_IEEE_FLOAT
-                Marshal.WriteInt16(fmt, 2, 2);                          // channels
+                Marshal.WriteInt16(fmt, 2, AudioFormat.Channels);        // channels
                 Marshal.WriteInt32(fmt, 4, AudioFormat.Rate);
                 // 48000 frames times 8 bytes gives 384000 bytes per second.
                 Marshal.WriteInt32(fmt, 8, AudioFormat.Rate * BytesPerFrame);   // bytes per second
