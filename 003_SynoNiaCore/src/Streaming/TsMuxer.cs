@@ -85,12 +85,12 @@ public sealed class TsMuxer
                     // exist; otherwise its flag is cleared.
                     if (first && need >= 8)
                     {
-                        var center = dts;
-                        _pkt[o++] = (byte)(center >> 25);
-                        _pkt[o++] = (byte)(center >> 17);
-                        _pkt[o++] = (byte)(center >> 9);
-                        _pkt[o++] = (byte)(center >> 1);
-                        _pkt[o++] = (byte)(((center & 1) << 7) | 0x7E);
+                        var pcr = dts;
+                        _pkt[o++] = (byte)(pcr >> 25);
+                        _pkt[o++] = (byte)(pcr >> 17);
+                        _pkt[o++] = (byte)(pcr >> 9);
+                        _pkt[o++] = (byte)(pcr >> 1);
+                        _pkt[o++] = (byte)(((pcr & 1) << 7) | 0x7E);
                         _pkt[o++] = 0x00;
                     }
                     else if (first)
