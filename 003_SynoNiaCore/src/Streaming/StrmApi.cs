@@ -319,14 +319,14 @@ public sealed class StrmApi(HttpClient http, string server = StrmApi.DefaultServ
 
         using (res)
         {
-            var body2 = await res.Content.ReadAsStringAsync(ct);
+            var text = await res.Content.ReadAsStringAsync(ct);
             // The body is parsed before the status check so an error answer's "error" text can be
             // shown.
             JsonElement j = default;
             try
             {
-                if (body2.Length > 0)
-                    j = JsonDocument.Parse(body2).RootElement.Clone();
+                if (text.Length > 0)
+                    j = JsonDocument.Parse(text).RootElement.Clone();
             }
             catch (JsonException) { }
 
