@@ -330,12 +330,12 @@ public static class StreamOutputs
             // Read before Get runs, because Get stores an entry and would make every destination
             // look present.
             var have = all.TryGetValue(d, out var o) && o is not null;
-            var fixedSize = Get(all, d, oldQualityId, oldKbps);
-            var n = fixedSize.Normalized();
+            var entry = Get(all, d, oldQualityId, oldKbps);
+            var n = entry.Normalized();
             // Rate control is left out of the comparison, so a change in it alone does not mark
             // the table as changed.
-            if (!have || n.Width != fixedSize.Width || n.Height != fixedSize.Height ||
-                n.Fps != fixedSize.Fps || n.VideoKbps != fixedSize.VideoKbps)
+            if (!have || n.Width != entry.Width || n.Height != entry.Height ||
+                n.Fps != entry.Fps || n.VideoKbps != entry.VideoKbps)
                 changed = true;
             // Every entry is replaced by its normalised copy, even when nothing changed.
             all[d] = n;
