@@ -109,11 +109,11 @@ public static partial class OverlayValues
     {
         // 64L << 30 is 64 × 2^30 bytes, the same 64 GB that GB measures, so the preview RAM reads
         // "21.4 / 64 GB" and VRAM "14.2 / 24 GB".
-        const long ram = 64L << 30, vam = 24L << 30, vramUsed = (long)(14.2 * GB), ramUsed = (long)(21.4 * GB);
-        var gpu = new GpuStats("Preview GPU", 68, 97, 380, 2700, 10500, vramUsed, vam, 45);
+        const long ram = 64L << 30, vram = 24L << 30, vramUsed = (long)(14.2 * GB), ramUsed = (long)(21.4 * GB);
+        var gpu = new GpuStats("Preview GPU", 68, 97, 380, 2700, 10500, vramUsed, vram, 45);
         return new Snapshot(
             at, Array.Empty<CpuSample>(), Array.Empty<CcdSummary>(),
-            CpuTotal: 38, ramUsed, ram, vramUsed, vam, Game: null, CountersAvailable: true, Gpu: gpu,
+            CpuTotal: 38, ramUsed, ram, vramUsed, vram, Game: null, CountersAvailable: true, Gpu: gpu,
             CpuSensors: new CpuSensors(at, 61, 95, "preview", null, null, null));
     }
 }
