@@ -96,8 +96,8 @@ public static class StudioJson
 	{
 		// Example: 1921 × 1081 becomes 1920 × 1080; 100 wide is raised to 640. Rounding to even
 		// only goes down, and the bounds are already even.
-		var width = Even(Clamp(c.Canvas.Width, 640, 5120));
-		var height = Even(Clamp(c.Canvas.Height, 360, 2160));
+		var width = Even(Clamp(c.Canvas.Width, StudioLimits.MinWidth, StudioLimits.MaxWidth));
+		var height = Even(Clamp(c.Canvas.Height, StudioLimits.MinHeight, StudioLimits.MaxHeight));
 		// Any frame rate snaps to 30 or 60, with 45 and above taken as 60.
 		var fps = c.Canvas.Fps >= 45 ? 60 : 30;
 
