@@ -3,7 +3,7 @@ namespace SynoNia.Core.Studio;
 /// <summary>One row of the tree, flattened for display with its indent depth.</summary>
 public sealed record LayerListRow(string Id, bool IsFolder, string FolderId, int Depth);
 
-/// <summary>The LAYERS browser (scene-graph foundation, v1.) A scene is a FLAT list of
+/// <summary>The LAYERS browser. A scene is a FLAT list of
 /// items and folders; folders are display groups with one level of nesting, like Blender
 /// and Unity. Membership is stored as a folder id on each item. The list is newest-on-
 /// top: a folder's position in that list is the topmost position of its members.</summary>
