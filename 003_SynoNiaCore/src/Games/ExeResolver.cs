@@ -38,8 +38,7 @@ public static class ExeResolver
     // Tools shipped inside a game: loaded by the game, never the game.
     // Unreal Engine Editor.exe is the motivating case — SteamLibrary's install
     // contains Engine\Binaries\Win64\UnrealEditor.exe, and without this entry
-    // that editor was bundled under the game named UnrealEditor
-    // (SynoNia.Catalog#79).
+    // that editor was bundled under the game named UnrealEditor.
     static readonly string[] SideShow =
     {
         "server", "dedicated", "editor", "tool", "config", "launch_pad",

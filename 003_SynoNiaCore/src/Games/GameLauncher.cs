@@ -4,7 +4,7 @@ using System.IO;
 namespace SynoNia.Core.Games;
 
 // Start a catalog game through its own launcher — Steam for AppID games, Epic
-// for entries Epic owns — instead of running its exe straight off (MELVITRA-30229).
+// for entries Epic owns — instead of running its exe straight off.
 public static class GameLauncher
 {
     // The launch target a catalog entry should go through: Steam for an AppID,
