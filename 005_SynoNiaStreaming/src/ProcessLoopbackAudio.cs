@@ -49,10 +49,10 @@ public sealed partial class ProcessLoopbackAudio : IStreamAudio
         _include = include;
         _name = label.Length > 0 ? label : "process " + processId;
         // A fresh GUID makes each instance's pipe name unique, so two captures never clash.
-        var device = "rentatro-audio-" + Guid.NewGuid().ToString("N");
-        _pipe = new NamedPipeServerStream(device, PipeDirection.Out, 1, PipeTransmissionMode.Byte,
+        var pipeName = "rentatro-audio-" + Guid.NewGuid().ToString("N");
+        _pipe = new NamedPipeServerStream(pipeName, PipeDirection.Out, 1, PipeTransmissionMode.Byte,
             PipeOptions.CurrentUserOnly | PipeOptions.Asynchronous, 0, 1 << 20);
-        Input = new AudioInput(@"\\.\pipe\" + device, Rate, Channels, "f32le");
+        Input = new AudioInput(@"\\.\pipe\" + pipeName, Rate, Channels, "f32le");
 
         _reader = new Thread(ReadLoop) { IsBackground = true, Name = "stream-audio-capture", Priority = ThreadPriority.AboveNormal };
         // COM activation and the audio client live on this MTA thread. No message pump is needed

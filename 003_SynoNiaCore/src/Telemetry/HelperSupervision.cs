@@ -74,8 +74,8 @@ public static class HelperSupervision
         }
         // Failures in a row below one count as one and above six as six, so a count of 0 waits 5
         // seconds and a count of 9 waits 300.
-        var doubling = Math.Clamp(failuresInARow, 1, WaitSeconds.Length) - 1;
-        return TimeSpan.FromSeconds(WaitSeconds[doubling]);
+        var step = Math.Clamp(failuresInARow, 1, WaitSeconds.Length) - 1;
+        return TimeSpan.FromSeconds(WaitSeconds[step]);
     }
 
     /// <summary>The overlay's words for why the helper is not there, so two failures on two screens are the same two failures.</summary>
