@@ -19,12 +19,12 @@ public static class MigrationCheck
             .ToDictionary(x => x.name, x => File.ReadAllText(x.file));
 
         // Keyed by destination, because after the move only the destination is left to count.
-        var before2 = DataLayout.Moves.Folders
+        var foldersBefore = DataLayout.Moves.Folders
             .Where(m => Directory.Exists(Path.Combine(dataDir, m.From)))
             .ToDictionary(m => m.To, m => CountFiles(Path.Combine(dataDir, m.From)));
 
         log($"migrate-test: before: {before.Count} settings files (" +
-            $"{string.Join(", ", before.Keys)}), {before2.Count} folders to move");
+            $"{string.Join(", ", before.Keys)}), {foldersBefore.Count} folders to move");
 
         // Runs with the current version, exactly as a start of the app would.
         LayoutMove.Run(dataDir, current, onMoving: null, log: log);
@@ -65,7 +65,7 @@ public static class MigrationCheck
 
         // Fewer files than before counts as a loss; more is allowed, since the destination may
         // already have held files. A count of -1 from an unreadable folder also counts as fewer.
-        foreach (var (dest, n) in before2)
+        foreach (var (dest, n) in foldersBefore)
         {
             string d = Path.Combine(dataDir, dest);
             if (!Directory.Exists(d))

@@ -251,9 +251,9 @@ public static class SecureFolder
             || info.FileIndexLow != heldInfo.FileIndexLow
             || (info.Attributes & 0x400) != 0)
             throw new IOException(level + " changed while it was made safe: not used");
-        var info2 = DACL_SECURITY_INFORMATION
+        var what = DACL_SECURITY_INFORMATION
                     | (ownerChanges ? OWNER_SECURITY_INFORMATION : 0);
-        if (!SetKernelObjectSecurity(h, info2, sd))
+        if (!SetKernelObjectSecurity(h, what, sd))
             throw new IOException(level + " could not be locked: " + new Win32Exception(Marshal.GetLastPInvokeError()).Message);
         // Keeps the first handle open until the write is done, so the original folder cannot be
         // removed and its file index taken by another in between.

@@ -78,11 +78,11 @@ public sealed class EpicSource : IGameSource
 
         // Manifest paths may use forward slashes; they are normalised so the executable path
         // compares with paths from other sources.
-        var root_ = Path.GetFullPath(dir.Replace('/', '\\'));
-        var path = Path.GetFullPath(Path.Combine(root_, exe.Replace('/', '\\')));
+        var installDir = Path.GetFullPath(dir.Replace('/', '\\'));
+        var path = Path.GetFullPath(Path.Combine(installDir, exe.Replace('/', '\\')));
         // The manifest names the executable directly, so the result is never ambiguous and carries
         // no candidates.
-        return new DiscoveredGame("Epic", name, root_, path, null, false, Array.Empty<ExeCandidate>());
+        return new DiscoveredGame("Epic", name, installDir, path, null, false, Array.Empty<ExeCandidate>());
     }
 }
 
