@@ -28,7 +28,7 @@ public partial class StreamViewModel : ObservableObject, IDisposable
         if (size != null) return (size.Width, size.Height);
         if (int.TryParse(CanvasWidth, out var w) && int.TryParse(CanvasHeight, out var h)
             && w > 0 && h > 0)
-            return (Math.Clamp(w, 640, 5120) & ~1, Math.Clamp(h, 360, 2160) & ~1);
+            return (Math.Clamp(w, StudioLimits.MinWidth, StudioLimits.MaxWidth) & ~1, Math.Clamp(h, StudioLimits.MinHeight, StudioLimits.MaxHeight) & ~1);
         return null;
     }
 
